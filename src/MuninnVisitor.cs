@@ -166,7 +166,7 @@ internal sealed class MuninnVisitor : MonoBehaviour, Hoverable, Interactable
 
             // a pin where he landed until he's gone
             _pins.Update(zdo.GetVec3(HomeKey, transform.position), transform.position,
-                "", showMap: true, discoveryRadius: 96f, MapPins.Mystery(), 0.14f);
+                "", true, 96f, MapPins.Mystery(), 0.14f);
 
             // Sets the fly-away trigger once and stamps the time for the 4 s wait below.
             if (leaving && _leftAt < 0f)

@@ -124,7 +124,8 @@ public class Plugin : BaseUnityPlugin
         Config.SaveOnConfigSet = true;
         Config.Save();
 
-        _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, Guid);
+        _harmony = new Harmony(Guid);
+        _harmony.PatchAll(typeof(Plugin).Assembly);
         // Prefabs are registered now only if a scene is already up at load.
         if (ZNetScene.instance)
         {
@@ -152,7 +153,7 @@ public class Plugin : BaseUnityPlugin
     private void OnDestroy()
     {
         // The null checks allow for Awake having stopped partway.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         Commands.Unregister();
         Net.Unregister();
         BountifulSeason.Stop();

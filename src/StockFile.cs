@@ -23,7 +23,7 @@ internal static class StockFile
     internal static bool FindOtherMods = true;  // the mod finds the stock other mods' items have
 
     internal const string SyncKey = "Stock";
-    internal static string FilePath => Path.Combine(Paths.ConfigPath, Plugin.Id + ".stock.json");
+    internal static string FilePath => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".stock.json");
 
     private const string Example =
         "{\r\n" +
