@@ -1,0 +1,334 @@
+// Stand-in for Unity's object model: Object with its null rules, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        // Every live Object, assets included, in creation order; destroyed ones are swept out by the engine.
+        internal static readonly List<Object> All = new List<Object>();
+        private static int _nextId;
+        internal int _id;
+        [NonSerialized] internal bool _dead;
+        private string _name = "";
+        public HideFlags hideFlags;
+
+        public Object() { _id = ++_nextId; All.Add(this); }
+        public virtual string name { get => _name; set => _name = value ?? ""; }
+        public int GetInstanceID() => _id;
+
+        public static bool operator ==(Object x, Object y)
+        {
+            bool xn = x is null || x._dead, yn = y is null || y._dead;
+            if (xn || yn) return xn && yn;
+            return ReferenceEquals(x, y);
+        }
+        public static bool operator !=(Object x, Object y) => !(x == y);
+        public static implicit operator bool(Object exists) => exists is not null && !exists._dead;
+        public override bool Equals(object other) => ReferenceEquals(this, other) || (other is null && _dead);
+        public override int GetHashCode() => _id;
+        public override string ToString() => $"{name} ({GetType().FullName})";
+
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t) { if (obj is not null && !obj._dead) Engine.Pending.Add((obj, Time.time + t)); }
+        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
+        public static void DontDestroyOnLoad(Object target) { if (target) Engine.Kept.Add(target); }
+
+        public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
+        public static Object Instantiate(Object original, Transform parent) => Engine.Clone(original, parent, false, null, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Engine.Clone(original, parent, instantiateInWorldSpace, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, null, true, position, rotation);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Engine.Clone(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
+
+        // A shallow copy with a new identity; assets that own arrays copy them in OnCloned.
+        internal Object CloneAsset()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy._id = ++_nextId;
+            copy._dead = false;
+            copy.name = name + "(Clone)";
+            All.Add(copy);
+            copy.OnCloned();
+            return copy;
+        }
+        internal virtual void OnCloned() { }
+
+        internal static bool Found(Object o, bool includeInactive) =>
+            !o._dead && (o is not Component c || (c._go is not null && (includeInactive || c._go.activeInHierarchy)));
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            All.OfType<T>().Where(o => Found(o, includeInactive) && !(o is GameObject g && !includeInactive && !g.activeInHierarchy)).ToArray();
+        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
+        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
+            All.Where(o => type.IsInstanceOfType(o) && Found(o, includeInactive)).ToArray();
+    }
+
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> _components = new List<Component>();
+        internal Transform _transform;
+        internal bool _activeSelf = true;
+        private int _layer;
+        private string _tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            Attach(components.Any(t => typeof(RectTransform).IsAssignableFrom(t)) ? new RectTransform() : new Transform());
+            foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
+        }
+        internal GameObject(string name, Transform transform) { this.name = name; Attach(transform); }
+        internal void Attach(Component c)
+        {
+            c._go = this;
+            if (c is Transform t) _transform = t;
+            _components.Add(c);
+        }
+
+        public GameObject gameObject => this;
+        public Transform transform => _transform;
+        public int layer { get => _layer; set => _layer = value; }
+        public string tag { get => _tag; set => _tag = value; }
+        public bool CompareTag(string tag) => _tag == tag;
+        public bool isStatic { get; set; }
+        public bool activeSelf => _activeSelf;
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (_dead) return false;
+                for (var t = _transform; t is not null; t = t._parent) if (!t._go._activeSelf) return false;
+                return true;
+            }
+        }
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value || _dead) return;
+            _activeSelf = value;
+            Engine.Refresh(this);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type componentType)
+        {
+            if (typeof(Transform).IsAssignableFrom(componentType) || componentType.IsAbstract)
+            {
+                Debug.LogError($"Can't add component '{componentType.Name}' to {name}");
+                return null;
+            }
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (need != null && !typeof(Transform).IsAssignableFrom(need) && GetComponent(need) == null) AddComponent(need);
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            Attach(c);
+            if (c is MonoBehaviour mb) Engine.UpdateState(mb);
+            return c;
+        }
+
+        public T GetComponent<T>() { foreach (var c in _components) if (c is T t && !c._dead) return t; return default; }
+        public Component GetComponent(Type type) { foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._dead) return c; return null; }
+        public Component GetComponent(string type) { foreach (var c in _components) if (c.GetType().Name == type && !c._dead) return c; return null; }
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component is not null; }
+        public T[] GetComponents<T>() => _components.Where(c => !c._dead).OfType<T>().ToArray();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
+        public Component[] GetComponents(Type type) => _components.Where(c => !c._dead && type.IsInstanceOfType(c)).ToArray();
+
+        // This object and its descendants (depth first), or this and its ancestors.
+        internal IEnumerable<Component> Down(bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) yield break;
+            foreach (var c in _components.ToArray()) if (!c._dead) yield return c;
+            foreach (var child in _transform._children.ToArray())
+                foreach (var c in child._go.Down(includeInactive)) yield return c;
+        }
+        internal IEnumerable<Component> Up(bool includeInactive)
+        {
+            for (var t = _transform; t is not null; t = t._parent)
+                if (includeInactive || t._go.activeInHierarchy)
+                    foreach (var c in t._go._components.ToArray()) if (!c._dead) yield return c;
+        }
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => Down(includeInactive).OfType<T>().FirstOrDefault();
+        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+        public Component GetComponentInChildren(Type type, bool includeInactive) => Down(includeInactive).FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).OfType<T>().ToArray();
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Down(includeInactive).Where(type.IsInstanceOfType).ToArray();
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => Up(includeInactive).OfType<T>().FirstOrDefault();
+        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
+        public Component GetComponentInParent(Type type, bool includeInactive) => Up(includeInactive).FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).OfType<T>().ToArray();
+        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Up(includeInactive).Where(type.IsInstanceOfType).ToArray();
+
+        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            foreach (var c in _components.ToArray()) if (c is MonoBehaviour mb) Engine.Message(mb, methodName);
+        }
+
+        public static GameObject Find(string name) => All.OfType<GameObject>().FirstOrDefault(g => !g._dead && g.name == name && g.activeInHierarchy);
+        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
+        public static GameObject[] FindGameObjectsWithTag(string tag) => All.OfType<GameObject>().Where(g => !g._dead && g._tag == tag && g.activeInHierarchy).ToArray();
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>().sharedMaterial = Material.Default;
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>().height = 2f; break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+            }
+            return go;
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject _go;
+        public GameObject gameObject => _go;
+        public Transform transform => _go?._transform;
+        public override string name { get => _go?.name ?? base.name; set { if (_go is not null) _go.name = value; else base.name = value; } }
+        public string tag { get => _go.tag; set => _go.tag = value; }
+        public bool CompareTag(string tag) => _go.CompareTag(tag);
+        public T GetComponent<T>() => _go.GetComponent<T>();
+        public Component GetComponent(Type type) => _go.GetComponent(type);
+        public Component GetComponent(string type) => _go.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
+        public T[] GetComponents<T>() => _go.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
+        public Component[] GetComponents(Type type) => _go.GetComponents(type);
+        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type t, bool includeInactive = false) => _go.GetComponentInChildren(t, includeInactive);
+        public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _go.GetComponentsInChildren(includeInactive, results);
+        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
+        public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type t, bool includeInactive = false) => _go.GetComponentInParent(t, includeInactive);
+        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
+        public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => _go.GetComponentsInParent(t, includeInactive);
+        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => _go.SendMessage(methodName, options);
+    }
+
+    public class Behaviour : Component
+    {
+        internal bool _enabled = true;
+        public bool enabled
+        {
+            get => _enabled;
+            set { if (_enabled == value) return; _enabled = value; if (this is MonoBehaviour mb && _go is not null) Engine.UpdateState(mb); }
+        }
+        public bool isActiveAndEnabled => _enabled && !_dead && _go is not null && _go.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        [NonSerialized] internal bool _awoken, _onEnabled, _started;
+        public MonoBehaviour() { Engine.Behaviours.Add(this); }
+        public bool useGUILayout { get; set; } = true;
+        public static void print(object message) => Debug.Log(message);
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null) return null;
+            if (_go is null || !_go.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
+            return Engine.Start(this, routine);
+        }
+        public Coroutine StartCoroutine(string methodName) => StartCoroutine(Engine.Message(this, methodName) as IEnumerator);
+        public void StopCoroutine(Coroutine routine) { if (routine != null) routine._done = true; }
+        public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.Routines) if (c._owner == this && c._stack.Contains(routine)) c._done = true; }
+        public void StopAllCoroutines() { foreach (var c in Engine.Routines) if (c._owner == this) c._done = true; }
+
+        public void Invoke(string methodName, float time) => Engine.Timers.Add(new Engine.Timer { Owner = this, Method = methodName, At = Time.time + time, Repeat = -1f });
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Timers.Add(new Engine.Timer { Owner = this, Method = methodName, At = Time.time + time, Repeat = repeatRate });
+        public void CancelInvoke() => Engine.Timers.RemoveAll(t => t.Owner == (object)this);
+        public void CancelInvoke(string methodName) => Engine.Timers.RemoveAll(t => t.Owner == (object)this && t.Method == methodName);
+        public bool IsInvoking() => Engine.Timers.Any(t => t.Owner == (object)this);
+        public bool IsInvoking(string methodName) => Engine.Timers.Any(t => t.Owner == (object)this && t.Method == methodName);
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Engine.Message(so, "Awake");
+            Engine.Message(so, "OnEnable");
+            return so;
+        }
+        public static ScriptableObject CreateInstance(string className) =>
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetTypes().FirstOrDefault(t => t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)))
+                .Where(t => t != null).Select(CreateInstance).FirstOrDefault();
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().Where(o => !o._dead).ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.All.Where(o => !o._dead && type.IsInstanceOfType(o)).ToArray();
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { _done = true };
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) => this.header = header; }
+    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) => this.tooltip = tooltip; }
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class RangeAttribute : Attribute
+    {
+        public readonly float min, max;
+        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+    }
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class TextAreaAttribute : Attribute
+    {
+        public readonly int minLines, maxLines;
+        public TextAreaAttribute() : this(3, 3) { }
+        public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
+    }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) => this.order = order; }
+}
