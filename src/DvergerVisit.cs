@@ -39,7 +39,7 @@ internal sealed class DvergerVisit : Visit
     private static int _blockMask;
 
     /// Somewhere level, above the water, with room to stand.
-    private static bool FindGround(Vector3 home, float min, float max, out Vector3 at)
+    internal static bool FindGround(Vector3 home, float min, float max, out Vector3 at)
     {
         // The mask is built once, on first use.
         if (_blockMask == 0)
