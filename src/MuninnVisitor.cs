@@ -90,6 +90,7 @@ internal sealed class MuninnVisitor : MonoBehaviour, Hoverable, Interactable
         {
             // an old riddle answered rightly also opens the raven's road
             RavenSaw.Ask(home, zdo.GetInt(LoreKey, -1) > 0, false);
+            MuninnOutcome.Reward(transform.position, zdo.GetInt(LoreKey, -1) > 0);
             Lore.AddWisdom();
         }
         else
