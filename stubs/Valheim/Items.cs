@@ -170,10 +170,10 @@ public class Inventory
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
         item.m_durability = item.GetMaxDurability();
-        return AddItem(item) ? item : null;
+        return AddItem(item) ? m_inventory.LastOrDefault(i => i.m_shared.m_name == item.m_shared.m_name) : null;
     }
 
-    // Fills the stacks of the same item first, then new slots.
+    // Fills the stacks of the same item first, then new slots; what fits in one new slot goes in as it is.
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (!CanAddItem(item)) return false;
@@ -187,7 +187,7 @@ public class Inventory
         }
         while (left > 0)
         {
-            var stack = item.Clone();
+            var stack = left == item.m_stack && left <= item.m_shared.m_maxStackSize ? item : item.Clone();
             stack.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize);
             stack.m_equipped = false;
             m_inventory.Add(stack);

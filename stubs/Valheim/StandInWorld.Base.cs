@@ -98,7 +98,7 @@ public static partial class StandInWorld
         station2.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat"), m_cookTime = 120f });
 
         var grate = PiecePrefab("iron_grate", "$piece_irongrate", new Vector3(1f, 2f, 0.1f));
-        grate.GetComponentInChildren<MeshRenderer>().sharedMaterial = Mat("metalwall", new Color(0.3f, 0.3f, 0.32f), 64);
+        grate.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = Mat("metalwall", new Color(0.3f, 0.3f, 0.32f), 64);
         PiecePrefab("piece_pot1", "$piece_pot", new Vector3(0.4f, 0.5f, 0.4f), color: new Color(0.6f, 0.35f, 0.2f));
         PiecePrefab("piece_dvergr_lantern_pole", "$piece_lanternpole", new Vector3(0.2f, 2.5f, 0.2f), color: new Color(0.3f, 0.3f, 0.35f));
         foreach (var (name, size) in new[] { ("dvergrprops_crate_long", new Vector3(1.6f, 0.5f, 0.5f)), ("dvergrprops_crate", new Vector3(0.6f, 0.6f, 0.6f)),

@@ -190,7 +190,7 @@ public static partial class StandInWorld
         var sadel = Child(loxVisual, "Sadel", new Vector3(0f, 2.5f, 0f));
         sadel.AddComponent<Sadle>().m_attachPoint = hip.transform.Find("attachpoint");
         sadel.AddComponent<MeshFilter>().sharedMesh = BoxMesh;
-        sadel.AddComponent<MeshRenderer>().sharedMaterial = GetPrefab("SaddleLox").GetComponentInChildren<MeshRenderer>().sharedMaterial;
+        sadel.AddComponent<MeshRenderer>().sharedMaterial = GetPrefab("SaddleLox").GetComponentInChildren<MeshRenderer>(true).sharedMaterial;
         sadel.SetActive(false);
         foreach (var (capsuleName, at, height) in new[] { ("Capsule", new Vector3(0f, 1.4f, 0f), 3.4f), ("Capsule (1)", new Vector3(0f, 2f, 2f), 1.2f) })
         {
