@@ -423,12 +423,22 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TakeInput() => !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.InTextInput();
 
-    // Building with the hammer is not stood in for: nothing is being placed.
+    // Building is not stood in for; with the hammer in hand, the attack button mends the piece he looks at.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdatePlacement(bool takeInput, float dt) { }
+    private void UpdatePlacement(bool takeInput, float dt)
+    {
+        var tool = m_rightItem;
+        if (!takeInput || tool == null || tool.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool || !ZInput.GetButtonDown("Attack")) return;
+        var piece = m_hovering ? m_hovering.GetComponentInParent<Piece>() : null;
+        if (piece) Repair(tool, piece);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) => DrainEquipedItemDurability(toolItem, 1f);
+    private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        DrainEquipedItemDurability(toolItem, 1f);
+        Message(MessageHud.MessageType.TopLeft, repairPiece.m_name + " $msg_repaired");
+    }
 
     public bool Interact(GameObject go, bool hold, bool alt)
     {
@@ -754,6 +764,16 @@ public class SE_Stats : StatusEffect
 public class SE_Rested : SE_Stats
 {
     public const float ComfortRange = 10f;
+    public float m_baseTTL = 300f;
+    public float m_TTLPerComfortLevel = 60f;
+
+    // Rested for longer the more comfortable the spot.
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        Cover.GetCoverForPoint(character.GetCenterPoint(), out var cover, out var roof);
+        m_ttl = m_baseTTL + m_TTLPerComfortLevel * CalculateComfortLevel(cover >= 0.8f && roof, character.transform.position);
+    }
 
     // One for being here, one for shelter, and the comfort of the pieces near: the best of each kind, every plain one.
     [MethodImpl(MethodImplOptions.NoInlining)]

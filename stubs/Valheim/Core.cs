@@ -80,8 +80,11 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static float m_durabilityRate = 1f;
+    // The game's music volume as the proximity volumes set it this frame.
+    public float m_musicVolume = 1f;
 
     protected virtual void Awake() => instance = this;
+    private void Update() => m_musicVolume = MusicVolume.UpdateProximityVolumes();
     private void LateUpdate() => ZInput.EndFrame();
     private void OnDestroy() { if (instance == this) instance = null; }
 }

@@ -110,7 +110,40 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => Localization.instance.Localize("$piece_bed");
     public string GetHoverText() => Localization.instance.Localize("$piece_bed" + PieceTime.Use("$piece_sleep"));
-    public bool Interact(Humanoid user, bool hold, bool alt) { user.Message(MessageHud.MessageType.Center, "$msg_spawnpointset"); return !hold; }
+    // Sleeping here: he wakes here after a death, and rested.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        user.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
+        user.GetSEMan().AddStatusEffect(SEMan.s_statusEffectRested, true);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+// A portal: it takes a player to the other one with the same tag, unless he carries what may not go through.
+public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_tag = "home";
+
+    public string GetHoverName() => Localization.instance.Localize("$piece_portal");
+    public string GetHoverText() => Localization.instance.Localize($"$piece_portal \"{m_tag}\"" + PieceTime.Use("Travel"));
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (!user.IsTeleportable())
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_teleportblocked");
+            return true;
+        }
+        var other = FindObjectsOfType<TeleportWorld>().FirstOrDefault(t => t != this && t.m_tag == m_tag);
+        if (other == null) return false;
+        user.transform.position = other.transform.position + other.transform.forward * 1.5f;
+        return true;
+    }
+
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 

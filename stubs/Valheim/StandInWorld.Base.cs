@@ -1,4 +1,4 @@
-// Stand-in world: the base pieces (fire, bed, chair, workbench and other stations, door, walls and roof, crop, beehive, fermenters, smelter, cooking station, props) and the base built at work around the origin.
+// Stand-in world: the base pieces (fire, bed, chair, workbench and other stations, door, walls and roof, crop, beehive, fermenters, smelter, cooking station, portals, props) and the base built at work around the origin.
 using UnityEngine;
 
 public static partial class StandInWorld
@@ -97,6 +97,8 @@ public static partial class StandInWorld
         station2.m_slots = new[] { Child(cooking, "slot0", new Vector3(-0.3f, 0.6f, 0f)).transform, Child(cooking, "slot1", new Vector3(0.3f, 0.6f, 0f)).transform };
         station2.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat"), m_cookTime = 120f });
 
+        PiecePrefab("portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f), solid: false, color: new Color(0.3f, 0.2f, 0.4f)).AddComponent<TeleportWorld>();
+
         var grate = PiecePrefab("iron_grate", "$piece_irongrate", new Vector3(1f, 2f, 0.1f));
         grate.GetComponentInChildren<MeshRenderer>(true).sharedMaterial = Mat("metalwall", new Color(0.3f, 0.3f, 0.32f), 64);
         PiecePrefab("piece_pot1", "$piece_pot", new Vector3(0.4f, 0.5f, 0.4f), color: new Color(0.6f, 0.35f, 0.2f));
@@ -128,5 +130,7 @@ public static partial class StandInWorld
         Place("fermenter", new Vector3(-8f, 0f, -4f)).GetComponent<Fermenter>().AddItem("MeadBaseHealthMinor");
         Place("fermenter", new Vector3(-8f, 0f, -7f));
         Place("smelter", new Vector3(4f, 0f, -8f)).GetComponent<Smelter>().AddOre("CopperOre", 5);
+        Place("portal_wood", new Vector3(-4f, 0f, -10f));
+        Place("portal_wood", new Vector3(120f, 0f, 120f));
     }
 }

@@ -51,6 +51,11 @@ public static partial class StandInWorld
     public static void Start(string gameFolder)
     {
         GameFolder = gameFolder;
+        // A fresh world: the game's statics as at its start.
+        Game.m_durabilityRate = 1f;
+        ZNetView.m_forceDisableInit = false;
+        Terminal.m_cheat = false;
+        ZInput.EndFrame();
         s_netPrefabs.Clear();
         s_items.Clear();
         s_recipes.Clear();

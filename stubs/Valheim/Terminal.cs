@@ -8,7 +8,7 @@ public class Terminal : MonoBehaviour
 {
     // Every command by its lower-case name; making a ConsoleCommand puts it here.
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
-    protected static bool m_cheat;
+    public static bool m_cheat;
     private static bool m_terminalInitialized;
     public List<string> m_chatBuffer = new List<string>();
 
