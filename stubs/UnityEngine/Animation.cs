@@ -11,20 +11,14 @@ namespace UnityEngine
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
     public enum AvatarMaskBodyPart { Root, Body, Head, LeftLeg, RightLeg, LeftArm, RightArm, LeftFingers, RightFingers, LeftFootIK, RightFootIK, LeftHandIK, RightHandIK, LastBodyPart }
 
-    public class Motion : Object { }
-
-    public sealed class AnimationClip : Motion
+    public sealed class AnimationClip : Object
     {
         private AnimationEvent[] _events = new AnimationEvent[0];
         // Stand-in: settable, as a clip here has no curves to measure.
         public float length { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
-        public bool isLooping => wrapMode == WrapMode.Loop;
         public AnimationEvent[] events { get => (AnimationEvent[])_events.Clone(); set => _events = value == null ? new AnimationEvent[0] : (AnimationEvent[])value.Clone(); }
-        public void AddEvent(AnimationEvent evt) => _events = _events.Append(evt).OrderBy(e => e.time).ToArray();
-        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public sealed class AnimationEvent
@@ -54,11 +48,7 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1f;
-        public bool keepAnimatorStateOnDisable { get; set; }
         public bool isHuman => avatar && avatar.isHuman;
-        public bool isInitialized => true;
-        public bool hasBoundPlayables => Playables.PlayableGraph.Bound(this);
-        public int layerCount => 1;
 
         // A stable hash of a parameter's name.
         public static int StringToHash(string name)
@@ -92,8 +82,6 @@ namespace UnityEngine
         public void SetInteger(int id, int value) => _ints[id] = value;
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
-        public void Rebind() { }
-        public void Update(float deltaTime) { }
     }
 
     public sealed class Avatar : Object
@@ -140,14 +128,13 @@ namespace UnityEngine
 
     public static class HumanTrait
     {
-        public const int MuscleCount = 95, BoneCount = 55;
+        public const int MuscleCount = 95;
         // The bones a humanoid must map.
         internal static readonly string[] Required =
         {
             "Hips", "Spine", "Head", "LeftUpperArm", "LeftLowerArm", "LeftHand", "RightUpperArm", "RightLowerArm", "RightHand",
             "LeftUpperLeg", "LeftLowerLeg", "LeftFoot", "RightUpperLeg", "RightLowerLeg", "RightFoot"
         };
-        public static bool RequiredBone(int i) => i < Required.Length;
     }
 
     public static class AvatarBuilder
@@ -160,7 +147,6 @@ namespace UnityEngine
             bool ok = !HumanTrait.Required.Except(mapped).Any();
             return new Avatar { name = go.name, isValid = ok, isHuman = ok, humanDescription = humanDescription };
         }
-        public static Avatar BuildGenericAvatar(GameObject go, string rootMotionTransformName) => new Avatar { name = go.name, isValid = true };
     }
 
     // Keeps the pose last set on a root, so a later handler on the same root reads it back.

@@ -58,11 +58,8 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public float spread { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
@@ -76,11 +73,7 @@ namespace UnityEngine
             _paused = false;
             if (!Playing.Contains(this)) Playing.Add(this);
         }
-        public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
         public void Stop() { Playing.Remove(this); _paused = false; _time = 0f; }
         public void Pause() => _paused = true;
-        public void UnPause() => _paused = false;
     }
 }

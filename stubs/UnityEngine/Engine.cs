@@ -28,7 +28,7 @@ namespace UnityEngine
                 if (!b._started && b._awoken && b.isActiveAndEnabled)
                 {
                     b._started = true;
-                    if (Message(b, "Start") is IEnumerator e) b.StartCoroutine(e);
+                    if (Call(b, Table(b).Start, "Start") is IEnumerator e) b.StartCoroutine(e);
                 }
             Time._fixedLeft += Time.deltaTime;
             while (Time._fixedLeft >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
@@ -36,10 +36,10 @@ namespace UnityEngine
                 Time._fixedLeft -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.inFixedTimeStep = true;
-                Each("FixedUpdate");
+                Each(t => t.FixedUpdate, "FixedUpdate");
                 Time.inFixedTimeStep = false;
             }
-            Each("Update");
+            Each(t => t.Update, "Update");
             foreach (var t in Timers.ToArray())
             {
                 if (t.At > Time.time || !Timers.Contains(t)) continue;
@@ -51,7 +51,7 @@ namespace UnityEngine
                 if (!c._done && c._owner && c._owner._go.activeInHierarchy) Step(c);
             Routines.RemoveAll(c => c._done || !c._owner);
             Ticked?.Invoke(Time.deltaTime, Time.unscaledDeltaTime);
-            Each("LateUpdate");
+            Each(t => t.LateUpdate, "LateUpdate");
             for (int guard = 0; guard < 100; guard++)
             {
                 var due = Pending.Where(p => p.at <= Time.time).ToList();
@@ -59,7 +59,7 @@ namespace UnityEngine
                 Pending.RemoveAll(p => p.at <= Time.time);
                 foreach (var p in due) DestroyNow(p.obj);
             }
-            Sweep();
+            if (_deaths > 0) Sweep();
         }
 
         // Ends every object (OnDisable and OnDestroy run) and clears the loop, the timers, the registry and the clock.
@@ -69,23 +69,40 @@ namespace UnityEngine
             foreach (var o in Object.All.ToArray()) DestroyNow(o);
             Behaviours.Clear(); Routines.Clear(); Timers.Clear(); Pending.Clear(); Kept.Clear();
             Object.All.Clear();
+            RenderTexture.active = null;
             Physics.All.Clear();
             Cleared?.Invoke();
             Time.Reset();
         }
 
+        private static int _deaths;
         private static void Sweep()
         {
+            _deaths = 0;
             Object.All.RemoveAll(o => o._dead);
             Behaviours.RemoveAll(b => b._dead);
             Physics.All.RemoveAll(c => c._dead);
             Kept.RemoveAll(o => o._dead);
         }
 
-        private static void Each(string message)
+        // The per-frame messages of a type, found once.
+        internal sealed class Messages { public MethodInfo Start, FixedUpdate, Update, LateUpdate; }
+        private static readonly Dictionary<Type, Messages> Tables = new Dictionary<Type, Messages>();
+        private static Messages Table(MonoBehaviour b)
+        {
+            if (b._messages != null) return b._messages;
+            var t = b.GetType();
+            if (!Tables.TryGetValue(t, out var m))
+                Tables[t] = m = new Messages { Start = Find(t, "Start"), FixedUpdate = Find(t, "FixedUpdate"), Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate") };
+            return b._messages = m;
+        }
+        private static void Each(Func<Messages, MethodInfo> message, string name)
         {
             foreach (var b in Behaviours.ToArray())
-                if (b._started && b.isActiveAndEnabled) Message(b, message);
+            {
+                var m = message(Table(b));
+                if (m != null && b._started && b.isActiveAndEnabled) Call(b, m, name);
+            }
         }
 
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
@@ -98,9 +115,9 @@ namespace UnityEngine
         }
 
         // Sends a message found by name; an exception is written to standard error and goes no further.
-        internal static object Message(Object target, string name)
+        internal static object Message(Object target, string name) => Call(target, Find(target.GetType(), name), name);
+        private static object Call(Object target, MethodInfo m, string name)
         {
-            var m = Find(target.GetType(), name);
             if (m == null) return null;
             try { return m.Invoke(target, null); }
             catch (TargetInvocationException e) { Report(target, name, e.InnerException ?? e); }
@@ -135,6 +152,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object o)
         {
             if (o is null || o._dead) return;
+            _deaths++;
             switch (o)
             {
                 case GameObject g:

@@ -14,14 +14,9 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep { get; internal set; }
         private static float _delta;
         internal static float _fixedLeft;
@@ -49,7 +44,6 @@ namespace UnityEngine
         private static System.Random _rng = new System.Random();
         private static int _seed;
         public static void InitState(int seed) { _seed = seed; _rng = new System.Random(seed); }
-        public static int seed { get => _seed; set => InitState(value); }
         public static float value => (float)_rng.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) =>
             minInclusive < maxExclusive ? _rng.Next(minInclusive, maxExclusive) : minInclusive > maxExclusive ? maxExclusive + 1 + _rng.Next(minInclusive - maxExclusive) : minInclusive;
@@ -72,55 +66,32 @@ namespace UnityEngine
                 return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
             }
         }
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         public static void Log(object message) => Console.Out.WriteLine(message);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Console.Out.WriteLine(message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) LogError("Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) LogError(message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => false;
         public static string persistentDataPath => Path.Combine(Path.GetTempPath(), "unity-standin");
         public static string dataPath => Environment.CurrentDirectory;
-        public static string unityVersion => "2022.3.17f1";
-        public static string version => "1.0";
-        public static string productName => "Valheim";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static void Quit() { }
-        public static void Quit(int exitCode) { }
     }
 
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Vulkan;
-        public static string graphicsDeviceName => "Stand-in";
-        public static int processorCount => Environment.ProcessorCount;
     }
 
     public struct LayerMask

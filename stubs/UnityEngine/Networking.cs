@@ -8,7 +8,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         public byte[] data { get; internal set; }
-        public string text => data == null ? null : Encoding.UTF8.GetString(data);
         public bool isDone { get; internal set; }
         internal virtual void Received(string uri) { }
         public void Dispose() { }
@@ -73,7 +72,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; }
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; set; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, object uploadHandler) : this(url, method) => this.downloadHandler = downloadHandler;
@@ -87,7 +85,6 @@ namespace UnityEngine.Networking
                 var bytes = File.ReadAllBytes(path);
                 if (downloadHandler != null) { downloadHandler.data = bytes; downloadHandler.isDone = true; downloadHandler.Received(path); }
                 result = Result.Success;
-                responseCode = 200;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
             {
@@ -99,9 +96,7 @@ namespace UnityEngine.Networking
             op.Finish();
             return op;
         }
-        public void Abort() { }
         public void Dispose() => downloadHandler?.Dispose();
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandler(), null);
     }
 
     public static class UnityWebRequestMultimedia

@@ -78,7 +78,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {
@@ -109,7 +108,6 @@ namespace UnityEngine
         public int layer { get => _layer; set => _layer = value; }
         public string tag { get => _tag; set => _tag = value; }
         public bool CompareTag(string tag) => _tag == tag;
-        public bool isStatic { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
@@ -130,6 +128,20 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
+            if (componentType == typeof(RectTransform) && _transform is not RectTransform)
+            {
+                // A RectTransform takes the plain Transform's place, with its placement, parent and children.
+                Transform old = _transform, rt = new RectTransform();
+                rt._go = this;
+                rt._lp = old._lp; rt._lr = old._lr; rt._ls = old._ls;
+                rt._parent = old._parent;
+                if (old._parent is not null) old._parent._children[old._parent._children.IndexOf(old)] = rt;
+                rt._children.AddRange(old._children);
+                foreach (var child in rt._children) child._parent = rt;
+                _components[_components.IndexOf(old)] = _transform = rt;
+                old._dead = true;
+                return rt;
+            }
             if (typeof(Transform).IsAssignableFrom(componentType) || componentType.IsAbstract)
             {
                 Debug.LogError($"Can't add component '{componentType.Name}' to {name}");
@@ -148,9 +160,7 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._dead) return c; return null; }
         public Component GetComponent(string type) { foreach (var c in _components) if (c.GetType().Name == type && !c._dead) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component is not null; }
         public T[] GetComponents<T>() => _components.Where(c => !c._dead).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => _components.Where(c => !c._dead && type.IsInstanceOfType(c)).ToArray();
 
         // This object and its descendants (depth first), or this and its ancestors.
@@ -173,7 +183,6 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type, bool includeInactive) => Down(includeInactive).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).OfType<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Down(includeInactive).Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -184,14 +193,7 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).OfType<T>().ToArray();
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Up(includeInactive).Where(type.IsInstanceOfType).ToArray();
 
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in _components.ToArray()) if (c is MonoBehaviour mb) Engine.Message(mb, methodName);
-        }
-
         public static GameObject Find(string name) => All.OfType<GameObject>().FirstOrDefault(g => !g._dead && g.name == name && g.activeInHierarchy);
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject[] FindGameObjectsWithTag(string tag) => All.OfType<GameObject>().Where(g => !g._dead && g._tag == tag && g.activeInHierarchy).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -223,14 +225,12 @@ namespace UnityEngine
         public Component GetComponent(string type) => _go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
         public Component[] GetComponents(Type type) => _go.GetComponents(type);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type t, bool includeInactive = false) => _go.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _go.GetComponentsInChildren(includeInactive, results);
         public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
@@ -238,7 +238,6 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
         public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => _go.GetComponentsInParent(t, includeInactive);
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) => _go.SendMessage(methodName, options);
     }
 
     public class Behaviour : Component
@@ -255,8 +254,8 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool _awoken, _onEnabled, _started;
+        [NonSerialized] internal Engine.Messages _messages;
         public MonoBehaviour() { Engine.Behaviours.Add(this); }
-        public bool useGUILayout { get; set; } = true;
         public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -329,6 +328,4 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) => this.order = order; }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19 }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum GradientMode { Blend, Fixed }
 
     public struct GradientColorKey
@@ -48,11 +46,7 @@ namespace UnityEngine
         }
     }
 
-    public class ParticleSystemRenderer : Renderer
-    {
-        public ParticleSystemRenderMode renderMode { get; set; }
-        public Mesh mesh { get; set; }
-    }
+    public class ParticleSystemRenderer : Renderer { }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -66,10 +60,8 @@ namespace UnityEngine
         private ParticleSystemSimulationSpace _space;
         private bool _emission = true, _shape = true, _noise, _colorOverLifetime;
         private ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
-        private float _radius = 1f, _angle = 25f;
+        private float _radius = 1f;
         private SkinnedMeshRenderer _skinned;
-        private MeshRenderer _meshRenderer;
-        private Mesh _mesh;
 
         public bool isPlaying => _playing && !_paused;
         public bool isEmitting => _playing && _emitting && !_paused;
@@ -91,8 +83,6 @@ namespace UnityEngine
         }
         public void Pause(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._paused = true; }
         public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._count = 0; }
-        public void Emit(int count) => _count = Math.Min(_maxParticles, _count + count);
-        public bool IsAlive(bool withChildren = true) => Systems(withChildren).Any(s => s._playing || s._count > 0);
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -123,7 +113,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system) => s = system;
             public bool enabled { get => s._emission; set => s._emission = value; }
             public MinMaxCurve rateOverTime { get => s._rate; set => s._rate = value; }
-            public float rateOverTimeMultiplier { get => s._rate.constant; set => s._rate = value; }
         }
         public struct ShapeModule
         {
@@ -132,10 +121,7 @@ namespace UnityEngine
             public bool enabled { get => s._shape; set => s._shape = value; }
             public ParticleSystemShapeType shapeType { get => s._shapeType; set => s._shapeType = value; }
             public float radius { get => s._radius; set => s._radius = value; }
-            public float angle { get => s._angle; set => s._angle = value; }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => s._skinned; set => s._skinned = value; }
-            public MeshRenderer meshRenderer { get => s._meshRenderer; set => s._meshRenderer = value; }
-            public Mesh mesh { get => s._mesh; set => s._mesh = value; }
         }
         public struct NoiseModule
         {
@@ -155,12 +141,10 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode;
             public float constant, constantMin, constantMax;
-            public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; this.constant = constant; constantMin = constantMax = 0f; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constant = 0f; constantMin = min; constantMax = max; }
+            public MinMaxCurve(float constant) { this.constant = constant; constantMin = constantMax = 0f; }
+            public MinMaxCurve(float min, float max) { constant = 0f; constantMin = min; constantMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public float Evaluate(float time, float lerpFactor = 0f) => mode == ParticleSystemCurveMode.TwoConstants ? Mathf.Lerp(constantMin, constantMax, lerpFactor) : constant;
         }
 
         public struct MinMaxGradient

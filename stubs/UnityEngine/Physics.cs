@@ -13,8 +13,6 @@ namespace UnityEngine
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
         FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     public struct RaycastHit
     {
@@ -25,7 +23,6 @@ namespace UnityEngine
         public Collider collider => _collider;
         public Transform transform => _collider?.transform;
         public Rigidbody rigidbody => _collider?.attachedRigidbody;
-        public int triangleIndex => -1;
     }
 
     // A collider's world shape: a point, segment or box core, grown by a radius.
@@ -168,7 +165,19 @@ namespace UnityEngine
         public Collider() { Physics.All.Add(this); }
         public Rigidbody attachedRigidbody => _go?.GetComponentInParent<Rigidbody>(true);
         public Bounds bounds => _go is null ? default : Shape().Bounds;
-        internal virtual Shape Shape() => new Shape { A = transform.position };
+        [NonSerialized] private Shape _shape;
+        [NonSerialized] private long _key = -1;
+        [NonSerialized] internal long _cfg;
+        // The world shape, made again only when this collider or a transform above it has changed.
+        internal Shape Shape()
+        {
+            long key = _cfg;
+            for (var t = transform; t is not null; t = t._parent) if (t._stamp > key) key = t._stamp;
+            if (key != _key || this is MeshCollider) { _shape = Make(); _key = key; }
+            return _shape;
+        }
+        internal virtual Shape Make() => new Shape { A = transform.position };
+        internal void Changed() => _cfg = ++Transform.Clock;
         public Vector3 ClosestPoint(Vector3 position) => Shape().Closest(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -185,16 +194,20 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal override Shape Shape() => Box(center, size);
+        private Vector3 _center;
+        public Vector3 center { get => _center; set { _center = value; Changed(); } }
+        private Vector3 _size = Vector3.one;
+        public Vector3 size { get => _size; set { _size = value; Changed(); } }
+        internal override Shape Make() => Box(center, size);
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override Shape Shape()
+        private Vector3 _center;
+        public Vector3 center { get => _center; set { _center = value; Changed(); } }
+        private float _radius = 0.5f;
+        public float radius { get => _radius; set { _radius = value; Changed(); } }
+        internal override Shape Make()
         {
             var s = Abs(transform.lossyScale);
             return new Shape { A = transform.TransformPoint(center), R = radius * Math.Max(s.x, Math.Max(s.y, s.z)) };
@@ -203,11 +216,15 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-        internal override Shape Shape()
+        private Vector3 _center;
+        public Vector3 center { get => _center; set { _center = value; Changed(); } }
+        private float _radius = 0.5f;
+        public float radius { get => _radius; set { _radius = value; Changed(); } }
+        private float _height = 2f;
+        public float height { get => _height; set { _height = value; Changed(); } }
+        private int _direction = 1;
+        public int direction { get => _direction; set { _direction = value; Changed(); } }
+        internal override Shape Make()
         {
             var s = Abs(transform.lossyScale);
             var axis = Vector3.zero; axis[direction] = 1f;
@@ -222,7 +239,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        internal override Shape Shape() => sharedMesh ? Box(sharedMesh.bounds.center, sharedMesh.bounds.size) : new Shape { Kind = 2, A = transform.position, Rot = transform.rotation };
+        internal override Shape Make() => sharedMesh ? Box(sharedMesh.bounds.center, sharedMesh.bounds.size) : new Shape { Kind = 2, A = transform.position, Rot = transform.rotation };
     }
 
     public static class Physics
@@ -297,32 +314,20 @@ namespace UnityEngine
             Hits(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Hits(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Hits(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Nearest(Hits(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Hits(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
 
         private static Collider[] Overlap(Shape query, int layerMask, QueryTriggerInteraction q) => Live(layerMask, q).Where(c => Shape.Overlap(query, c.Shape())).ToArray();
         private static Shape SphereShape(Vector3 p, float r) => new Shape { A = p, R = r };
         private static Shape CapsuleShape(Vector3 a, Vector3 b, float r) => new Shape { Kind = 1, A = a, B = b, R = r };
         private static Shape BoxShape(Vector3 c, Vector3 half, Quaternion rot) => new Shape { Kind = 2, A = c, Half = Collider.Abs(half), Rot = rot };
-        private static int Fill(Array found, Array results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(SphereShape(position, radius), layerMask, queryTriggerInteraction);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(CapsuleShape(point0, point1, radius), layerMask, queryTriggerInteraction);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(BoxShape(center, halfExtents, orientation), layerMask, queryTriggerInteraction);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(SphereShape(position, radius), layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -330,8 +335,6 @@ namespace UnityEngine
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(BoxShape(center, halfExtents, orientation), layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity);
-        public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
     }
 
     public class Rigidbody : Component
@@ -339,17 +342,14 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         private bool _sleeping;
@@ -365,9 +365,6 @@ namespace UnityEngine
             };
             _sleeping = false;
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         public void Sleep() { _sleeping = true; velocity = angularVelocity = Vector3.zero; }
         public void WakeUp() => _sleeping = false;
         public bool IsSleeping() => _sleeping;

@@ -7,20 +7,17 @@ using UnityEngine.Animations;
 namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
-    public enum PlayState { Paused, Playing }
 
     internal sealed class Node
     {
         public Graph Graph;
         public bool Valid = true;
-        public PlayState State = PlayState.Playing;
-        public double Time, Speed = 1, Duration = double.MaxValue;
-        public bool Done;
+        public bool Playing = true;
+        public double Time, Speed = 1;
         public AnimationClip Clip;
         public readonly List<Node> Inputs = new List<Node>();
         public readonly List<float> Weights = new List<float>();
         public readonly Dictionary<uint, AvatarMask> Masks = new Dictionary<uint, AvatarMask>();
-        public readonly HashSet<uint> Additive = new HashSet<uint>();
         public int Outputs;
         public bool Live => Valid && Graph.Valid;
         public void SetInputCount(int n)
@@ -50,18 +47,14 @@ namespace UnityEngine.Playables
         public void Advance(float dt)
         {
             foreach (var n in Nodes)
-                if (n.Valid && n.State == PlayState.Playing)
-                {
+                if (n.Valid && n.Playing)
                     n.Time += dt * n.Speed;
-                    if (n.Time >= n.Duration) n.Done = true;
-                }
         }
     }
 
     public struct PlayableHandle
     {
         internal Node _node;
-        public static PlayableHandle Null => default;
         public bool IsValid() => _node != null && _node.Live;
     }
 
@@ -71,7 +64,6 @@ namespace UnityEngine.Playables
     public struct Playable : IPlayable
     {
         internal Node _node;
-        public static Playable Null => default;
         public PlayableHandle GetHandle() => new PlayableHandle { _node = _node };
         public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable { _node = graph.Add(inputCount, null) };
     }
@@ -90,12 +82,10 @@ namespace UnityEngine.Playables
         {
             if (!IsValid()) throw new InvalidOperationException("The PlayableGraph is invalid");
             var n = new Node { Graph = _g, Clip = clip };
-            if (clip) n.Duration = clip.length;
             n.SetInputCount(inputs);
             _g.Nodes.Add(n);
             return n;
         }
-        internal static bool Bound(Animator a) => Graph.All.Any(g => g.Valid && g.Outputs.Any(o => o.target == a));
         public bool IsValid() => _g != null && _g.Valid;
         public void Destroy()
         {
@@ -106,14 +96,10 @@ namespace UnityEngine.Playables
         public void Play() { if (IsValid()) _g.Playing = true; }
         public void Stop() { if (IsValid()) _g.Playing = false; }
         public bool IsPlaying() => IsValid() && _g.Playing;
-        public bool IsDone() => IsValid() && _g.Nodes.Where(n => n.Valid).All(n => n.Done);
         public void Evaluate(float deltaTime = 0f) { if (IsValid()) _g.Advance(deltaTime); }
-        public string GetEditorName() => _g?.Name;
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) _g.Mode = value; }
         public DirectorUpdateMode GetTimeUpdateMode() => _g?.Mode ?? DirectorUpdateMode.GameTime;
-        public int GetPlayableCount() => IsValid() ? _g.Nodes.Count(n => n.Valid) : 0;
         public int GetOutputCount() => IsValid() ? _g.Outputs.Count : 0;
-        public int GetRootPlayableCount() => IsValid() ? _g.Nodes.Count(n => n.Valid && n.Outputs == 0) : 0;
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort) where U : struct, IPlayable where V : struct, IPlayable
         {
             Node s = source.GetHandle()._node, d = destination.GetHandle()._node;
@@ -138,7 +124,6 @@ namespace UnityEngine.Playables
     {
         private static Node N<U>(U p) where U : struct, IPlayable { var n = p.GetHandle()._node; return n != null && n.Live ? n : null; }
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => N(playable) != null;
-        public static bool IsNull<U>(this U playable) where U : struct, IPlayable => playable.GetHandle()._node == null;
         // The node leaves its graph's connections as it goes.
         public static void Destroy<U>(this U playable) where U : struct, IPlayable
         {
@@ -148,22 +133,13 @@ namespace UnityEngine.Playables
             foreach (var other in n.Graph.Nodes)
                 for (int i = 0; i < other.Inputs.Count; i++) if (other.Inputs[i] == n) other.Inputs[i] = null;
         }
-        public static PlayableGraph GetGraph<U>(this U playable) where U : struct, IPlayable => new PlayableGraph { _g = playable.GetHandle()._node?.Graph };
-        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) { n.Time = value; n.Done = value >= n.Duration; } }
+        public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Time = value; }
         public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable)?.Time ?? 0;
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Speed = value; }
         public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => N(playable)?.Speed ?? 0;
-        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Duration = value; }
-        public static double GetDuration<U>(this U playable) where U : struct, IPlayable => N(playable)?.Duration ?? 0;
-        public static bool IsDone<U>(this U playable) where U : struct, IPlayable => N(playable)?.Done ?? false;
-        public static void SetDone<U>(this U playable, bool value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Done = value; }
-        public static void Play<U>(this U playable) where U : struct, IPlayable { var n = N(playable); if (n != null) n.State = PlayState.Playing; }
-        public static void Pause<U>(this U playable) where U : struct, IPlayable { var n = N(playable); if (n != null) n.State = PlayState.Paused; }
-        public static PlayState GetPlayState<U>(this U playable) where U : struct, IPlayable => N(playable)?.State ?? PlayState.Paused;
         public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.Inputs.Count ?? 0;
         public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable => N(playable)?.SetInputCount(value);
         public static int GetOutputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.Outputs ?? 0;
-        public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable => new Playable { _node = N(playable)?.Inputs.ElementAtOrDefault(inputPort) };
         public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
         {
             var n = N(playable);
@@ -221,8 +197,6 @@ namespace UnityEngine.Animations
             if (_node == null || layerIndex >= _node.Inputs.Count) throw new ArgumentOutOfRangeException(nameof(layerIndex));
             _node.Masks[layerIndex] = mask;
         }
-        public void SetLayerAdditive(uint layerIndex, bool value) { if (value) _node?.Additive.Add(layerIndex); else _node?.Additive.Remove(layerIndex); }
-        public bool IsLayerAdditive(uint layerIndex) => _node != null && _node.Additive.Contains(layerIndex);
         public static implicit operator Playable(AnimationLayerMixerPlayable p) => new Playable { _node = p._node };
     }
 
@@ -230,16 +204,11 @@ namespace UnityEngine.Animations
     {
         private Graph _g;
         private int _index;
-        public static AnimationPlayableOutput Null => default;
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
             graph._g.Outputs.Add((name, target, null));
             return new AnimationPlayableOutput { _g = graph._g, _index = graph._g.Outputs.Count - 1 };
         }
-        public bool IsOutputValid() => _g != null && _g.Valid;
-        public Animator GetTarget() => _g?.Outputs[_index].target;
-        public void SetTarget(Animator value) { var o = _g.Outputs[_index]; _g.Outputs[_index] = (o.name, value, o.source); }
-        public Playable GetSourcePlayable() => new Playable { _node = _g?.Outputs[_index].source };
         public void SetSourcePlayable<V>(V value, int port = 0) where V : struct, IPlayable
         {
             var o = _g.Outputs[_index];

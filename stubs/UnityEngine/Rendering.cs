@@ -23,7 +23,6 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
         private Vector4[] _tangents = new Vector4[0];
-        private Color[] _colors = new Color[0];
         private Vector2[][] _uvs = new Vector2[8][];
         private List<int[]> _subMeshes = new List<int[]> { new int[0] };
         private Matrix4x4[] _bindposes = new Matrix4x4[0];
@@ -44,20 +43,15 @@ namespace UnityEngine
         public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
         public Vector3[] normals { get => Copy(_normals); set => _normals = Copy(value); }
         public Vector4[] tangents { get => Copy(_tangents); set => _tangents = Copy(value); }
-        public Color[] colors { get => Copy(_colors); set => _colors = Copy(value); }
         public Vector2[] uv { get => Copy(_uvs[0]); set => _uvs[0] = Copy(value); }
-        public Vector2[] uv2 { get => Copy(_uvs[1]); set => _uvs[1] = Copy(value); }
         public int[] triangles { get => _subMeshes.SelectMany(s => s).ToArray(); set { _subMeshes = new List<int[]> { Copy(value) }; } }
         public Matrix4x4[] bindposes { get => Copy(_bindposes); set => _bindposes = Copy(value); }
         public BoneWeight[] boneWeights { get => Copy(_boneWeights); set => _boneWeights = Copy(value); }
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(_vertices); }
         public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
-        public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => _uvs[channel] = Copy(uvs);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(_uvs[channel] ?? new Vector2[0]); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(int[] triangles, int submesh)
         {
@@ -65,7 +59,7 @@ namespace UnityEngine
             _subMeshes[submesh] = Copy(triangles);
         }
         public int[] GetTriangles(int submesh) => Copy(_subMeshes[submesh]);
-        public void Clear() { _vertices = _normals = new Vector3[0]; _tangents = new Vector4[0]; _colors = new Color[0]; _uvs = new Vector2[8][]; _subMeshes = new List<int[]> { new int[0] }; _bounds = default; }
+        public void Clear() { _vertices = _normals = new Vector3[0]; _tangents = new Vector4[0]; _uvs = new Vector2[8][]; _subMeshes = new List<int[]> { new int[0] }; _bounds = default; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { _bounds = default; return; }
@@ -153,15 +147,12 @@ namespace UnityEngine
                     s._properties.Add(p);
             return Known[name] = s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
-        public bool isSupported => true;
     }
 
     public class Material : Object
     {
         private Shader _shader;
         private Dictionary<string, object> _props = new Dictionary<string, object>();
-        private HashSet<string> _keywords = new HashSet<string>();
         private static Material _default;
         internal static Material Default => _default ? _default : _default = new Material(Shader.Find("Standard")) { name = "Default-Material" };
 
@@ -170,11 +161,10 @@ namespace UnityEngine
         {
             _shader = source._shader;
             _props = new Dictionary<string, object>(source._props);
-            _keywords = new HashSet<string>(source._keywords);
             renderQueue = source.renderQueue;
             name = source.name;
         }
-        internal override void OnCloned() { _props = new Dictionary<string, object>(_props); _keywords = new HashSet<string>(_keywords); }
+        internal override void OnCloned() => _props = new Dictionary<string, object>(_props);
         public Shader shader { get => _shader; set => _shader = value; }
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
@@ -185,12 +175,8 @@ namespace UnityEngine
         private T Get<T>(string name, T fallback) => _props.TryGetValue(name, out var v) && v is T t ? t : fallback;
         public void SetFloat(string name, float value) => _props[name] = value;
         public float GetFloat(string name) => Get(name, 0f);
-        public void SetInt(string name, int value) => _props[name] = (float)value;
-        public int GetInt(string name) => (int)Get(name, 0f);
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => Get(name, name == "_Color" ? Color.white : default(Color));
-        public void SetVector(string name, Vector4 value) => _props[name] = value;
-        public Vector4 GetVector(string name) => Get(name, default(Vector4));
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTextureScale(string name, Vector2 value) { var st = ST(name); _props[name + "_ST"] = new Vector4(value.x, value.y, st.z, st.w); }
@@ -198,10 +184,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) { var st = ST(name); _props[name + "_ST"] = new Vector4(st.x, st.y, value.x, value.y); }
         public Vector2 GetTextureOffset(string name) { var st = ST(name); return new Vector2(st.z, st.w); }
         private Vector4 ST(string name) => Get(name + "_ST", new Vector4(1, 1, 0, 0));
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { _props = new Dictionary<string, object>(mat._props); _keywords = new HashSet<string>(mat._keywords); }
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
@@ -218,8 +200,6 @@ namespace UnityEngine
         public virtual int height { get => _h; set => _h = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         internal void Allocate(int w, int h) { _w = w; _h = h; _px = new Color[Math.Max(0, w * h)]; }
         internal override void OnCloned() => _px = (Color[])_px.Clone();
         internal Color At(int x, int y)
@@ -235,17 +215,11 @@ namespace UnityEngine
     {
         private bool _readable = true;
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; } = 1;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Allocate(width, height); format = textureFormat; mipmapCount = mipChain ? 1 + (int)Math.Log(Math.Max(1, Math.Max(width, height)), 2) : 1; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Allocate(width, height); format = textureFormat; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
         public bool isReadable => _readable;
-        private static Texture2D _white, _black;
-        public static Texture2D whiteTexture => _white ? _white : _white = Filled(Color.white);
-        public static Texture2D blackTexture => _black ? _black : _black = Filled(Color.black);
-        private static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); for (int i = 0; i < t._px.Length; i++) t._px[i] = c; return t; }
         public Color GetPixel(int x, int y) => At(x, y);
-        public Color GetPixelBilinear(float u, float v) => At(Mathf.FloorToInt(u * _w), Mathf.FloorToInt(v * _h));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = color; }
         public Color[] GetPixels() => (Color[])_px.Clone();
         public Color[] GetPixels(int miplevel) => GetPixels();
@@ -294,9 +268,6 @@ namespace UnityEngine
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) =>
             new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (ReferenceEquals(active, temp)) active = null; DestroyImmediate(temp); }
-        public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
     }
 
     public static class Graphics
@@ -337,7 +308,6 @@ namespace UnityEngine
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public bool isVisible => _enabled && !forceRenderingOff && _go is not null && _go.activeInHierarchy;
         public Material sharedMaterial
@@ -392,7 +362,6 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
         internal override Bounds LocalBounds => localBounds;
-        public void BakeMesh(Mesh mesh) { if (sharedMesh) { mesh.vertices = sharedMesh.vertices; mesh.triangles = sharedMesh.triangles; mesh.RecalculateBounds(); } }
     }
 
     public sealed class MeshFilter : Component
@@ -423,13 +392,9 @@ namespace UnityEngine
     {
         private LOD[] _lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
         public int lodCount => _lods.Length;
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
         public void SetLODs(LOD[] lods) => _lods = lods == null ? new LOD[0] : (LOD[])lods.Clone();
-        public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
@@ -441,49 +406,16 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
     }
-
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Camera : Behaviour
     {
         public static Camera main => Object.All.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"))
                                      ?? Object.All.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled);
-        public static Camera[] allCameras => Object.All.OfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture ? targetTexture.width : 1920;
-        public int pixelHeight => targetTexture ? targetTexture.height : 1080;
-        public float aspect { get => (float)pixelWidth / pixelHeight; set { } }
-        // Perspective projection: x and y in pixels from the bottom left, z the distance along the view.
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var p = transform.InverseTransformPoint(position);
-            float h = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * p.z;
-            if (h == 0f) h = 1e-6f;
-            return new Vector3(0.5f + p.x / (h * aspect) * 0.5f, 0.5f + p.y / h * 0.5f, p.z);
-        }
-        public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            float h = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var d = new Vector3((pos.x * 2f - 1f) * h * aspect, (pos.y * 2f - 1f) * h, 1f);
-            return new Ray(transform.position, transform.TransformDirection(d));
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
-        public Vector3 ViewportToWorldPoint(Vector3 pos) { var r = ViewportPointToRay(pos); return transform.position + r.direction * (pos.z / Vector3.Dot(r.direction, transform.forward)); }
-        public Vector3 ScreenToWorldPoint(Vector3 pos) => ViewportToWorldPoint(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
     }
 }

@@ -8,8 +8,14 @@ namespace UnityEngine
     {
         internal Transform _parent;
         internal readonly List<Transform> _children = new List<Transform>();
-        internal Vector3 _lp, _ls = Vector3.one;
-        internal Quaternion _lr = Quaternion.identity;
+        private Vector3 _p, _s = Vector3.one;
+        private Quaternion _r = Quaternion.identity;
+        // Every change takes a new stamp from one clock, so cached world shapes can tell they are stale.
+        internal static long Clock;
+        internal long _stamp;
+        internal Vector3 _lp { get => _p; set { _p = value; _stamp = ++Clock; } }
+        internal Quaternion _lr { get => _r; set { _r = value; _stamp = ++Clock; } }
+        internal Vector3 _ls { get => _s; set { _s = value; _stamp = ++Clock; } }
 
         internal Transform() { }
 
@@ -39,6 +45,7 @@ namespace UnityEngine
             _parent?._children.Remove(this);
             _parent = p;
             p?._children.Add(this);
+            _stamp = ++Clock;
         }
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
         public int childCount => _children.Count;
