@@ -32,4 +32,14 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_InputField : Selectable
+    {
+        private string _text = "";
+        public string text { get => _text; set => _text = value ?? ""; }
+        public TMP_Text textComponent { get; set; }
+        public bool isFocused { get; private set; }
+        public void ActivateInputField() => isFocused = true;
+        public void DeactivateInputField() => isFocused = false;
+    }
 }

@@ -104,6 +104,7 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
     }
 
     public class Button : Selectable
