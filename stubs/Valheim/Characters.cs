@@ -508,7 +508,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
-    // One swing: the hit by its kind, then the weapon's wear.
+    // One swing: the hit by its kind (a creature strikes only its enemies), then the weapon's wear.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
@@ -538,7 +538,7 @@ public class Attack
     }
 
     private IEnumerable<Character> InReach(float range, float angle) =>
-        Character.GetAllCharacters().Where(c => c != m_character && !c.IsDead() &&
+        Character.GetAllCharacters().Where(c => c != m_character && !c.IsDead() && (m_character is Player || BaseAI.IsEnemy(m_character, c)) &&
             Utils.DistanceXZ(c.transform.position, m_character.transform.position) <= range &&
             Vector3.Angle(m_character.transform.forward, Vector3.ProjectOnPlane(c.transform.position - m_character.transform.position, Vector3.up)) <= angle / 2f).ToList();
 
