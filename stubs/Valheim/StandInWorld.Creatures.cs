@@ -98,7 +98,19 @@ public static partial class StandInWorld
         ("Hips", null, new Vector3(0f, 1f, 0f)), ("Spine", "Hips", new Vector3(0f, 0.1f, 0f)), ("Spine1", "Spine", new Vector3(0f, 0.15f, 0f)),
         ("Spine2", "Spine1", new Vector3(0f, 0.15f, 0f)), ("Neck", "Spine2", new Vector3(0f, 0.17f, 0f)), ("Head", "Neck", new Vector3(0f, 0.1f, 0f)),
         ("Head_end", "Head", new Vector3(0f, 0.22f, 0f)), ("Helmet_attach", "Head", new Vector3(0f, 0.12f, 0f)), ("BackShield_attach", "Spine2", new Vector3(0f, 0f, -0.15f)),
-    }.Concat(Limbs("Left", "Right", "Shoulder", "Arm", "ForeArm", "Hand", "Middle1", "UpLeg", "Leg", "Foot", "ToeBase", "Spine2", "Hips")).ToArray();
+    }.Concat(Limbs("Left", "Right", "Shoulder", "Arm", "ForeArm", "Hand", "Middle1", "UpLeg", "Leg", "Foot", "ToeBase", "Spine2", "Hips"))
+        .Concat(Fingers().Where(f => !f.bone.EndsWith("HandMiddle1")).Select(f => (f.bone, f.parent, f.at))).ToArray();
+
+    // Five fingers of three joints on each hand (the limbs make the middle one's first), with the humanoid names they map to.
+    private static IEnumerable<(string bone, string parent, Vector3 at, string human)> Fingers()
+    {
+        string[] fingers = { "Thumb", "Index", "Middle", "Ring", "Pinky" }, humans = { "Thumb", "Index", "Middle", "Ring", "Little" }, joints = { "Proximal", "Intermediate", "Distal" };
+        foreach (var (side, x) in new[] { ("Left", 1f), ("Right", -1f) })
+            for (int f = 0; f < 5; f++)
+                for (int j = 1; j <= 3; j++)
+                    yield return ($"{side}Hand{fingers[f]}{j}", j == 1 ? side + "Hand" : $"{side}Hand{fingers[f]}{j - 1}",
+                        j == 1 ? new Vector3(0.08f * x, 0f, 0.02f * (2 - f)) : new Vector3(0.03f * x, 0f, 0f), $"{side} {humans[f]} {joints[j - 1]}");
+    }
 
     // The Dvergr rig: lower-case bones, a face on the head.
     public static readonly (string, string, Vector3)[] DvergrBones = new (string, string, Vector3)[]
@@ -154,7 +166,7 @@ public static partial class StandInWorld
         Rig(body, "body", "Armature", PlayerBones, Mat("player_skin", new Color(0.85f, 0.7f, 0.6f), 64));
         AnimatorOf(body, PlayerClips).avatar = AvatarBuilder.BuildHumanAvatar(body, new HumanDescription
         {
-            human = HumanNames.Select(n => new HumanBone { boneName = n.Key, humanName = n.Value, limit = new HumanLimit { useDefaultValues = true } }).ToArray(),
+            human = HumanNames.Concat(Fingers().Select(f => new KeyValuePair<string, string>(f.bone, f.human))).Select(n => new HumanBone { boneName = n.Key, humanName = n.Value, limit = new HumanLimit { useDefaultValues = true } }).ToArray(),
         });
         p.m_head = body.GetComponentsInChildren<Transform>(true).First(t => t.name == "Head");
 
@@ -170,7 +182,8 @@ public static partial class StandInWorld
 
         var skeleton = Creature("Skeleton", "$enemy_skeleton", Character.Faction.Undead, 40f, 10f, drops: new[] { ("BoneFragments", 1, 2, 1f) });
         var bones = skeleton.transform.Find("Visual").gameObject;
-        Rig(bones, "skeleton", "Armature", PlayerBones, Mat("skeleton", new Color(0.85f, 0.85f, 0.75f), 64));
+        // The skeleton is built on the same bones as the player, a tenth smaller.
+        Rig(bones, "skeleton", "Armature", PlayerBones.Select(b => (b.Item1, b.Item2, b.Item3 * 0.9f)).ToArray(), Mat("skeleton", new Color(0.85f, 0.85f, 0.75f), 64));
         AnimatorOf(bones, ("Skeleton Rise", 3f), ("Walk", 1f));
         var head = bones.GetComponentsInChildren<Transform>(true).First(t => t.name == "Head").gameObject;
         foreach (var x in new[] { -0.03f, 0.03f }) Look(head, "eye" + (x < 0 ? "_r" : "_l"), new Vector3(x, 0.08f, 0.09f), Vector3.one * 0.02f, Mat("skeleton_eye", Color.red));
