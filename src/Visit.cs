@@ -74,8 +74,8 @@ namespace GoodTidings
         {
             // Ending an event (a null one) is never touched, and only the server decides.
             if (ev == null || ZNet.instance == null || !ZNet.instance.IsServer() || !Plugin.Enabled.Value) return true;
-            // Random.value is below 1, so 100 always sends a visit and 0 never does.
-            if (Random.value * 100f >= Plugin.VisitChance.Value) return true;
+            // Random.value runs from 0 to 1, both included: 100 always sends a visit and 0 never does.
+            if (Plugin.VisitChance.Value < 100f && Random.value * 100f >= Plugin.VisitChance.Value) return true;
             if (Visits.TryStart(null, pos))
             {
                 Plugin.Debug($"A good visit came instead of the raid {ev.m_name}");
