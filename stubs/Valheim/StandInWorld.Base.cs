@@ -95,7 +95,7 @@ public static partial class StandInWorld
         var cooking = PiecePrefab("piece_cookingstation", "$piece_cookingstation", new Vector3(1.2f, 0.1f, 0.3f), solid: false);
         var station2 = cooking.AddComponent<CookingStation>();
         station2.m_slots = new[] { Child(cooking, "slot0", new Vector3(-0.3f, 0.6f, 0f)).transform, Child(cooking, "slot1", new Vector3(0.3f, 0.6f, 0f)).transform };
-        station2.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat"), m_cookTime = 120f });
+        station2.m_conversion.Add(new CookingStation.ItemConversion { m_from = ItemOf("RawMeat"), m_to = ItemOf("CookedMeat"), m_cookTime = 300f });
 
         PiecePrefab("portal_wood", "$piece_portal", new Vector3(2f, 3f, 0.4f), solid: false, color: new Color(0.3f, 0.2f, 0.4f)).AddComponent<TeleportWorld>();
 
