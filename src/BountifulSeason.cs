@@ -52,7 +52,12 @@ internal sealed class BountifulSeason : Visit
         Plugin.Instance.StartCoroutine(Run(center, seconds, speed, headStart, growSpeed));
     }
 
-    internal static void Stop() => _stop = true;
+    // A season's loop goes with the plugin that runs it, so a stopped season is no longer running.
+    internal static void Stop()
+    {
+        _stop = true;
+        _running = false;
+    }
 
     private static IEnumerator Run(Vector3 center, float seconds, float speed, float headStart, float growSpeed)
     {

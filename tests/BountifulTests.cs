@@ -7,9 +7,6 @@ namespace GoodTidings.Tests;
 /// <summary>The base's pieces as the season finds them, read from the ZDO fields it moves.</summary>
 public abstract class SeasonTest : WorldTest
 {
-    // A season an earlier world left running ended with that world's plugin, but its flag is static: a fresh game starts without one.
-    protected SeasonTest() => typeof(BountifulSeason).GetField("_running", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
-
     // Ends this test's season the plugin's way, so that no later world finds its flag up.
     protected void End()
     {
