@@ -75,7 +75,7 @@ public class DvergerRuleTests : DvergerTest
         Assert.Equal(DvergerAI.Neglected, Stage);
         Assert.Contains(Text("$goodtidings_dverger_left"), shown);
         Zdo.Set(DvergerAI.BandAtKey, 1L);
-        shown = Run("wait 3");
+        shown = Run("wait 1");
         Assert.Contains(Text("$goodtidings_dverger_band"), shown);
         Assert.Single(shown.Split('\n'), l => l.Contains("kin come for the base"));
 
