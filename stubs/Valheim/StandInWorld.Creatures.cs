@@ -192,14 +192,18 @@ public static partial class StandInWorld
         sadel.AddComponent<MeshFilter>().sharedMesh = BoxMesh;
         sadel.AddComponent<MeshRenderer>().sharedMaterial = GetPrefab("SaddleLox").GetComponentInChildren<MeshRenderer>(true).sharedMaterial;
         sadel.SetActive(false);
-        foreach (var (capsuleName, at, height) in new[] { ("Capsule", new Vector3(0f, 1.4f, 0f), 3.4f), ("Capsule (1)", new Vector3(0f, 2f, 2f), 1.2f) })
+        // A beast on four legs: its body lies along the spine under the saddle, its head hangs low in front.
+        var trunk = lox.GetComponent<CapsuleCollider>();
+        (trunk.center, trunk.radius, trunk.height, trunk.direction) = (new Vector3(0f, 1.7f, 0f), 0.9f, 4f, 2);
+        foreach (var (capsuleName, at, radius, height) in new[] { ("Capsule", new Vector3(0f, 1.7f, 0f), 0.9f, 3.8f), ("Capsule (1)", new Vector3(0f, 1f, 2.4f), 0.45f, 1.2f) })
         {
             var part = Child(lox, capsuleName, at);
             var c = part.AddComponent<CapsuleCollider>();
-            c.radius = 0.9f;
+            c.radius = radius;
             c.height = height;
             c.direction = 2;
         }
+        loxVisual.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.1f, loxVisual.GetComponentsInChildren<Renderer>(true)) });
 
         Dvergr("Dverger", "$enemy_dverger", 200f, 25f, new Color(0.4f, 0.4f, 0.5f));
         foreach (var mage in new[] { "DvergerMage", "DvergerMageFire", "DvergerMageIce" })
