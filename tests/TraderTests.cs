@@ -71,7 +71,7 @@ public class StockRuleTests : WorldTest
         var swamp = Stock.Roll(7);
         Assert.Equal(("Chain", 1), (swamp.Last().Prefab, swamp.Last().Bought));
         Assert.Contains(swamp, l => l.Prefab is "Bloodbag" or "Ooze" or "Guck" or "IronScrap" or "MeadPoisonResist" or "MeadBugRepellent" or "MeadStrength");
-        Assert.All(swamp.Where(l => l.Prefab is not ("FishingRod" or "FishingBait" or "BarrelRings" or "Chain")), l => Assert.Equal(3, l.Bought));
+        Assert.All(swamp.Where(l => l.Prefab is not ("FishingRod" or "FishingBait" or "BarrelRings" or "Chain")), l => Assert.Equal(Stock.MaxBuys, l.Bought));
     }
 
     [Fact]
@@ -103,7 +103,7 @@ public class StockRuleTests : WorldTest
     public void PickDiscountPassesOverSoldOutAndDiscountedLines()
     {
         var lines = Stock.Roll(7);
-        var open = lines.First(l => l.Bought == 3).Prefab;
+        var open = lines.First(l => l.Bought == Stock.MaxBuys).Prefab;
         var discounts = string.Join(",", lines.Where(l => l.Bought == int.MaxValue).Select(l => l.Prefab));
         var sold = string.Join(",", lines.Where(l => l.Bought != int.MaxValue && l.Prefab != open).Select(l => l.Prefab + ":" + l.Bought));
         for (int i = 0; i < 20; i++) Assert.Equal(open, Stock.PickDiscount(7, discounts, sold));
