@@ -198,7 +198,8 @@ public class Pathfinding : MonoBehaviour
     {
         if (!StandInWorld.Ground(new Vector3(at.x, fromHeight, at.z), 0.6f, out ground)) return false;
         if (ground < fromHeight - 3f || ZoneSystem.instance && ground < ZoneSystem.instance.m_waterLevel) return false;
-        return !StandInWorld.Blocked(new Vector3(at.x, ground, at.z), radius, null);
+        // a hand's breadth to spare, since a walker follows the path loosely
+        return !StandInWorld.Blocked(new Vector3(at.x, ground, at.z), radius + 0.1f, null);
     }
 
     // Straight across when nothing is in the way, else the shortest way round on the grid.
@@ -247,6 +248,8 @@ public class Pathfinding : MonoBehaviour
                     float through = cost[cell] + step * Cell;
                     if (cost.TryGetValue(next, out var had) && had <= through) continue;
                     var at = new Vector3(next.x * Cell, 0f, next.z * Cell);
+                    // a diagonal step may not cut the corner of what stands between
+                    if (step > 1f && !Straight(new Vector3(cell.x * Cell, height[cell], cell.z * Cell), at, radius)) continue;
                     float ground;
                     if (next == goal) ground = to.y;
                     else if (!Stand(at, height[cell] + 0.6f, radius, out ground)) { closed.Add(next); continue; }
