@@ -10,9 +10,6 @@ namespace GoodTidings.Tests;
 
 public class MuninnTests : WorldTest
 {
-    // Each test's world restarts the clock, but the window's last close time is kept from the world before.
-    public MuninnTests() => RiddleWindow.Close();
-
     private static string L(string token) => Localization.instance.Localize(token);
     private static ZDO Zdo(MuninnVisitor muninn) => muninn.GetComponent<ZNetView>().GetZDO();
     private static List<Character> Called(string prefab) => Character.GetAllCharacters().Where(c => c.name.StartsWith(prefab)).ToList();

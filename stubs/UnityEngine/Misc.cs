@@ -31,8 +31,8 @@ namespace UnityEngine
         }
         internal static void Reset()
         {
-            time = unscaledTime = unscaledDeltaTime = fixedTime = _delta = _fixedLeft = 0f;
-            frameCount = 0;
+            // As in Unity, the clocks run on from the process's start: a new world does not turn them back.
+            unscaledDeltaTime = _delta = _fixedLeft = 0f;
             timeScale = 1f;
             fixedDeltaTime = 0.02f;
         }
