@@ -32,7 +32,7 @@ public class StockTests : WorldTest
     [Fact]
     public void UseTakesSlotsAndLandsByNumberOrNameWithFloorsAndWarnsOfWhatItCannotPlace()
     {
-        var log = Logged(() => StockFile.Use("""
+        var log = Output(() => StockFile.Use("""
             { "findOtherMods": false, "remove": [ "FishingRod", "" ], "add": [
               { "item": "Resin", "slot": "MEADS", "land": " black FOREST" }, { "item": "Tar", "slot": "rares", "land": 4, "stack": 0, "price": 0 },
               { "item": "Torch", "slot": "always" }, { "item": "Flint", "slot": "shelf", "land": 0 }, { "item": "Coal", "land": 8 },
@@ -50,7 +50,7 @@ public class StockTests : WorldTest
     [Fact]
     public void ABrokenFileFallsBackToTheBuiltInStock()
     {
-        var log = Logged(() => StockFile.Use("""{ "remove": [ "FishingRod" ], "add": [ { "item": "Resin", "land": 0, "stack": "many" } ] }"""));
+        var log = Output(() => StockFile.Use("""{ "remove": [ "FishingRod" ], "add": [ { "item": "Resin", "land": 0, "stack": "many" } ] }"""));
         Assert.Contains("The stock file has a mistake", log);
         Assert.Empty(StockFile.Adds);
         Assert.Empty(StockFile.Removed);
@@ -112,16 +112,5 @@ public class StockTests : WorldTest
         recipe.m_resources = new[] { "Honey", "ModOre", "Obsidian" }.Select(i => new Piece.Requirement { m_resItem = odb.GetItemPrefab(i).GetComponent<ItemDrop>(), m_amount = 1 }).ToArray();
         odb.m_recipes.Add(recipe);
         ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase, m_to = mead });
-    }
-
-    // What the plugin logged while it acted, passed on to the test's own output as well.
-    private static string Logged(Action act)
-    {
-        var log = new StringWriter();
-        var was = System.Console.Out;
-        System.Console.SetOut(log);
-        try { act(); }
-        finally { System.Console.SetOut(was); was.Write(log); }
-        return log.ToString();
     }
 }

@@ -28,10 +28,13 @@ public abstract class WorldTest : IDisposable
     }
 
     /// <summary>Runs the player's lines; gives back what the game showed and logged meanwhile.</summary>
-    protected string Run(params string[] lines)
+    protected string Run(params string[] lines) => Output(() => { foreach (var line in lines) Host.Line(line); });
+
+    /// <summary>Does something; gives back what the game showed and logged meanwhile.</summary>
+    protected string Output(Action act)
     {
         int shown = Host.Shown.Count, logged = _output.ToString().Length;
-        foreach (var line in lines) Host.Line(line);
+        act();
         return string.Join("\n", Host.Shown.Skip(shown)) + "\n" + _output.ToString().Substring(logged);
     }
 
