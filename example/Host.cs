@@ -240,8 +240,7 @@ namespace GoodTidings.Example
             foreach (var se in player.GetSEMan().GetStatusEffects())
                 Say($"  {Localization.instance.Localize(se.m_name)}" + (se.m_ttl > 0f ? $" ({se.GetRemaningTime():0}s left)" : ""));
             Say("  Skills: " + string.Join(", ", player.GetSkills().GetSkillList().Select(s => $"{Localization.instance.Localize("$skill_" + s.m_info.m_skill.ToString().ToLowerInvariant())} {s.m_level:0.##}")));
-            Cover.GetCoverForPoint(player.GetCenterPoint(), out var cover, out var roof);
-            Say($"  Comfort {SE_Rested.CalculateComfortLevel(cover >= 0.8f && roof, player.transform.position)}, base value {player.GetBaseValue()}, music volume {MusicVolume.UpdateProximityVolumes():0.##}, health {player.GetHealth():0}/{player.GetMaxHealth():0}");
+            Say($"  Comfort {SE_Rested.CalculateComfortLevel(player)}, base value {player.GetBaseValue()}, music volume {MusicVolume.UpdateProximityVolumes():0.##}, health {player.GetHealth():0}/{player.GetMaxHealth():0}");
         }
 
         private static void Pins()

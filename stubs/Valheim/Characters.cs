@@ -771,8 +771,14 @@ public class SE_Rested : SE_Stats
     public override void Setup(Character character)
     {
         base.Setup(character);
+        m_ttl = m_baseTTL + m_TTLPerComfortLevel * CalculateComfortLevel(character);
+    }
+
+    // The comfort where a character stands, sheltered when well covered with a roof overhead.
+    public static int CalculateComfortLevel(Character character)
+    {
         Cover.GetCoverForPoint(character.GetCenterPoint(), out var cover, out var roof);
-        m_ttl = m_baseTTL + m_TTLPerComfortLevel * CalculateComfortLevel(cover >= 0.8f && roof, character.transform.position);
+        return CalculateComfortLevel(cover >= 0.8f && roof, character.transform.position);
     }
 
     // One for being here, one for shelter, and the comfort of the pieces near: the best of each kind, every plain one.
