@@ -4,7 +4,7 @@ using UnityEngine;
 
 public static partial class StandInWorld
 {
-    static partial void SkaldParts(Stage stage)
+    private static void SkaldOutfit(Stage stage)
     {
         if (stage != Stage.Prefabs) return;
         foreach (var (item, covers) in new[]

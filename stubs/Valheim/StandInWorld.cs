@@ -23,23 +23,7 @@ public static partial class StandInWorld
     public enum Stage { Prefabs, World }
 
     // What each area adds: prefabs before the scene wakes, then its part of the world once the base stands.
-    private static readonly System.Action<Stage>[] Areas = { Items, Effects, Base, Creatures, Places, TraderJob, BountifulJob, MuninnJob, DvergerJob, SkaldJob, StockJob, VisitsJob };
-
-    // Job files fill these in.
-    static partial void TraderParts(Stage stage);
-    static partial void BountifulParts(Stage stage);
-    static partial void MuninnParts(Stage stage);
-    static partial void DvergerParts(Stage stage);
-    static partial void SkaldParts(Stage stage);
-    static partial void StockParts(Stage stage);
-    static partial void VisitsParts(Stage stage);
-    private static void TraderJob(Stage stage) => TraderParts(stage);
-    private static void BountifulJob(Stage stage) => BountifulParts(stage);
-    private static void MuninnJob(Stage stage) => MuninnParts(stage);
-    private static void DvergerJob(Stage stage) => DvergerParts(stage);
-    private static void SkaldJob(Stage stage) => SkaldParts(stage);
-    private static void StockJob(Stage stage) => StockParts(stage);
-    private static void VisitsJob(Stage stage) => VisitsParts(stage);
+    private static readonly System.Action<Stage>[] Areas = { Items, Effects, Base, Creatures, Places, SkaldOutfit };
 
     public static void Show(string line)
     {
