@@ -26,6 +26,8 @@ internal sealed class TraderVisit : Visit
         // Read back in TraderVisitor.Start, so every client dresses her the same way.
         trader.GetComponent<ZNetView>().GetZDO().Set(TraderAI.HoodedKey, Random.value < 0.5f);
         trader.GetComponent<TraderAI>().SetHome(basePoint);
+        // The base stays her home, which she leaves from; she wanders and rests around her stop.
+        trader.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_spawnPoint, at);
         Net.MessageAll(MessageHud.MessageType.Center, "$goodtidings_trader_arrives");
         Plugin.Log.LogInfo($"The wandering trader stops at {at}, by the base at {basePoint}");
         return true;

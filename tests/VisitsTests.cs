@@ -75,11 +75,15 @@ public class VisitsTests : WorldTest
         Assert.False(StockFile.FindOtherMods);
         Assert.True(Plugin.Synced.TextFromServer("Stock"));
         Assert.Contains("(the server's applies)", Run("goodtidings found"));
+        Plugin.SkaldVolume.Value = 50f;  // his own setting, changed meanwhile
         Assert.Equal(files, Directory.GetFiles(Path.Combine(client, "BepInEx", "config")).Select(File.ReadAllText).ToList());
 
         Plugin.Synced.Dispose();
         Assert.Equal(30f, Plugin.VisitChance.Value);
         Assert.True(StockFile.FindOtherMods);
         Assert.False(Plugin.Synced.TextFromServer("Stock"));
+        var cfg = File.ReadAllText(Path.Combine(client, "BepInEx", "config", Plugin.Guid + ".cfg"));
+        Assert.Contains("Visit Chance = 30" + System.Environment.NewLine, cfg);
+        Assert.Contains("Song Volume = 50" + System.Environment.NewLine, cfg);
     }
 }

@@ -30,6 +30,8 @@ internal sealed class ServerSettings : IDisposable
     private readonly Dictionary<string, Text> _texts = new();
     /// <summary>The player's own values, kept aside while the server's apply.</summary>
     private Dictionary<ConfigEntryBase, string> _own;
+    /// <summary>Whether his file is saved on each change; held off while the server's values apply.</summary>
+    private bool _saveOwn;
     private ZRoutedRpc _registeredOn;
     private bool _asked;
 
@@ -135,6 +137,8 @@ internal sealed class ServerSettings : IDisposable
         if (_own == null)
         {
             _own = _entries.ToDictionary(e => e, e => e.GetSerializedValue());
+            _saveOwn = _config.SaveOnConfigSet;
+            _config.SaveOnConfigSet = false;
             _log.LogInfo("Connected to a server: its settings apply");
         }
         Quietly(() =>
@@ -161,6 +165,9 @@ internal sealed class ServerSettings : IDisposable
             var own = _own;
             _own = null;
             Quietly(() => { foreach (var pair in own) pair.Key.SetSerializedValue(pair.Value); });
+            // His own values, with any change he made to a local setting meanwhile.
+            _config.SaveOnConfigSet = _saveOwn;
+            if (_saveOwn) _config.Save();
             _log.LogInfo("Off the server: your own settings apply again");
         }
         foreach (var text in _texts.Values.Where(t => t.Server != null))
