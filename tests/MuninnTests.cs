@@ -55,6 +55,23 @@ public class MuninnTests : WorldTest
     }
 
     [Fact]
+    public void TheRavensRoadTakesOreThroughAPortalOnlyWhileItLasts()
+    {
+        Plugin.MuninnRoadMinutes.Value = 1f;
+        var muninn = Land(100f);
+        Host.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CopperOre"), 5);
+        string blocked = L("$msg_teleportblocked"), portal = "look portal_wood";
+        Assert.Contains(blocked, Run(portal, "use"));
+        Open(muninn, out int right);
+        Run("click " + right);
+        Assert.DoesNotContain(blocked, Run(portal, "use"));
+        var far = Host.Player.transform.position;
+        Assert.True(far.x > 100f);
+        Assert.Contains(blocked, Run("wait 60", portal, "use"));
+        Assert.Equal(far, Host.Player.transform.position);
+    }
+
+    [Fact]
     public void AWrongAnswerCallsTheNewestBandsBeastsToTheBase()
     {
         var muninn = Land(100f);

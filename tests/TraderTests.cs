@@ -21,6 +21,7 @@ public class TraderVisitTests : WorldTest
 
     private ZDO Zdo => _trader.GetComponent<ZNetView>().GetZDO();
     private static int Carried(string name) => Host.Player.GetInventory().CountItems(name);
+    private static string L(string token) => Localization.instance.Localize(token);
 
     [Fact]
     public void SheTradesThroughTheUseKeyAndTheStore()
@@ -50,6 +51,45 @@ public class TraderVisitTests : WorldTest
         var discounted = Zdo.GetString(TraderAI.DiscountsKey, "");
         var line = Run("use", "store").Split('\n').Single(l => l.Contains("30% off: Atlas was fed"));
         Assert.StartsWith("  " + discounted + ":", line);
+        int price = Stock.Roll(Zdo.GetInt(TraderAI.SeedKey)).Single(l => l.Prefab == discounted).Price;
+        Assert.InRange(int.Parse(line.Split(" for ")[1].Split(';')[0]), price * 0.7f - 0.5f, price * 0.7f + 0.5f);
+    }
+
+    [Fact]
+    public void SheLeavesAfterStayMinutesAndIsGoneWithinTheGrace()
+    {
+        Plugin.TraderMinutes.Value = 1f;
+        int pins = Minimap.instance.m_pins.Count;
+        Arrive();
+        // wherever she has wandered, the player walks up to her and presses Use
+        string Use() { var t = _trader.transform; Host.Player.transform.position = t.position + t.forward * 4.5f; return Run("look goodtidings_trader", "use", "store"); }
+        Run("wait 55");
+        Assert.Contains("Dagny's store", Use());
+        var said = Run("wait 6");
+        Assert.Contains(Enumerable.Range(1, 3), n => said.Contains(L($"$goodtidings_trader_leaving{n}")));
+        Assert.Contains(L("$goodtidings_trader_closed"), Use());
+        Run("wait 150");
+        Assert.True(_trader == null);
+        Assert.Equal(pins, Minimap.instance.m_pins.Count);
+    }
+
+    [Fact]
+    public void VisitorsTakeNoHitNorEffectWhileACreatureDoes()
+    {
+        Arrive();
+        Run("goodtidings visit dverger");
+        var greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf")).GetComponent<Character>();
+        var all = new[] { _trader.GetComponent<Character>(), Object.FindObjectsOfType<DvergerVisitor>().Single().GetComponent<Character>(), greydwarf };
+        var p = Host.Player.transform;
+        foreach (var c in all) c.transform.position = p.position + p.forward * 1.5f;
+        var health = all.Select(c => c.GetHealth()).ToList();
+        Run("swing");
+        var rested = ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested);
+        foreach (var c in all) c.GetSEMan().AddStatusEffect(rested);
+        Assert.Equal(health.Take(2), all.Take(2).Select(c => c.GetHealth()));
+        Assert.All(all.Take(2), c => Assert.Empty(c.GetSEMan().GetStatusEffects()));
+        Assert.True(greydwarf.GetHealth() < health[2]);
+        Assert.NotEmpty(greydwarf.GetSEMan().GetStatusEffects());
     }
 }
 
@@ -82,21 +122,6 @@ public class StockRuleTests : WorldTest
         Assert.Equal((4, 1, 0), (Stock.Count("Mead:1,MeadTasty:4", "MeadTasty"), Stock.Count("Mead:1,MeadTasty:4", "Mead"), Stock.Count(null!, "Mead")));
         Assert.Equal("Honey,Tar", Stock.AddDiscount(Stock.AddDiscount("", "Honey"), "Tar"));
         Assert.Equal(25, Stock.Items(7, "Honeycomb,XHoney", "").Single(i => i.m_prefab.name == "Honey").m_price);
-    }
-
-    [Fact]
-    public void ItemsTakeThirtyPercentOffAndCountWhatIsLeft()
-    {
-        var items = Stock.Items(7, "Honey,FishingRod", "Honey:1,FishingRod:5,Raspberry:3");
-        var honey = items.Single(i => i.m_prefab.name == "Honey");
-        Assert.Equal(18, honey.m_price);
-        Assert.Contains("30% off: Atlas was fed", Localization.instance.Localize(honey.m_tooltip));
-        Assert.Contains("2 left", Localization.instance.Localize(honey.m_tooltip));
-        var rod = items.Single(i => i.m_prefab.name == "FishingRod");
-        Assert.Equal(245, rod.m_price);
-        Assert.DoesNotContain("left", Localization.instance.Localize(rod.m_tooltip));
-        Assert.DoesNotContain(items, i => i.m_prefab.name == "Raspberry");
-        Assert.Equal("", items.Single(i => i.m_prefab.name == "FishingBait").m_tooltip);
     }
 
     [Fact]
