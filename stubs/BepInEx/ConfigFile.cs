@@ -15,8 +15,6 @@ namespace BepInEx.Configuration
         private readonly object _io = new object();
         private bool _quiet, _reloading;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -30,12 +28,6 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
-
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (_io) return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public ICollection<ConfigDefinition> Keys { get { lock (_io) return _entries.Keys.ToList(); } }
-        public int Count { get { lock (_io) return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { lock (_io) return _entries.ContainsKey(key); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -61,18 +53,6 @@ namespace BepInEx.Configuration
             }
             if (SaveOnConfigSet) Save();
             return entry;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_io)
-            {
-                _entries.TryGetValue(configDefinition, out var e);
-                entry = e as ConfigEntry<T>;
-                return entry != null;
-            }
         }
 
         public void Reload()

@@ -29,9 +29,6 @@ namespace BepInEx.Configuration
             throw new InvalidOperationException("Cannot convert a setting of type " + valueType);
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
         // A string setting stays on its one line: backslashes and line breaks are escaped.
         private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
 

@@ -6,27 +6,20 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum AvatarMaskBodyPart { Root, Body, Head, LeftLeg, RightLeg, LeftArm, RightArm, LeftFingers, RightFingers, LeftFootIK, RightFootIK, LeftHandIK, RightHandIK, LastBodyPart }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum AnimatorUpdateMode { Normal }
+    public enum AvatarMaskBodyPart { Head = 2, LeftArm = 5, RightArm, LeftFingers, RightFingers, LastBodyPart = 13 }
 
     public sealed class AnimationClip : Object
     {
         private AnimationEvent[] _events = new AnimationEvent[0];
         // Stand-in: settable, as a clip here has no curves to measure.
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])_events.Clone(); set => _events = value == null ? new AnimationEvent[0] : (AnimationEvent[])value.Clone(); }
     }
 
     public sealed class AnimationEvent
     {
-        public float time, floatParameter;
-        public string functionName, stringParameter;
-        public int intParameter;
-        public Object objectReferenceParameter;
     }
 
     public class RuntimeAnimatorController : Object
@@ -39,16 +32,12 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> _floats = new Dictionary<int, float>(), _velocity = new Dictionary<int, float>();
-        private readonly Dictionary<int, int> _ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
-        private readonly HashSet<int> _fired = new HashSet<int>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public bool applyRootMotion { get; set; }
-        public float speed { get; set; } = 1f;
-        public bool isHuman => avatar && avatar.isHuman;
 
         // A stable hash of a parameter's name.
         public static int StringToHash(string name)
@@ -58,17 +47,8 @@ namespace UnityEngine
             return (int)h;
         }
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) { _bools[id] = true; _fired.Add(id); }
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => _bools[id] = false;
-        // Stand-in: whether SetTrigger was ever called with this name.
-        public bool WasTriggered(string name) => _fired.Contains(StringToHash(name));
+        public void SetTrigger(int id) => _bools[id] = true;
         public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => _bools.TryGetValue(id, out var v) && v;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetFloat(int id, float value) { _floats[id] = value; _velocity[id] = 0f; }
         public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
         {
@@ -76,12 +56,7 @@ namespace UnityEngine
             _floats[id] = Mathf.SmoothDamp(GetFloat(id), value, ref v, dampTime, Mathf.Infinity, deltaTime);
             _velocity[id] = v;
         }
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => _ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
     }
 
     public sealed class Avatar : Object
@@ -95,10 +70,6 @@ namespace UnityEngine
     public struct HumanLimit
     {
         public bool useDefaultValues { get; set; }
-        public Vector3 min { get; set; }
-        public Vector3 max { get; set; }
-        public Vector3 center { get; set; }
-        public float axisLength { get; set; }
     }
     public struct HumanBone
     {
@@ -181,6 +152,5 @@ namespace UnityEngine
     {
         private readonly bool[] _parts = Enumerable.Repeat(true, (int)AvatarMaskBodyPart.LastBodyPart).ToArray();
         public void SetHumanoidBodyPartActive(AvatarMaskBodyPart index, bool value) => _parts[(int)index] = value;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index) => _parts[(int)index];
     }
 }

@@ -4,22 +4,15 @@ using UnityEngine.Audio;
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        private readonly Dictionary<string, float> _values = new Dictionary<string, float>();
-        public bool SetFloat(string name, float value) { _values[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
-    }
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 }
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+    public enum AudioRolloffMode { Linear = 1 }
+    public enum AudioType { OGGVORBIS = 14 }
 
     public sealed class AudioClip : Object
     {
@@ -58,8 +51,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
@@ -75,6 +66,5 @@ namespace UnityEngine
             if (!Playing.Contains(this)) Playing.Add(this);
         }
         public void Stop() { Playing.Remove(this); _paused = false; _time = 0f; }
-        public void Pause() => _paused = true;
     }
 }

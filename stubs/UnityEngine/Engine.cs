@@ -11,16 +11,13 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
-        internal static readonly List<Timer> Timers = new List<Timer>();
         internal static readonly List<(Object obj, float at)> Pending = new List<(Object, float)>();
         internal static readonly List<Object> Kept = new List<Object>();
         // Per-frame hooks of the other areas (playables, audio).
         internal static event Action<float, float> Ticked;
         internal static event Action Cleared;
 
-        internal sealed class Timer { public MonoBehaviour Owner; public string Method; public float At, Repeat; }
-
-        // Runs one frame of the given length: Start, FixedUpdate, Update, invokes, coroutines, animation, LateUpdate, destroys.
+        // Runs one frame of the given length: Start, FixedUpdate, Update, coroutines, animation, LateUpdate, destroys.
         public static void Frame(float seconds)
         {
             Time.Advance(seconds);
@@ -40,13 +37,6 @@ namespace UnityEngine
                 Time.inFixedTimeStep = false;
             }
             Each(t => t.Update, "Update");
-            foreach (var t in Timers.ToArray())
-            {
-                if (t.At > Time.time || !Timers.Contains(t)) continue;
-                if (!t.Owner) { Timers.Remove(t); continue; }
-                if (t.Repeat > 0f) t.At += t.Repeat; else Timers.Remove(t);
-                Message(t.Owner, t.Method);
-            }
             foreach (var c in Routines.ToArray())
                 if (!c._done && c._owner && c._owner._go.activeInHierarchy) Step(c);
             Routines.RemoveAll(c => c._done || !c._owner);
@@ -62,12 +52,12 @@ namespace UnityEngine
             if (_deaths > 0) Sweep();
         }
 
-        // Ends every object (OnDisable and OnDestroy run) and clears the loop, the timers, the registry and the clock.
+        // Ends every object (OnDisable and OnDestroy run) and clears the loop, the registry and the clock.
         public static void Reset()
         {
             foreach (var g in Object.All.OfType<GameObject>().Where(g => !g._dead && g._transform._parent is null).ToArray()) DestroyNow(g);
             foreach (var o in Object.All.ToArray()) DestroyNow(o);
-            Behaviours.Clear(); Routines.Clear(); Timers.Clear(); Pending.Clear(); Kept.Clear();
+            Behaviours.Clear(); Routines.Clear(); Pending.Clear(); Kept.Clear();
             Object.All.Clear();
             RenderTexture.active = null;
             Physics.All.Clear();
@@ -186,7 +176,6 @@ namespace UnityEngine
             if (b._onEnabled) { b._onEnabled = false; Message(b, "OnDisable"); }
             if (b._awoken) Message(b, "OnDestroy");
             foreach (var r in Routines) if (r._owner == (object)b) r._done = true;
-            Timers.RemoveAll(t => t.Owner == (object)b);
         }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
@@ -350,8 +339,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float m_Seconds; public WaitForSeconds(float seconds) => m_Seconds = seconds; }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour _owner;
@@ -372,7 +359,6 @@ namespace UnityEngine
     {
         private float _until = -1f;
         public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) => waitTime = time;
         public override bool keepWaiting
         {
             get
@@ -384,25 +370,10 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => _predicate();
-    }
     public class AsyncOperation : YieldInstruction
     {
         internal bool _done;
         public bool isDone => _done;
-        public float progress => _done ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Finish() { _done = true; completed?.Invoke(this); }
     }

@@ -66,7 +66,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success = 1, ConnectionError }
         public string url { get; set; }
         public string method { get; set; } = "GET";
         public Result result { get; private set; }

@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public Object() { _id = ++_nextId; All.Add(this); }
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public int GetInstanceID() => _id;
 
         public static bool operator ==(Object x, Object y)
         {
@@ -35,7 +34,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj is not null && !obj._dead) Engine.Pending.Add((obj, Time.time + t)); }
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { if (target) Engine.Kept.Add(target); }
 
         public static Object Instantiate(Object original) => Engine.Clone(original, null, false, null, null);
@@ -65,18 +63,13 @@ namespace UnityEngine
         internal static bool Found(Object o, bool includeInactive) =>
             !o._dead && (o is not Component c || (c._go is not null && (includeInactive || c._go.activeInHierarchy)));
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             All.OfType<T>().Where(o => Found(o, includeInactive) && !(o is GameObject g && !includeInactive && !g.activeInHierarchy)).ToArray();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
-            All.Where(o => type.IsInstanceOfType(o) && Found(o, includeInactive)).ToArray();
     }
 
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public sealed class GameObject : Object
@@ -87,7 +80,6 @@ namespace UnityEngine
         private int _layer;
         private string _tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -103,11 +95,9 @@ namespace UnityEngine
             _components.Add(c);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => _transform;
         public int layer { get => _layer; set => _layer = value; }
         public string tag { get => _tag; set => _tag = value; }
-        public bool CompareTag(string tag) => _tag == tag;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
         {
@@ -158,10 +148,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in _components) if (c is T t && !c._dead) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._dead) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in _components) if (c.GetType().Name == type && !c._dead) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => _components.Where(c => !c._dead).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => _components.Where(c => !c._dead && type.IsInstanceOfType(c)).ToArray();
 
         // This object and its descendants (depth first), or this and its ancestors.
         internal IEnumerable<Component> Down(bool includeInactive)
@@ -179,21 +166,12 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Down(includeInactive).OfType<T>().FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => Down(includeInactive).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).OfType<T>().ToArray();
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Down(includeInactive).Where(type.IsInstanceOfType).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => Up(includeInactive).OfType<T>().FirstOrDefault();
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) => Up(includeInactive).FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).OfType<T>().ToArray();
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => Up(includeInactive).Where(type.IsInstanceOfType).ToArray();
-
-        public static GameObject Find(string name) => All.OfType<GameObject>().FirstOrDefault(g => !g._dead && g.name == name && g.activeInHierarchy);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -218,26 +196,13 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?._transform;
         public override string name { get => _go?.name ?? base.name; set { if (_go is not null) _go.name = value; else base.name = value; } }
-        public string tag { get => _go.tag; set => _go.tag = value; }
-        public bool CompareTag(string tag) => _go.CompareTag(tag);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public Component GetComponent(string type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => _go.GetComponents(type);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t, bool includeInactive = false) => _go.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => _go.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t, bool includeInactive = false) => _go.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
-        public Component[] GetComponentsInParent(Type t, bool includeInactive = false) => _go.GetComponentsInParent(t, includeInactive);
     }
 
     public class Behaviour : Component
@@ -256,7 +221,6 @@ namespace UnityEngine
         [NonSerialized] internal bool _awoken, _onEnabled, _started;
         [NonSerialized] internal Engine.Messages _messages;
         public MonoBehaviour() { Engine.Behaviours.Add(this); }
-        public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -268,17 +232,6 @@ namespace UnityEngine
             }
             return Engine.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(Engine.Message(this, methodName) as IEnumerator);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine._done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.Routines) if (c._owner == this && c._stack.Contains(routine)) c._done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.Routines) if (c._owner == this) c._done = true; }
-
-        public void Invoke(string methodName, float time) => Engine.Timers.Add(new Engine.Timer { Owner = this, Method = methodName, At = Time.time + time, Repeat = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Timers.Add(new Engine.Timer { Owner = this, Method = methodName, At = Time.time + time, Repeat = repeatRate });
-        public void CancelInvoke() => Engine.Timers.RemoveAll(t => t.Owner == (object)this);
-        public void CancelInvoke(string methodName) => Engine.Timers.RemoveAll(t => t.Owner == (object)this && t.Method == methodName);
-        public bool IsInvoking() => Engine.Timers.Any(t => t.Owner == (object)this);
-        public bool IsInvoking(string methodName) => Engine.Timers.Any(t => t.Owner == (object)this && t.Method == methodName);
     }
 
     public class ScriptableObject : Object
@@ -291,41 +244,19 @@ namespace UnityEngine
             Engine.Message(so, "OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className) =>
-            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetTypes().FirstOrDefault(t => t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)))
-                .Where(t => t != null).Select(CreateInstance).FirstOrDefault();
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().Where(o => !o._dead).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.All.Where(o => !o._dead && type.IsInstanceOfType(o)).ToArray();
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { _done = true };
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) => this.header = header; }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) => this.tooltip = tooltip; }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public readonly float min, max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
-    }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TextAreaAttribute : Attribute
-    {
-        public readonly int minLines, maxLines;
-        public TextAreaAttribute() : this(3, 3) { }
-        public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
-    }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
         public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 }

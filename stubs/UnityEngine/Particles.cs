@@ -5,10 +5,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19 }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum GradientMode { Blend, Fixed }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients }
 
     public struct GradientColorKey
     {
@@ -26,24 +25,9 @@ namespace UnityEngine
     {
         private GradientColorKey[] _colors = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] _alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode;
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])_colors.Clone(); set => _colors = value.OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])_alphas.Clone(); set => _alphas = value.OrderBy(k => k.time).ToArray(); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        public Color Evaluate(float time)
-        {
-            var c = Pick(_colors.Select(k => (k.time, (Vector4)k.color)).ToArray(), time);
-            return new Color(c.x, c.y, c.z, Pick(_alphas.Select(k => (k.time, new Vector4(k.alpha, 0, 0, 0))).ToArray(), time).x);
-        }
-        private Vector4 Pick((float t, Vector4 v)[] keys, float time)
-        {
-            if (keys.Length == 0) return Vector4.one;
-            if (time <= keys[0].t) return keys[0].v;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].t)
-                    return mode == GradientMode.Fixed ? keys[i].v : Vector4.Lerp(keys[i - 1].v, keys[i].v, Mathf.InverseLerp(keys[i - 1].t, keys[i].t, time));
-            return keys[keys.Length - 1].v;
-        }
     }
 
     public class ParticleSystemRenderer : Renderer { }
@@ -52,27 +36,19 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         // The state behind the modules.
-        private bool _playing = true, _emitting = true, _paused, _loop = true, _playOnAwake = true;
-        private float _duration = 5f, _simulationSpeed = 1f, _time, _noiseFrequency = 0.5f;
+        private bool _playing = true, _emitting = true, _paused, _loop = true;
+        private float _simulationSpeed = 1f, _time, _noiseFrequency = 0.5f;
         private int _maxParticles = 1000, _count;
-        private MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _gravity = 0f, _startDelay = 0f, _rate = 10f, _noiseStrength = 1f;
+        private MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _gravity = 0f, _rate = 10f, _noiseStrength = 1f;
         private MinMaxGradient _startColor = Color.white, _overLifetime = new Gradient();
         private ParticleSystemSimulationSpace _space;
-        private bool _emission = true, _shape = true, _noise, _colorOverLifetime;
+        private bool _noise, _colorOverLifetime;
         private ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
         private float _radius = 1f;
         private SkinnedMeshRenderer _skinned;
 
-        public bool isPlaying => _playing && !_paused;
-        public bool isEmitting => _playing && _emitting && !_paused;
-        public bool isStopped => !_playing;
-        public bool isPaused => _paused;
-        public int particleCount => _count;
-        public float time { get => _time; set => _time = value; }
         private ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var s in Systems(withChildren)) { s._playing = s._emitting = true; s._paused = false; } }
-        public void Stop() => Stop(true);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var s in Systems(withChildren))
@@ -81,8 +57,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { s._count = 0; s._time = 0f; }
             }
         }
-        public void Pause(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._paused = true; }
-        public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._count = 0; }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -95,9 +69,6 @@ namespace UnityEngine
             private readonly ParticleSystem s;
             internal MainModule(ParticleSystem system) => s = system;
             public bool loop { get => s._loop; set => s._loop = value; }
-            public bool playOnAwake { get => s._playOnAwake; set => s._playOnAwake = value; }
-            public float duration { get => s._duration; set => s._duration = value; }
-            public MinMaxCurve startDelay { get => s._startDelay; set => s._startDelay = value; }
             public MinMaxCurve startLifetime { get => s._startLifetime; set => s._startLifetime = value; }
             public MinMaxCurve startSpeed { get => s._startSpeed; set => s._startSpeed = value; }
             public MinMaxCurve startSize { get => s._startSize; set => s._startSize = value; }
@@ -111,14 +82,12 @@ namespace UnityEngine
         {
             private readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem system) => s = system;
-            public bool enabled { get => s._emission; set => s._emission = value; }
             public MinMaxCurve rateOverTime { get => s._rate; set => s._rate = value; }
         }
         public struct ShapeModule
         {
             private readonly ParticleSystem s;
             internal ShapeModule(ParticleSystem system) => s = system;
-            public bool enabled { get => s._shape; set => s._shape = value; }
             public ParticleSystemShapeType shapeType { get => s._shapeType; set => s._shapeType = value; }
             public float radius { get => s._radius; set => s._radius = value; }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => s._skinned; set => s._skinned = value; }

@@ -6,12 +6,10 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezeRotation = 112, FreezeAll = 126
     }
 
     public struct RaycastHit
@@ -20,9 +18,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => _collider;
-        public Transform transform => _collider?.transform;
-        public Rigidbody rigidbody => _collider?.attachedRigidbody;
     }
 
     // A collider's world shape: a point, segment or box core, grown by a radius.
@@ -178,8 +173,6 @@ namespace UnityEngine
         }
         internal virtual Shape Make() => new Shape { A = transform.position };
         internal void Changed() => _cfg = ++Transform.Clock;
-        public Vector3 ClosestPoint(Vector3 position) => Shape().Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -238,15 +231,13 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Shape Make() => sharedMesh ? Box(sharedMesh.bounds.center, sharedMesh.bounds.size) : new Shape { Kind = 2, A = transform.position, Rot = transform.rotation };
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         internal static readonly List<Collider> All = new List<Collider>();
 
         private static IEnumerable<Collider> Live(int layerMask, QueryTriggerInteraction q)
@@ -306,25 +297,12 @@ namespace UnityEngine
             Hits(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).Length > 0;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Nearest(Hits(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Hits(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Hits(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Nearest(Hits(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         private static Collider[] Overlap(Shape query, int layerMask, QueryTriggerInteraction q) => Live(layerMask, q).Where(c => Shape.Overlap(query, c.Shape())).ToArray();
         private static Shape SphereShape(Vector3 p, float r) => new Shape { A = p, R = r };
         private static Shape CapsuleShape(Vector3 a, Vector3 b, float r) => new Shape { Kind = 1, A = a, B = b, R = r };
-        private static Shape BoxShape(Vector3 c, Vector3 half, Quaternion rot) => new Shape { Kind = 2, A = c, Half = Collider.Abs(half), Rot = rot };
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(SphereShape(position, radius), layerMask, queryTriggerInteraction);
@@ -332,18 +310,12 @@ namespace UnityEngine
             Overlap(SphereShape(position, radius), layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(CapsuleShape(start, end, radius), layerMask, queryTriggerInteraction).Length > 0;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(BoxShape(center, halfExtents, orientation), layerMask, queryTriggerInteraction).Length > 0;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity);
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public bool freezeRotation
         {
@@ -352,21 +324,5 @@ namespace UnityEngine
         }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        private bool _sleeping;
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            float m = mass > 0f ? mass : 1f;
-            velocity += mode switch
-            {
-                ForceMode.Impulse => force / m, ForceMode.VelocityChange => force, ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force / m * Time.fixedDeltaTime
-            };
-            _sleeping = false;
-        }
-        public void Sleep() { _sleeping = true; velocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() => _sleeping = false;
-        public bool IsSleeping() => _sleeping;
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine.Animations;
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { GameTime = 1, UnscaledGameTime, Manual }
 
     internal sealed class Node
     {
@@ -55,23 +55,14 @@ namespace UnityEngine.Playables
     public struct PlayableHandle
     {
         internal Node _node;
-        public bool IsValid() => _node != null && _node.Live;
     }
 
     public interface IPlayable { PlayableHandle GetHandle(); }
     public interface IPlayableOutput { }
 
-    public struct Playable : IPlayable
-    {
-        internal Node _node;
-        public PlayableHandle GetHandle() => new PlayableHandle { _node = _node };
-        public static Playable Create(PlayableGraph graph, int inputCount = 0) => new Playable { _node = graph.Add(inputCount, null) };
-    }
-
     public struct PlayableGraph
     {
         internal Graph _g;
-        public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name)
         {
             var g = new Graph { Name = name };
@@ -94,12 +85,7 @@ namespace UnityEngine.Playables
             Graph.All.Remove(_g);
         }
         public void Play() { if (IsValid()) _g.Playing = true; }
-        public void Stop() { if (IsValid()) _g.Playing = false; }
-        public bool IsPlaying() => IsValid() && _g.Playing;
-        public void Evaluate(float deltaTime = 0f) { if (IsValid()) _g.Advance(deltaTime); }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) _g.Mode = value; }
-        public DirectorUpdateMode GetTimeUpdateMode() => _g?.Mode ?? DirectorUpdateMode.GameTime;
-        public int GetOutputCount() => IsValid() ? _g.Outputs.Count : 0;
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort) where U : struct, IPlayable where V : struct, IPlayable
         {
             Node s = source.GetHandle()._node, d = destination.GetHandle()._node;
@@ -117,7 +103,6 @@ namespace UnityEngine.Playables
             d.Inputs[inputPort].Outputs--;
             d.Inputs[inputPort] = null;
         }
-        public void DestroyPlayable<U>(U playable) where U : struct, IPlayable => playable.Destroy();
     }
 
     public static class PlayableExtensions
@@ -136,10 +121,6 @@ namespace UnityEngine.Playables
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Time = value; }
         public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable)?.Time ?? 0;
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.Speed = value; }
-        public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => N(playable)?.Speed ?? 0;
-        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.Inputs.Count ?? 0;
-        public static void SetInputCount<U>(this U playable, int value) where U : struct, IPlayable => N(playable)?.SetInputCount(value);
-        public static int GetOutputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.Outputs ?? 0;
         public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
         {
             var n = N(playable);
@@ -176,7 +157,6 @@ namespace UnityEngine.Animations
         public PlayableHandle GetHandle() => new PlayableHandle { _node = _node };
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { _node = graph.Add(0, clip) };
         public AnimationClip GetAnimationClip() => _node?.Clip;
-        public static implicit operator Playable(AnimationClipPlayable p) => new Playable { _node = p._node };
     }
 
     public struct AnimationMixerPlayable : IPlayable
@@ -184,7 +164,6 @@ namespace UnityEngine.Animations
         internal Node _node;
         public PlayableHandle GetHandle() => new PlayableHandle { _node = _node };
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0) => new AnimationMixerPlayable { _node = graph.Add(inputCount, null) };
-        public static implicit operator Playable(AnimationMixerPlayable p) => new Playable { _node = p._node };
     }
 
     public struct AnimationLayerMixerPlayable : IPlayable
@@ -197,7 +176,6 @@ namespace UnityEngine.Animations
             if (_node == null || layerIndex >= _node.Inputs.Count) throw new ArgumentOutOfRangeException(nameof(layerIndex));
             _node.Masks[layerIndex] = mask;
         }
-        public static implicit operator Playable(AnimationLayerMixerPlayable p) => new Playable { _node = p._node };
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput

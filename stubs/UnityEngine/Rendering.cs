@@ -6,17 +6,16 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace UnityEngine
 {
     public struct BoneWeight
     {
-        public float weight0, weight1, weight2, weight3;
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0;
+        public int boneIndex0;
     }
 
     public sealed class Mesh : Object
@@ -33,7 +32,6 @@ namespace UnityEngine
         public bool isReadable { get; set; } = true;
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get => _bounds; set => _bounds = value; }
-        public int vertexCount => _vertices.Length;
         public int subMeshCount
         {
             get => _subMeshes.Count;
@@ -42,24 +40,18 @@ namespace UnityEngine
         private static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
         public Vector3[] vertices { get => Copy(_vertices); set => _vertices = Copy(value); }
         public Vector3[] normals { get => Copy(_normals); set => _normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(_tangents); set => _tangents = Copy(value); }
         public Vector2[] uv { get => Copy(_uvs[0]); set => _uvs[0] = Copy(value); }
         public int[] triangles { get => _subMeshes.SelectMany(s => s).ToArray(); set { _subMeshes = new List<int[]> { Copy(value) }; } }
         public Matrix4x4[] bindposes { get => Copy(_bindposes); set => _bindposes = Copy(value); }
         public BoneWeight[] boneWeights { get => Copy(_boneWeights); set => _boneWeights = Copy(value); }
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void SetNormals(List<Vector3> inNormals) => _normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = uvs.ToArray();
-        public void SetUVs(int channel, Vector2[] uvs) => _uvs[channel] = Copy(uvs);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
         public void SetTriangles(int[] triangles, int submesh)
         {
             if (submesh >= _subMeshes.Count) subMeshCount = submesh + 1;
             _subMeshes[submesh] = Copy(triangles);
         }
-        public int[] GetTriangles(int submesh) => Copy(_subMeshes[submesh]);
-        public void Clear() { _vertices = _normals = new Vector3[0]; _tangents = new Vector4[0]; _uvs = new Vector2[8][]; _subMeshes = new List<int[]> { new int[0] }; _bounds = default; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { _bounds = default; return; }
@@ -165,7 +157,6 @@ namespace UnityEngine
             name = source.name;
         }
         internal override void OnCloned() => _props = new Dictionary<string, object>(_props);
-        public Shader shader { get => _shader; set => _shader = value; }
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -174,7 +165,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => _props.ContainsKey(name) || (_shader is not null && _shader._properties.Contains(name));
         private T Get<T>(string name, T fallback) => _props.TryGetValue(name, out var v) && v is T t ? t : fallback;
         public void SetFloat(string name, float value) => _props[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => Get(name, name == "_Color" ? Color.white : default(Color));
         public void SetTexture(string name, Texture value) => _props[name] = value;
@@ -186,11 +176,11 @@ namespace UnityEngine
         private Vector4 ST(string name) => Get(name + "_ST", new Vector4(1, 1, 0, 0));
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default, sRGB = 2 }
 
     public class Texture : Object
     {
@@ -217,12 +207,7 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Allocate(width, height); format = textureFormat; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
-        public bool isReadable => _readable;
-        public Color GetPixel(int x, int y) => At(x, y);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = color; }
-        public Color[] GetPixels() => (Color[])_px.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             var r = new Color[blockWidth * blockHeight];
@@ -230,16 +215,13 @@ namespace UnityEngine
             return r;
         }
         public void SetPixels(Color[] colors) => SetPixels(0, 0, _w, _h, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
         public Color32[] GetPixels32() => _px.Select(c => (Color32)c).ToArray();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         // Copies a block of the active render texture's pixels into this texture.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -251,10 +233,6 @@ namespace UnityEngine
         }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) _readable = false; }
-        public bool Reinitialize(int width, int height) { Allocate(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
     }
 
     public sealed class RenderTexture : Texture
@@ -262,9 +240,7 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Allocate(width, height); this.depth = depth; this.format = format; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) =>
             new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (ReferenceEquals(active, temp)) active = null; DestroyImmediate(temp); }
@@ -283,8 +259,6 @@ namespace UnityEngine
                     dest._px[y * dest._w + x] = source._px.Length > 0 ? source._px[sy * source._w + sx] : default;
                 }
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
     }
 
     public sealed class Sprite : Object
@@ -294,8 +268,6 @@ namespace UnityEngine
         public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector2.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
     }
@@ -307,9 +279,6 @@ namespace UnityEngine
         private bool _instanced;
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool forceRenderingOff { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public int sortingOrder { get; set; }
-        public bool isVisible => _enabled && !forceRenderingOff && _go is not null && _go.activeInHierarchy;
         public Material sharedMaterial
         {
             get => _materials.Length > 0 ? _materials[0] : null;
@@ -330,27 +299,13 @@ namespace UnityEngine
             }
             set { _materials = value == null ? new Material[0] : (Material[])value.Clone(); _instanced = true; }
         }
-        public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; _instanced = true; } }
-        internal virtual Bounds LocalBounds => default;
-        public Bounds bounds
-        {
-            get
-            {
-                var lb = LocalBounds; var m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
-                return b;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer
     {
-        internal override Bounds LocalBounds { get { var f = GetComponent<MeshFilter>(); return f && f.sharedMesh ? f.sharedMesh.bounds : default; } }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -361,24 +316,11 @@ namespace UnityEngine
         public Bounds localBounds { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        internal override Bounds LocalBounds => localBounds;
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        private bool _own;
-        // The first read gives this filter its own copy of the mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_own && sharedMesh) { var copy = Instantiate(sharedMesh); copy.name = sharedMesh.name + " Instance"; sharedMesh = copy; }
-                _own = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; _own = true; }
-        }
     }
 
     public struct LOD
@@ -391,14 +333,11 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         private LOD[] _lods = new LOD[0];
-        public bool enabled { get; set; } = true;
-        public int lodCount => _lods.Length;
         public LOD[] GetLODs() => (LOD[])_lods.Clone();
         public void SetLODs(LOD[] lods) => _lods = lods == null ? new LOD[0] : (LOD[])lods.Clone();
     }
 
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point = 2 }
 
     public class Light : Behaviour
     {
@@ -406,16 +345,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public LightShadows shadows { get; set; }
-        public int cullingMask { get; set; } = -1;
     }
 
     public class Camera : Behaviour
     {
-        public static Camera main => Object.All.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"))
-                                     ?? Object.All.OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled);
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
     }
 }

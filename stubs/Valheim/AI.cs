@@ -6,17 +6,14 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
+    public enum AggravatedReason { Damage }
 
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
     public bool m_aggravatable;
-    public bool m_avoidWater = true;
     public string m_spawnMessage = "";
-    public string m_deathMessage = "";
 
     protected ZNetView m_nview;
     protected Character m_character;
@@ -66,7 +63,6 @@ public class BaseAI : MonoBehaviour
     public void SetAggravated(bool aggro, AggravatedReason reason) => m_nview.GetZDO()?.Set(ZDOVars.s_aggravated, aggro);
     public bool HuntPlayer() => m_nview && m_nview.GetZDO() != null && m_nview.GetZDO().GetBool(ZDOVars.s_huntPlayer);
     public void SetHuntPlayer(bool hunt) => m_nview.GetZDO()?.Set(ZDOVars.s_huntPlayer, hunt);
-    public Vector3 GetSpawnPoint() => m_spawnPoint;
 
     public virtual void OnDamaged(float damage, Character attacker)
     {
@@ -126,17 +122,11 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 20f;
     public float m_minAttackInterval = 2f;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
-    public bool m_enableHuntPlayer = true;
     private Character m_targetCreature;
     private float m_targetTimer;
     private float m_attackTimer;
-
-    public Character GetTargetCreature() => m_targetCreature;
 
     // The closest enemy in sight (any player while hunting), walked to and struck.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -177,7 +167,7 @@ public class MonsterAI : BaseAI
 // its neighbour's, above the water, with room for the agent's body clear of solid pieces.
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { None, Humanoid, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize, HumanoidBigNoSwim }
+    public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidBig = 8, GoblinBruteSize = 10, HumanoidBigNoSwim }
 
     public static Pathfinding instance;
     private const float Cell = 1f;

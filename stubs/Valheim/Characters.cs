@@ -63,7 +63,7 @@ public class HitData
 
 public class Character : MonoBehaviour, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, PlainsMonsters = 7, MistlandsMonsters = 9, Dverger }
 
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
@@ -121,7 +121,6 @@ public class Character : MonoBehaviour, Hoverable
     public ZDOID GetZDOID() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsBoss() => m_boss;
     public Faction GetFaction() => m_faction;
-    public virtual bool IsPlayer() => false;
     public SEMan GetSEMan() => m_seman;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public int GetLevel() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
@@ -138,7 +137,6 @@ public class Character : MonoBehaviour, Hoverable
     public void SetMaxHealth(float health) => m_nview.GetZDO()?.Set(ZDOVars.s_maxHealth, health);
     public float GetHealth() => m_nview && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
     public void SetHealth(float health) => m_nview.GetZDO()?.Set(ZDOVars.s_health, Mathf.Min(health, GetMaxHealth()));
-    public void Heal(float hp) => SetHealth(GetHealth() + hp);
     public bool IsDead() => m_nview && m_nview.GetZDO() != null && GetHealth() <= 0f;
 
     // Where he looks from, and the top of his head.
@@ -147,10 +145,8 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public Vector3 GetVelocity() => m_currentVel;
     public Vector3 GetLookDir() => m_lookDir;
-    public Vector3 GetMoveDir() => m_moveDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -246,13 +242,11 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public EffectList m_consumeItemEffects = new EffectList();
@@ -280,9 +274,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public bool IsBlocking() => m_blocking;
-    public void SetBlocking(bool blocking) => m_blocking = blocking;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -369,7 +360,6 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    public override bool IsPlayer() => true;
     public void SetLocalPlayer() => m_localPlayer = this;
     public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
     public long GetPlayerID() => m_playerID;
@@ -496,13 +486,12 @@ public class PlayerController : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Projectile = 2, None, Area, TriggerProjectile }
 
     public AttackType m_attackType = AttackType.Horizontal;
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
     public float m_damageMultiplier = 1f;
-    public string m_attackAnimation = "swing";
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
 
@@ -574,7 +563,6 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
 
@@ -617,8 +605,7 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows,
-        Jump = 100, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride = 110
+        None, Swords, Clubs = 3, Blocking = 6, Axes, Bows, Unarmed = 11, WoodCutting = 13, Run = 102, Fishing = 104, Cooking, Crafting = 107
     }
 
     [Serializable]
@@ -715,7 +702,6 @@ public class SEMan
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(s => s && s.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public bool RemoveStatusEffect(int nameHash) => m_statusEffects.RemoveAll(s => s && s.NameHash() == nameHash) > 0;
     public void RemoveAllStatusEffects() => m_statusEffects.Clear();
 
     public void Update(float dt)
@@ -757,8 +743,6 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
-    public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
 }
 
 public class SE_Rested : SE_Stats
@@ -802,12 +786,10 @@ public class SE_Rested : SE_Stats
 public class Tameable : MonoBehaviour
 {
     public EffectList m_petEffect = new EffectList();
-    public float m_fedDuration = 30f;
 }
 
 public class Procreation : MonoBehaviour
 {
-    public float m_pregnancyDuration = 10f;
 }
 
 public class MovementDamage : MonoBehaviour

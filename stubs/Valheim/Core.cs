@@ -96,7 +96,6 @@ public static class ZInput
     private static float _scroll;
 
     public static void Press(string button) => Down.Add(button);
-    public static void Scroll(float amount) => _scroll = amount;
     public static void EndFrame() { Down.Clear(); _scroll = 0f; }
 
     public static bool GetButtonDown(string name) => Down.Contains(name);
@@ -120,7 +119,6 @@ namespace Splatform
     public struct PlatformUserID
     {
         public string m_userID;
-        public PlatformUserID(string id) => m_userID = id;
         public override string ToString() => m_userID ?? "";
     }
 }

@@ -140,7 +140,7 @@ public class StoreGui : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon3 = 3, Boss = 9, RandomEvent = 11, EventArea = 13 }
 
     public class PinData
     {
@@ -247,7 +247,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
     public void Hide() => m_visible = false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -266,7 +265,6 @@ public class Menu : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
-    public void Hide() => m_visible = false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()

@@ -15,8 +15,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Customization, Legs, Hands, Trophy,
-            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Ammo
+            Material = 1, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Customization, Legs, Trophy = 11,
+            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool
         }
 
         [Serializable]
@@ -27,7 +27,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
             public float m_food;
@@ -35,10 +34,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodBurnTime;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public bool m_canBeReparied = true;
             public float m_armor;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new Attack();
@@ -57,7 +54,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public bool IsEquipable() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.Bow or ItemType.Shield
             or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Shoulder or ItemType.Tool or ItemType.Torch or ItemType.Utility;
 
@@ -149,7 +145,6 @@ public class Inventory
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
     public ItemDrop.ItemData GetItem(string name) => m_inventory.FirstOrDefault(i => i.m_shared.m_name == name);
     public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     private int Room(ItemDrop.ItemData item) =>
         GetEmptySlots() * item.m_shared.m_maxStackSize +
@@ -276,36 +271,31 @@ public class ObjectDB : MonoBehaviour
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se && se.NameHash() == nameHash);
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r && r.m_item && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
 public class Piece : MonoBehaviour
 {
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
+    public enum ComfortGroup { None, Fire, Bed, Chair = 4 }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public bool m_recover = true;
     }
 
     public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public Requirement[] m_resources = new Requirement[0];
 
     private void Awake() => s_allPieces.Add(this);
     private void OnDestroy() => s_allPieces.Remove(this);
@@ -314,7 +304,6 @@ public class Piece : MonoBehaviour
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public float m_rangeBuild = 20f;
     public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
 
@@ -345,8 +334,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab);
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
@@ -379,7 +366,6 @@ public class TimedDestruction : MonoBehaviour
 
 public class CamShaker : MonoBehaviour
 {
-    public float m_strength = 1f;
 }
 
 [Serializable]
@@ -395,9 +381,6 @@ public class DropTable
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
 }
 
 public class Pickable : MonoBehaviour, Hoverable, Interactable

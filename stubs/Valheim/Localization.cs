@@ -36,8 +36,6 @@ public class Localization
         return result;
     }
 
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
-
     // The game's own words for what the stand-in shows.
     private static readonly Dictionary<string, string> GameWords = new Dictionary<string, string>
     {

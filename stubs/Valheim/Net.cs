@@ -33,7 +33,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetUID() => m_uid;
     public double GetTimeSeconds() => m_netTimeStart + (Time.time - m_startedAt);
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddTicks((long)(GetTimeSeconds() * TimeSpan.TicksPerSecond));
@@ -80,10 +79,7 @@ public class ZDO
 
     public bool IsValid() => !m_destroyed;
     public long GetOwner() => m_owner;
-    public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => ZNet.instance != null && m_owner == ZNet.instance.GetUID();
-    public int GetPrefab() => m_prefab;
-    public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
 
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -132,10 +128,8 @@ public static class ZDOVars
     public static readonly int s_content = "Content".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_spawnAmount = "SpawnAmount".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_aggravated = "aggravated".GetStableHashCode();
     public static readonly int s_huntPlayer = "huntplayer".GetStableHashCode();
-    public static readonly int s_tamed = "tamed".GetStableHashCode();
 }
 
 // A byte buffer that RPC arguments travel in.
@@ -158,10 +152,8 @@ public class ZPackage
     }
 
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
@@ -293,11 +285,8 @@ public class ZRoutedRpc
     public void SetUID(long uid) => m_id = uid;
     public long GetServerPeerID() => m_server ? m_id : -1;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
@@ -315,7 +304,6 @@ public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     public bool m_persistent;
-    public bool m_distant;
     private ZDO m_zdo;
     private bool m_awake;
     private Dictionary<int, RoutedMethod> m_functions;
@@ -347,15 +335,11 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => GetZDO() != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.instance.GetUID()); }
-    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     private void Add(string name, Delegate f) => (m_functions ??= new Dictionary<int, RoutedMethod>())[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Unregister(string name) => m_functions?.Remove(name.GetStableHashCode());
 
     // To the owner, which is this machine.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? 0, method, parameters);
@@ -390,7 +374,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) && p ? p : null;
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-    public IEnumerable<ZNetView> GetInstances() => m_instances.Values.Where(v => v);
 
     public GameObject FindInstance(ZDOID id)
     {
@@ -416,7 +399,6 @@ public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
-    public bool m_syncScale;
 }
 
 // Animation parameters passed on to the animator below.
@@ -424,6 +406,4 @@ public class ZSyncAnimation : MonoBehaviour
 {
     private Animator Animator => GetComponentInChildren<Animator>(true);
     public void SetTrigger(string name) { if (Animator) Animator.SetTrigger(name); }
-    public void SetBool(string name, bool value) { if (Animator) Animator.SetBool(name, value); }
-    public void SetFloat(string name, float value) { if (Animator) Animator.SetFloat(name, value); }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128, Comfort = 256 }
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
 
     public Type m_type = Type.None;
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
@@ -22,14 +22,9 @@ public class EffectArea : MonoBehaviour
 
     private void OnDestroy() => s_allAreas.Remove(this);
 
-    public float GetRadius() => m_collider is SphereCollider s ? s.radius * transform.lossyScale.x : m_collider ? m_collider.bounds.extents.magnitude : 0f;
-
     public bool IsPointInside(Vector3 point) => m_collider is SphereCollider s
         ? Vector3.Distance(transform.TransformPoint(s.center), point) <= s.radius * transform.lossyScale.x
         : m_collider && m_collider.bounds.Contains(point);
-
-    public static EffectArea IsPointInsideArea(Vector3 point, Type type) =>
-        s_allAreas.FirstOrDefault(a => a && a.isActiveAndEnabled && (a.m_type & type) != 0 && a.IsPointInside(point));
 
     // How many pieces' player-base areas reach the point.
     public static int GetBaseValue(Vector3 point) =>

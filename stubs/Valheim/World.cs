@@ -8,7 +8,7 @@ using UnityEngine;
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    public enum Biome { Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -26,7 +26,6 @@ public class ZoneSystem : MonoBehaviour
     public class ZoneLocation
     {
         public string m_prefabName = "";
-        public bool m_enable = true;
         public Heightmap.Biome m_biome;
     }
 
@@ -91,8 +90,6 @@ public class ZoneSystem : MonoBehaviour
         height = hit.point.y;
         return true;
     }
-
-    public bool IsWater(Vector3 p) => GetGroundHeight(p) < m_waterLevel;
 }
 
 public class SpawnSystem : MonoBehaviour
@@ -104,12 +101,8 @@ public class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_maxSpawned = 1;
-        public float m_spawnInterval = 4f;
         public string m_requiredGlobalKey = "";
         public string m_requiredPersistentEvent = "";
-        public int m_groupSizeMin = 1;
-        public int m_groupSizeMax = 1;
     }
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
@@ -135,7 +128,6 @@ public class RandomEvent
     public List<string> m_notRequiredGlobalKeys = new List<string>();
     public string m_startMessage = "";
     public string m_endMessage = "";
-    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
     public Vector3 m_pos;
     public float m_time;
 
