@@ -103,8 +103,8 @@ public class DvergerRuleTests : DvergerTest
     {
         var from = new Vector3(0f, 0f, -10f);
         Rest.Place Find() { Rest.Find(from, Quaternion.identity, Pathfinding.AgentType.Humanoid, out var place); return place; }
-        var bed = Object.FindObjectOfType<Bed>().m_spawnPoint.position;
-        var seat = Object.FindObjectOfType<Chair>().m_attachPoint.position;
+        var bed = Object.FindObjectsOfType<Bed>().Single().m_spawnPoint.position;
+        var seat = Object.FindObjectsOfType<Chair>().Single().m_attachPoint.position;
 
         Assert.Equal(("a bed", bed, DvergerAI.BedPose), (Find().What, Find().Spot, Find().Pose));
         Object.Instantiate(StandInWorld.GetPrefab("Player"), bed, Quaternion.identity);
@@ -113,7 +113,7 @@ public class DvergerRuleTests : DvergerTest
         var ground = Find();
         Assert.Equal("the ground by the fire", ground.What);
         Assert.True(ground.ByFire);
-        Assert.Equal(1.8f, Vector3.Distance(ground.Spot, Object.FindObjectOfType<Fireplace>().transform.position), 2);
+        Assert.Equal(1.8f, Vector3.Distance(ground.Spot, Object.FindObjectsOfType<Fireplace>().Single().transform.position), 2);
         Fires(0f);
         var none = Find();
         Assert.Equal(("the ground (no fire)", from, false), (none.What, none.Spot, none.ByFire));

@@ -19,7 +19,7 @@ public class MuninnTests : WorldTest
     {
         Plugin.MuninnLoreChance.Value = loreChance;
         Run("goodtidings visit muninn", "wait 1");
-        var muninn = Object.FindObjectOfType<MuninnVisitor>();
+        var muninn = Object.FindObjectsOfType<MuninnVisitor>().Single();
         var near = muninn.transform.position + (Host.Player.transform.position - muninn.transform.position).normalized * 2f;
         Run(System.FormattableString.Invariant($"goto {near.x} {near.z}"));
         return muninn;

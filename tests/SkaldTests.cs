@@ -9,6 +9,7 @@ public class SkaldTests : WorldTest
 {
     private static Skills Skills => Host.Player.GetSkills();
     private static float[] Levels => Skills.GetSkillList().Select(s => s.m_level).ToArray();
+    private static float Level(Skills.SkillType type) => Skills.GetSkillList().Single(s => s.m_info.m_skill == type).m_level;
 
     // The skald called up and set to a stage, as his owner would, from now.
     private static SkaldVisitor Skald(int stage)
@@ -30,7 +31,7 @@ public class SkaldTests : WorldTest
         var heard = Run("wait 60");
         Assert.Contains("all your skills grow", heard);
         Assert.Contains("7 skills raised by 5%", heard);
-        Assert.Equal(21f, Skills.GetSkillLevel(Skills.SkillType.Clubs), 3);
+        Assert.Equal(21f, Level(Skills.SkillType.Clubs), 3);
         var raised = Levels;
         Assert.DoesNotContain("skills raised", Run("wait 30"));
         Assert.Equal(raised, Levels);
@@ -78,13 +79,13 @@ public class SkaldTests : WorldTest
         var player = Host.Player;
         player.transform.position = skald.transform.position + Vector3.forward * (SkaldVisitor.ListenRange + 1f);
         Run("wait 6");
-        Assert.Equal(40f, Skills.GetSkillLevel(Skills.SkillType.Clubs));
+        Assert.Equal(40f, Level(Skills.SkillType.Clubs));
         player.transform.position = skald.transform.position + Vector3.forward * 2f;
         Assert.Contains("6 skills raised", Run("wait 6"));
-        Assert.Equal(1.5f, Skills.GetSkillLevel(Skills.SkillType.Axes), 3);
-        Assert.Equal(42f, Skills.GetSkillLevel(Skills.SkillType.Clubs), 3);
-        Assert.Equal(100f, Skills.GetSkillLevel(Skills.SkillType.Run));
-        Assert.Equal(100f, Skills.GetSkillLevel(Skills.SkillType.Blocking));
+        Assert.Equal(1.5f, Level(Skills.SkillType.Axes), 3);
+        Assert.Equal(42f, Level(Skills.SkillType.Clubs), 3);
+        Assert.Equal(100f, Level(Skills.SkillType.Run));
+        Assert.Equal(100f, Level(Skills.SkillType.Blocking));
     }
 
     [Fact]

@@ -9,6 +9,7 @@ namespace GoodTidings.Tests;
 public class VisitsTests : WorldTest
 {
     private static string Raid => Localization.instance.Localize("$event_army_start");
+    private static string RaidEnd => Localization.instance.Localize("$event_army_end");
 
     // This machine as a client of a server elsewhere: its network is made again, as no server.
     private static void Join()
@@ -29,16 +30,17 @@ public class VisitsTests : WorldTest
         var shown = Run("devcommands", "randomevent");
         Assert.Contains(Localization.instance.Localize("$goodtidings_trader_arrives"), shown);
         Assert.DoesNotContain(Raid, shown);
-        Assert.Null(RandEventSystem.instance.GetActiveEvent());
+        // No raid is going on: ending one shows nothing.
+        Assert.Equal("", Run("stopevent").Trim());
         Assert.Equal(1, TraderVisitor.Count);
 
         Plugin.VisitChance.Value = 0f;
         Assert.Contains(Raid, Run("randomevent"));
-        Assert.Equal("army_eikthyr", RandEventSystem.instance.GetActiveEvent().m_name);
+        Assert.Contains(RaidEnd, Run("stopevent"));
 
         // The only visit switched on is here already: none can start, and the raid comes.
         Plugin.VisitChance.Value = 100f;
-        Assert.Contains(Raid, Run("stopevent", "randomevent"));
+        Assert.Contains(Raid, Run("randomevent"));
         Assert.Equal(1, TraderVisitor.Count);
     }
 

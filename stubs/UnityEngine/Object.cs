@@ -62,7 +62,6 @@ namespace UnityEngine
 
         internal static bool Found(Object o, bool includeInactive) =>
             !o._dead && (o is not Component c || (c._go is not null && (includeInactive || c._go.activeInHierarchy)));
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             All.OfType<T>().Where(o => Found(o, includeInactive) && !(o is GameObject g && !includeInactive && !g.activeInHierarchy)).ToArray();

@@ -636,7 +636,6 @@ public class Skills : MonoBehaviour
 
     public List<Skill> GetSkillList() => m_skillData.Values.ToList();
     public Skill GetSkill(SkillType type) => m_skillData.TryGetValue(type, out var s) ? s : m_skillData[type] = new Skill(new SkillDef { m_skill = type });
-    public float GetSkillLevel(SkillType type) => m_skillData.TryGetValue(type, out var s) ? s.m_level : 0f;
     public void SetSkillLevel(SkillType type, float level) => GetSkill(type).m_level = Mathf.Clamp(level, 0f, 100f);
 
     public void RaiseSkill(SkillType type, float factor = 1f)

@@ -158,8 +158,6 @@ public class RandEventSystem : MonoBehaviour
         if (UnityEngine.Random.Range(0f, 100f) <= m_eventChance) StartRandomEvent();
     }
 
-    public RandomEvent GetActiveEvent() => m_activeEvent;
-
     // The timer's pick: a base and a raid the world's keys allow. False when nobody is at a base.
     public bool StartRandomEvent()
     {
