@@ -97,7 +97,7 @@ internal static class GameUi
     }
 
     /// <summary>A button placed from the parent's top left; wrap lets a long text run onto more lines.</summary>
-    internal static Button Button(RectTransform parent, string text, Vector2 at, Vector2 size, Action click, bool wrap = false, float fontSize = 18f)
+    internal static Button Button(RectTransform parent, string text, Vector2 at, Vector2 size, Action click, bool wrap, float fontSize)
     {
         var rect = Rect("Button", parent, new Vector2(0f, 1f), at, size, new Vector2(0f, 1f));
         var back = rect.gameObject.AddComponent<Image>();
