@@ -12,7 +12,6 @@ public abstract class DvergerTest : WorldTest
     protected static int Stage => Zdo.GetInt(DvergerAI.StageKey);
     protected static int Meals => Zdo.GetInt(DvergerAI.MealsKey);
     protected static int Count(string item) => Host.Player.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
-    protected static string Text(string token) => Localization.instance.Localize(token);
 
     // Game time passes until he reaches the stage, a second at a time.
     protected void Until(int stage, float seconds)

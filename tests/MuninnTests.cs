@@ -10,7 +10,6 @@ namespace GoodTidings.Tests;
 
 public class MuninnTests : WorldTest
 {
-    private static string L(string token) => Localization.instance.Localize(token);
     private static ZDO Zdo(MuninnVisitor muninn) => muninn.GetComponent<ZNetView>().GetZDO();
     private static List<Character> Called(string prefab) => Character.GetAllCharacters().Where(c => c.name.StartsWith(prefab)).ToList();
 
@@ -29,7 +28,7 @@ public class MuninnTests : WorldTest
     private string Open(MuninnVisitor muninn, out int right)
     {
         var screen = Run("look goodtidings_muninn", "use", "screen");
-        string answer = L($"$goodtidings_lore{Zdo(muninn).GetInt(MuninnVisitor.LoreKey)}_a");
+        string answer = Text($"$goodtidings_lore{Zdo(muninn).GetInt(MuninnVisitor.LoreKey)}_a");
         right = int.Parse(Regex.Match(screen, @"^\[(\d)\] " + Regex.Escape(answer) + "$", RegexOptions.Multiline).Groups[1].Value);
         return screen;
     }
@@ -38,13 +37,13 @@ public class MuninnTests : WorldTest
     public void ARightAnswerPaysOutAndTellsWhatTheRavenSaw()
     {
         var muninn = Land(100f);
-        Assert.Contains(L("$goodtidings_lore_title"), Open(muninn, out int right));
+        Assert.Contains(Text("$goodtidings_lore_title"), Open(muninn, out int right));
         int pins = Minimap.instance.m_pins.Count;
 
         var said = Run("click " + right, "wait 1");
 
         Assert.Contains("answered rightly by Ragnhild", said);
-        Assert.Contains(L("$goodtidings_raven_saw").Replace("$1", L("$goodtidings_place_Crypt2")), said);
+        Assert.Contains(Text("$goodtidings_raven_saw").Replace("$1", Text("$goodtidings_place_Crypt2")), said);
         Assert.Equal(pins + 1, Minimap.instance.m_pins.Count);
         // an old riddle's reward holds the land's rare, dropped where he stands
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("QueenBee") && Utils.DistanceXZ(d.transform.position, muninn.transform.position) < 1f);
@@ -60,7 +59,7 @@ public class MuninnTests : WorldTest
         Plugin.MuninnRoadMinutes.Value = 1f;
         var muninn = Land(100f);
         Host.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("CopperOre"), 5);
-        string blocked = L("$msg_teleportblocked"), portal = "look portal_wood";
+        string blocked = Text("$msg_teleportblocked"), portal = "look portal_wood";
         Assert.Contains(blocked, Run(portal, "use"));
         Open(muninn, out int right);
         Run("click " + right);
@@ -102,7 +101,7 @@ public class MuninnTests : WorldTest
 
         Assert.True(Zdo(muninn).GetBool(MuninnVisitor.RightKey));
         Assert.Empty(Called("Neck"));
-        Assert.Contains(L("$goodtidings_muninn_taken"), said);
+        Assert.Contains(Text("$goodtidings_muninn_taken"), said);
         Assert.DoesNotContain("[E]", said);
     }
 
@@ -138,7 +137,7 @@ public class MuninnTests : WorldTest
     {
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         var kinds = new[] { "craft", "drop", "station", "boss", "grows" }.ToDictionary(k => k,
-            k => new Regex("^" + Regex.Escape(L("$goodtidings_riddle_" + k)).Replace(@"\$1", ".+").Replace(@"\$2", ".+") + "$"));
+            k => new Regex("^" + Regex.Escape(Text("$goodtidings_riddle_" + k)).Replace(@"\$1", ".+").Replace(@"\$2", ".+") + "$"));
         var made = new HashSet<string>();
         var answered = new Dictionary<string, string>();
         for (int seed = 0; seed < 100; seed++)
@@ -153,7 +152,7 @@ public class MuninnTests : WorldTest
             if (kind != "craft") Assert.Equal(answered.TryAdd(riddle.Text, right) ? right : answered[riddle.Text], right);
         }
         Assert.Equal(kinds.Keys.OrderBy(k => k), made.OrderBy(k => k));
-        Assert.Equal(L("$item_trophyeikthyr"), answered[L("$goodtidings_riddle_boss").Replace("$1", L("$enemy_eikthyr"))]);
+        Assert.Equal(Text("$item_trophyeikthyr"), answered[Text("$goodtidings_riddle_boss").Replace("$1", Text("$enemy_eikthyr"))]);
     }
 
     [Fact]
@@ -168,7 +167,7 @@ public class MuninnTests : WorldTest
 
         Land(0f);
         var said = Run("look goodtidings_muninn", "use", "screen");
-        Assert.Contains(L("$goodtidings_muninn_nothing"), said);
+        Assert.Contains(Text("$goodtidings_muninn_nothing"), said);
         Assert.Contains("Nothing is open.", said);
     }
 

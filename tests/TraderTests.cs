@@ -21,7 +21,6 @@ public class TraderVisitTests : WorldTest
 
     private ZDO Zdo => _trader.GetComponent<ZNetView>().GetZDO();
     private static int Carried(string name) => Host.Player.GetInventory().CountItems(name);
-    private static string L(string token) => Localization.instance.Localize(token);
 
     [Fact]
     public void SheTradesThroughTheUseKeyAndTheStore()
@@ -66,8 +65,8 @@ public class TraderVisitTests : WorldTest
         Run("wait 55");
         Assert.Contains("Dagny's store", Use());
         var said = Run("wait 6");
-        Assert.Contains(Enumerable.Range(1, 3), n => said.Contains(L($"$goodtidings_trader_leaving{n}")));
-        Assert.Contains(L("$goodtidings_trader_closed"), Use());
+        Assert.Contains(Enumerable.Range(1, 3), n => said.Contains(Text($"$goodtidings_trader_leaving{n}")));
+        Assert.Contains(Text("$goodtidings_trader_closed"), Use());
         Run("wait 150");
         Assert.True(_trader == null);
         Assert.Equal(pins, Minimap.instance.m_pins.Count);

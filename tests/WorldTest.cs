@@ -30,6 +30,9 @@ public abstract class WorldTest : IDisposable
     /// <summary>Runs the player's lines; gives back what the game showed and logged meanwhile.</summary>
     protected string Run(params string[] lines) => Output(() => { foreach (var line in lines) Host.Line(line); });
 
+    /// <summary>A token in the game's words.</summary>
+    protected static string Text(string token) => Localization.instance.Localize(token);
+
     /// <summary>Does something; gives back what the game showed and logged meanwhile.</summary>
     protected string Output(Action act)
     {
