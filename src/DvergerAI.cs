@@ -68,10 +68,12 @@ internal sealed class DvergerAI : BaseAI
     private long Now => ZNet.instance.GetTime().Ticks;
 
     // Every stage change records its time as well; the timeouts of each stage are measured from it.
+    // A stage's walk starts afresh, so Unstick's first check in it opens nothing.
     private void SetStage(ZDO zdo, int stage)
     {
         zdo.Set(StageKey, stage);
         zdo.Set(StageAtKey, Now);
+        _lastDistance = float.MaxValue;
     }
 
     public override bool UpdateAI(float dt)
@@ -293,8 +295,8 @@ internal sealed class DvergerAI : BaseAI
     // doors around him are opened.
     private void Unstick(float dt, Vector3 target)
     {
-        // _lastDistance starts at float.MaxValue, so the first check always counts as progress and
-        // opens nothing.
+        // _lastDistance starts each stage at float.MaxValue, so the first check always counts as
+        // progress and opens nothing.
         _progressTimer += dt;
         if (_progressTimer < 2f)
         {

@@ -196,8 +196,8 @@ internal static class SaddleBag
 
     private static void Harvest()
     {
-        // Old meshes and copies are destroyed before new copies are made.
-        Clear();
+        // Earlier bags keep the meshes and copies they were built with: only the entries go.
+        Materials.Clear();
         Material leather = Find("SaddleLox", "testloxsaddle_m");
         Material iron = Find("iron_grate", "metalwall");
         // The lox saddle texture is cropped by scale and offset. The leather covers u 0.33 to 0.49

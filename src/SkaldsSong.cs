@@ -33,6 +33,7 @@ namespace GoodTidings
         private static Mesh _lyreMesh;
         private static Material _lyreMaterial;
         private static Material _wood;
+        private static readonly Dictionary<Color, Material> Tints = new Dictionary<Color, Material>();
         private static bool _loaded;
         private static bool _loading;
 
@@ -138,15 +139,20 @@ namespace GoodTidings
             Material wood = Wood();
             GameObject lute = new GameObject("goodtidings_lute") { layer = layer };
 
+            // Each tint is made once and shared by every lute.
             Material Tint(Color colour)
             {
+                if (Tints.TryGetValue(colour, out Material made) && (bool)made)
+                {
+                    return made;
+                }
                 Material material = new Material(wood);
                 material.name = "goodtidings_lute_" + colour.ToString();
                 material.color = colour;
                 // Dividing the texture scale by Grain (4) stretches the wood texture four times
                 // larger on each part.
                 material.mainTextureScale = Vector2.one / Grain;
-                return material;
+                return Tints[colour] = material;
             }
 
             void Part(PrimitiveType type, Material material, Vector3 at, Vector3 size, Vector3 turn = default(Vector3))
@@ -499,6 +505,7 @@ namespace GoodTidings
             internal long Began;
             private int[] _order;
             private int _playing = -1;
+            private bool _loads;
 
             private IEnumerator Start()
             {
@@ -510,6 +517,7 @@ namespace GoodTidings
                 }
                 if (!_loaded)
                 {
+                    _loads = true;
                     yield return Load();
                 }
                 if (Songs.Count == 0)
@@ -519,6 +527,16 @@ namespace GoodTidings
                 // The same seed always gives the same shuffled order.
                 System.Random rnd = new System.Random(Seed);
                 _order = Enumerable.Range(0, Songs.Count).OrderBy(_ => rnd.Next()).ToArray();
+            }
+
+            // A player that goes before its load is done (cut off, or stopped by a throw) leaves the
+            // load to the next player.
+            private void OnDestroy()
+            {
+                if (_loads && !_loaded)
+                {
+                    _loading = false;
+                }
             }
 
             private void Update()
@@ -569,6 +587,8 @@ namespace GoodTidings
             private static IEnumerator Load()
             {
                 _loading = true;
+                // Songs an earlier, cut-off load had added are loaded anew.
+                Songs.Clear();
                 Assembly asm = typeof(SkaldLook).Assembly;
                 foreach (string resource in asm.GetManifestResourceNames()
                     .Where(r => r.Contains("skald_song") && r.EndsWith(".ogg"))

@@ -559,9 +559,10 @@ static class Stock
         // false case.
         if (rare || rnd.NextDouble() < 0.25)
         {
-            if (current.Rares.Length > 0)
+            var rares = current.Rares.Where(g => Exists(g.Prefab)).ToList();
+            if (rares.Count > 0)
             {
-                stock.Add(current.Rares[rnd.Next(current.Rares.Length)]);
+                stock.Add(rares[rnd.Next(rares.Count)]);
             }
         }
 

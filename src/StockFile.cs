@@ -136,12 +136,14 @@ internal static class StockFile
         {
             _watcher = new FileSystemWatcher(Paths.ConfigPath, Path.GetFileName(FilePath))
             {
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size
+                // FileName too, so a save that writes a new file or renames one over it is seen.
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName
             };
             // Watcher events arrive off the main thread. They only set a volatile flag, and Tick
             // does the work.
             _watcher.Changed += (_, _) => _changed = true;
             _watcher.Created += (_, _) => _changed = true;
+            _watcher.Renamed += (_, _) => _changed = true;
             _watcher.EnableRaisingEvents = true;
         }
         catch (Exception e) { Plugin.Log.LogWarning("Could not watch the stock file: " + e.Message); }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using GoodTidings.Example;
 using UnityEngine;
 using Xunit;
@@ -38,6 +39,20 @@ public class SkaldTests : WorldTest
         Assert.True(Remembered.On(Host.Player));
         Assert.Contains("A death while Remembered in Song: no skills drained", Run("die", "wait 1"));
         Assert.Equal(raised, Levels);
+    }
+
+    [Fact]
+    public void HisSongsPlayAfterASkaldWentWhileTheyLoaded()
+    {
+        // The songs are loaded once a game: this one starts with none loaded yet.
+        typeof(SkaldLook).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        var first = Skald(SkaldVisitor.Playing);
+        Run("wait 0.1");
+        ZNetScene.instance.Destroy(first.gameObject);
+        Assert.DoesNotContain("The skald knows", Run("wait 1"));
+        var skald = Skald(SkaldVisitor.Playing);
+        Assert.Contains("The skald knows 3 songs", Run("wait 1"));
+        Assert.True(skald.GetComponent<AudioSource>().isPlaying);
     }
 
     [Fact]
