@@ -162,6 +162,7 @@ public class Plugin : BaseUnityPlugin
         MuninnPrefab.Unregister();
         DvergerPrefab.Unregister();
         SkaldPrefab.Unregister();
+        SaddleBag.Clear();
         Tempered.Unload();
         DvergerBand.Unload();
         Remembered.Unload();

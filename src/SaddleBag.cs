@@ -196,7 +196,8 @@ internal static class SaddleBag
 
     private static void Harvest()
     {
-        // Earlier bags keep the meshes and copies they were built with: only the entries go.
+        // Earlier bags keep the meshes and copies they were built with: only the entries go, and
+        // Clear destroys them all when the plugin unloads.
         Materials.Clear();
         Material leather = Find("SaddleLox", "testloxsaddle_m");
         Material iron = Find("iron_grate", "metalwall");
