@@ -36,7 +36,7 @@ internal sealed class BountifulSeason : Visit
         pkg.Write(Plugin.BountifulGrowSpeed.Value);
         // Sent to every peer. Each one runs the loop, but Boost only writes where that peer owns
         // the object, so each value is moved once.
-        ZRoutedRpc.instance.InvokeRoutedRPC(0, "GoodTidings_Bountiful", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(0, Net.Bountiful, pkg);
         Plugin.Log.LogInfo($"Bountiful season at {basePoint} for {Plugin.BountifulMinutes.Value} minutes at {Plugin.BountifulSpeed.Value}x");
         return true;
     }
@@ -121,7 +121,7 @@ internal sealed class BountifulSeason : Visit
                 try { Boost(t, give + first); }
                 catch (System.Exception ex) { Plugin.Debug($"Bountiful season on {t.name}: {ex.Message}"); }
             }
-            pins.Update(center, center, "", false, Radius, null, 0.58f);
+            pins.Update(center, center, "", false, Radius, null, MapPins.Good);
             yield return new WaitForSeconds(1f);
         }
         pins.Remove();

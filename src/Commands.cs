@@ -71,7 +71,7 @@ internal static class Commands
                 // Rebuilt first, so the report matches the stock file as it is now.
                 Stock.Rebuild();
                 var dug = Stock.FoundNow();
-                t.AddString($"Stock file: {StockFile.FilePath}{(Plugin.Synced.TextFromServer("Stock") ? " (the server's applies)" : "")}; " +
+                t.AddString($"Stock file: {StockFile.FilePath}{(Plugin.Synced.TextFromServer(StockFile.SyncKey) ? " (the server's applies)" : "")}; " +
                             $"{StockFile.Adds.Count} added, {StockFile.Removed.Count} removed, " +
                             $"finding other mods' items {(StockFile.FindOtherMods ? "on" : "off")}.");
                 t.AddString("Always: " + string.Join(", ", Stock.AlwaysNames()));

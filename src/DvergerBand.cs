@@ -120,7 +120,7 @@ internal static class DvergerBand
             return;
         }
         Vector3 home = zdo.GetVec3(HomeKey, any.transform.position);
-        Pins.Update(home, home, "", false, 96f, null, 0f);
+        Pins.Update(home, home, "", false, MapPins.Range, null, MapPins.Raid);
         _shown = true;
     }
 

@@ -16,7 +16,7 @@ internal sealed class DvergerVisit : Visit
             Plugin.Debug("A wounded Dvergr is already here");
             return false;
         }
-        var prefab = ZNetScene.instance.GetPrefab("goodtidings_dverger");
+        var prefab = ZNetScene.instance.GetPrefab(DvergerPrefab.Name);
         // It kneels 10 to 18 m from the base and walks in from 35 to 45 m away. Without both
         // spots, nothing is spawned.
         if (prefab == null || !FindGround(basePoint, 10f, 18f, out var kneel) ||
@@ -28,8 +28,8 @@ internal sealed class DvergerVisit : Visit
         var dever = Object.Instantiate(prefab, from, facing.sqrMagnitude > 0.01f ? Quaternion.LookRotation(facing) : Quaternion.identity);
         var zdo = dever.GetComponent<ZNetView>().GetZDO();
         // The leaving time is stored on the ZDO in network-time ticks.
-        zdo.Set("GoodTidings.LeaveAt", ZNet.instance.GetTime().Ticks + System.TimeSpan.FromMinutes(Plugin.DvergerMinutes.Value).Ticks);
-        zdo.Set("GoodTidings.KneelAt", kneel);
+        zdo.Set(DvergerAI.LeaveAtKey, ZNet.instance.GetTime().Ticks + System.TimeSpan.FromMinutes(Plugin.DvergerMinutes.Value).Ticks);
+        zdo.Set(DvergerAI.KneelAtKey, kneel);
         dever.GetComponent<DvergerAI>().SetHome(basePoint);
         Net.MessageAll(MessageHud.MessageType.Center, "$goodtidings_dverger_arrives");
         Plugin.Log.LogInfo($"A wounded Dvergr staggers in from {from} to {kneel}, by the base at {basePoint}");

@@ -88,16 +88,16 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         _motion.Stop();
     }
 
-    private int Stage => _nview.GetZDO()?.GetInt("GoodTidings.Stage", 0) ?? 0;
+    private int Stage => _nview.GetZDO()?.GetInt(DvergerAI.StageKey, DvergerAI.Arriving) ?? 0;
 
     private void Update()
     {
         ZDO zdo = _nview.GetZDO();
         if (zdo == null) return;
-        int stage = zdo.GetInt("GoodTidings.Stage", 0);
+        int stage = zdo.GetInt(DvergerAI.StageKey, DvergerAI.Arriving);
 
         // Only the owner holds him still; on other clients he keeps normal physics.
-        bool still = _nview.IsOwner() && (stage == 3 || stage == 4);
+        bool still = _nview.IsOwner() && (stage == DvergerAI.Resting || stage == DvergerAI.Healing);
         if (still) Still.Add(_character); else Still.Remove(_character);
 
         // Held in place, and out of the way, while he sits.
@@ -113,11 +113,11 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
 
         // Everything below is only for show.
         if (!_draws) return;
-        _pins.Update(zdo.GetVec3("GoodTidings.Home", transform.position), transform.position, "", true, 96f, MapPins.Mystery(), 0.14f);
+        _pins.Update(zdo.GetVec3(DvergerAI.HomeKey, transform.position), transform.position, "", true, MapPins.Range, MapPins.Mystery(), MapPins.Neutral);
         // Animate, Say and Sounds compare against _stage and _meals from the last frame. These
         // must be updated only after those calls, or no change is ever seen.
         Animate(stage, zdo);
-        int meals = zdo.GetInt("GoodTidings.Meals", 0);
+        int meals = zdo.GetInt(DvergerAI.MealsKey, 0);
         // Speaks only on a change since the last frame, never on the first frame after he loads.
         if (_stage >= 0 && (stage != _stage || meals != _meals)) Say(stage, meals, zdo);
         _stage = stage;
@@ -130,27 +130,27 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         if (_animator == null) return;
         switch (stage)
         {
-            case 0:
-            case 8:
+            case DvergerAI.Arriving:
+            case DvergerAI.Neglected:
                 // Limping in, or off again.
                 _motion.Walk(_animator, "Encumbered walk", "Encumbered idle", 1f);
                 break;
-            case 1:
+            case DvergerAI.Slumped:
                 // Kneeling down, the start played only when he was seen arriving.
-                _motion.Then(_animator, "Kneel Start", "Kneel Loop", _stage == 0);
+                _motion.Then(_animator, "Kneel Start", "Kneel Loop", _stage == DvergerAI.Arriving);
                 break;
-            case 2:
-            case 5:
-            case 7:
+            case DvergerAI.Walking:
+            case DvergerAI.Tempering:
+            case DvergerAI.Thankful:
                 _motion.Walk(_animator, "Walk New", "IdleTweaked", 1.6f);
                 break;
-            case 6:
+            case DvergerAI.Crafting:
                 _motion.Hold(_animator, "Workbench");
                 break;
             default:
                 // Stages 3 and 4 sit in the pose stored in the ZDO, or "Sitting idle" when none is
                 // stored.
-                _motion.Hold(_animator, zdo.GetString("GoodTidings.Pose", "Sitting idle"));
+                _motion.Hold(_animator, zdo.GetString(DvergerAI.PoseKey, DvergerAI.GroundPose));
                 break;
         }
         _motion.Update(transform.position, Time.deltaTime);
@@ -165,21 +165,21 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         {
             switch (stage)
             {
-                case 2:
+                case DvergerAI.Walking:
                     // Coming back to 2 from 3 picks the fire-found line. Otherwise the line
                     // depends on whether there is a fire.
-                    key = Lines.Pick(_stage == 3
+                    key = Lines.Pick(_stage == DvergerAI.Resting
                         ? "goodtidings_dverger_firefound"
-                        : zdo.GetBool("GoodTidings.NoFire") ? "goodtidings_dverger_nofire" : "goodtidings_dverger_helped");
+                        : zdo.GetBool(DvergerAI.NoFireKey) ? "goodtidings_dverger_nofire" : "goodtidings_dverger_helped");
                     break;
-                case 3: key = Lines.Pick(zdo.GetBool("GoodTidings.NoFire") ? "goodtidings_dverger_cold" : "goodtidings_dverger_rest"); break;
-                case 4: key = Lines.Pick("goodtidings_dverger_full"); break;
-                case 5: key = Lines.Pick("goodtidings_dverger_thanks"); break;
-                case 7: key = Lines.Pick("goodtidings_dverger_done"); break;
-                case 8: key = Lines.Pick("goodtidings_dverger_neglected"); break;
+                case DvergerAI.Resting: key = Lines.Pick(zdo.GetBool(DvergerAI.NoFireKey) ? "goodtidings_dverger_cold" : "goodtidings_dverger_rest"); break;
+                case DvergerAI.Healing: key = Lines.Pick("goodtidings_dverger_full"); break;
+                case DvergerAI.Tempering: key = Lines.Pick("goodtidings_dverger_thanks"); break;
+                case DvergerAI.Thankful: key = Lines.Pick("goodtidings_dverger_done"); break;
+                case DvergerAI.Neglected: key = Lines.Pick("goodtidings_dverger_neglected"); break;
             }
         }
-        else if (meals > _meals && stage == 3)
+        else if (meals > _meals && stage == DvergerAI.Resting)
             key = Lines.Pick("goodtidings_dverger_fed");
 
         Sounds(stage, meals);
@@ -188,7 +188,7 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
             Chat.instance.SetNpcText(gameObject, Vector3.up * 2.2f, 20f, 6f, "", Localization.instance.Localize(key), false);
 
         // The parting message goes only to the local player, and only within 80 metres.
-        if (stage != _stage && stage == 8 && Player.m_localPlayer
+        if (stage != _stage && stage == DvergerAI.Neglected && Player.m_localPlayer
             && Vector3.Distance(Player.m_localPlayer.transform.position, transform.position) < 80f)
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$goodtidings_dverger_left");
     }
@@ -208,10 +208,10 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         }
         if (meals > _meals)
             _eat.Create(transform.position + Vector3.up * 1.2f, transform.rotation, transform, 1f);
-        if (stage != _stage && stage == 6)
+        if (stage != _stage && stage == DvergerAI.Crafting)
             _craft.Create(transform.position + Vector3.up, transform.rotation, transform, 1f);
         // Played on leaving stage 6. It is not parented to him, so it stays where the work ended.
-        if (stage != _stage && _stage == 6)
+        if (stage != _stage && _stage == DvergerAI.Crafting)
             _craftDone.Create(transform.position + Vector3.up, transform.rotation, null, 1f);
     }
 
@@ -223,12 +223,12 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         if (zdo == null) return Localization.instance.Localize(name);
         switch (Stage)
         {
-            case 1:
+            case DvergerAI.Slumped:
                 return Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $goodtidings_dverger_help");
-            case 3:
-                if (zdo.GetBool("GoodTidings.NoFire")) return Localization.instance.Localize(name + "\n$goodtidings_dverger_needfire");
+            case DvergerAI.Resting:
+                if (zdo.GetBool(DvergerAI.NoFireKey)) return Localization.instance.Localize(name + "\n$goodtidings_dverger_needfire");
                 string meals = Localization.instance.Localize("$goodtidings_dverger_meals",
-                    zdo.GetInt("GoodTidings.Meals", 0).ToString(), Plugin.DvergerMeals.Value.ToString());
+                    zdo.GetInt(DvergerAI.MealsKey, 0).ToString(), Plugin.DvergerMeals.Value.ToString());
                 return Localization.instance.Localize(name) + " (" + meals + ")\n"
                     + Localization.instance.Localize("$goodtidings_dverger_feed");
             default:
@@ -243,11 +243,11 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         if (hold || user != Player.m_localPlayer) return false;
         switch (Stage)
         {
-            case 1:
+            case DvergerAI.Slumped:
                 _nview.InvokeRPC("GoodTidings_Help");
                 return true;
-            case 3:
-                user.Message(MessageHud.MessageType.Center, _nview.GetZDO().GetBool("GoodTidings.NoFire")
+            case DvergerAI.Resting:
+                user.Message(MessageHud.MessageType.Center, _nview.GetZDO().GetBool(DvergerAI.NoFireKey)
                     ? "$goodtidings_dverger_needfire" : "$goodtidings_dverger_hungry");
                 return true;
             default:
@@ -260,12 +260,12 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
     {
         if (user != Player.m_localPlayer || item == null) return false;
         ZDO zdo = _nview.GetZDO();
-        if (zdo == null || Stage != 3) return false;
-        int have = zdo.GetInt("GoodTidings.Meals", 0);
+        if (zdo == null || Stage != DvergerAI.Resting) return false;
+        int have = zdo.GetInt(DvergerAI.MealsKey, 0);
         // Returning false when he is full leaves the item with the player.
         if (have >= Plugin.DvergerMeals.Value) return false;
         // With no fire the use is taken but the item is not.
-        if (zdo.GetBool("GoodTidings.NoFire"))
+        if (zdo.GetBool(DvergerAI.NoFireKey))
         {
             user.Message(MessageHud.MessageType.Center, "$goodtidings_dverger_needfire");
             return true;

@@ -19,18 +19,18 @@ sealed class MuninnVisit : Visit
     {
         // Only one raven may be present at a time.
         if (MuninnVisitor.Count > 0) return false;
-        GameObject prefab = ZNetScene.instance.GetPrefab("goodtidings_muninn");
+        GameObject prefab = ZNetScene.instance.GetPrefab(MuninnPrefab.Name);
         if (prefab == null || !FindLanding(basePoint, out Vector3 at)) return false;
 
         GameObject muninn = Object.Instantiate(prefab, at, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
         ZDO zdo = muninn.GetComponent<ZNetView>().GetZDO();
         // The leave time is stored in network-time ticks of 100 ns on the ZDO. For example, 10
         // minutes adds 6,000,000,000 ticks.
-        zdo.Set("GoodTidings.LeaveAt", ZNet.instance.GetTime().Ticks + System.TimeSpan.FromMinutes(Plugin.MuninnMinutes.Value).Ticks);
-        zdo.Set("GoodTidings.Home", basePoint);
+        zdo.Set(MuninnVisitor.LeaveAtKey, ZNet.instance.GetTime().Ticks + System.TimeSpan.FromMinutes(Plugin.MuninnMinutes.Value).Ticks);
+        zdo.Set(MuninnVisitor.HomeKey, basePoint);
         // The chance is a percentage. -1 means no riddle, which is also what PickUnasked returns
         // without a world.
-        zdo.Set("GoodTidings.Lore", Random.value * 100f < Plugin.MuninnLoreChance.Value ? Lore.PickUnasked() : -1);
+        zdo.Set(MuninnVisitor.LoreKey, Random.value * 100f < Plugin.MuninnLoreChance.Value ? Lore.PickUnasked() : -1);
         Net.MessageAll(MessageHud.MessageType.Center, "$goodtidings_muninn_arrives");
         Plugin.Log.LogInfo($"Muninn lands at {at}, by the base at {basePoint}");
         return true;

@@ -167,7 +167,7 @@ internal sealed class MuninnVisitor : MonoBehaviour, Hoverable, Interactable
 
             // a pin where he landed until he's gone
             _pins.Update(zdo.GetVec3(HomeKey, transform.position), transform.position,
-                "", true, 96f, MapPins.Mystery(), 0.14f);
+                "", true, MapPins.Range, MapPins.Mystery(), MapPins.Neutral);
 
             // Sets the fly-away trigger once and stamps the time for the 4 s wait below.
             if (leaving && _leftAt < 0f)

@@ -24,9 +24,9 @@ internal static class Net
         try
         {
             ZRoutedRpc.instance.Register<ZPackage>(Bountiful, BountifulSeason.OnRpc);
-            ZRoutedRpc.instance.Register<Vector3>("GoodTidings_Temper", Tempered.OnTemper);
-            ZRoutedRpc.instance.Register<ZPackage>("GoodTidings_RavenAsk", RavenSaw.OnAsk);
-            ZRoutedRpc.instance.Register<ZPackage>("GoodTidings_RavenSaw", RavenSaw.OnTell);
+            ZRoutedRpc.instance.Register<Vector3>(Tempered.Rpc, Tempered.OnTemper);
+            ZRoutedRpc.instance.Register<ZPackage>(RavenSaw.AskRpc, RavenSaw.OnAsk);
+            ZRoutedRpc.instance.Register<ZPackage>(RavenSaw.TellRpc, RavenSaw.OnTell);
         }
         catch (System.Exception e) { Plugin.Log.LogWarning($"Couldn't set up networking ({e.Message})."); }
     }
@@ -35,7 +35,7 @@ internal static class Net
     /// Must list every name Register adds, or Unregister leaves it behind.
     /// </summary>
     private static readonly string[] All =
-        [Bountiful, "GoodTidings_Temper", "GoodTidings_RavenAsk", "GoodTidings_RavenSaw"];
+        [Bountiful, Tempered.Rpc, RavenSaw.AskRpc, RavenSaw.TellRpc];
 
     internal static void Unregister()
     {

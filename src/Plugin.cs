@@ -118,7 +118,7 @@ public class Plugin : BaseUnityPlugin
 
         // The stock file is a synced option: a server's own file decides what everyone
         // is given; offline, the file in your game folder is yours.
-        Synced.AddText("Stock", StockFile.OwnText, StockFile.Use);
+        Synced.AddText(StockFile.SyncKey, StockFile.OwnText, StockFile.Use);
         StockFile.Watch();
 
         Config.SaveOnConfigSet = true;

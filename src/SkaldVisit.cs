@@ -25,7 +25,7 @@ namespace GoodTidings
                 return false;
             }
 
-            var prefab = ZNetScene.instance.GetPrefab("goodtidings_skald");
+            var prefab = ZNetScene.instance.GetPrefab(SkaldPrefab.Name);
             // FindSpot is not called when the prefab is missing, and `at` is only used after it
             // succeeded.
             if (prefab == null || !FindSpot(basePoint, out var at, out var comfort))
@@ -47,10 +47,10 @@ namespace GoodTidings
             var zdo = go.GetComponent<ZNetView>().GetZDO();
             // Arrival and first stage share one tick value, so the first stage starts on arrival.
             var now = ZNet.instance.GetTime().Ticks;
-            zdo.Set("GoodTidings.Arrived", now);
-            zdo.Set("GoodTidings.StageAt", now);
-            zdo.Set("GoodTidings.Spot", at);
-            zdo.Set("GoodTidings.Home", basePoint);
+            zdo.Set(SkaldVisitor.ArrivedKey, now);
+            zdo.Set(SkaldVisitor.StageAtKey, now);
+            zdo.Set(SkaldVisitor.SpotKey, at);
+            zdo.Set(SkaldVisitor.HomeKey, basePoint);
         }
 
         // Every other metre within 20m of the base: a level, dry spot to stand on, and headroom over it.

@@ -90,7 +90,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
     /// <summary>
     /// Rising when there is no ZDO.
     /// </summary>
-    private int Stage => _nview?.GetZDO()?.GetInt(StageKey) ?? 0;
+    private int Stage => _nview?.GetZDO()?.GetInt(StageKey) ?? Rising;
 
     // --- the world side ------------------------------------------------------
 
@@ -255,7 +255,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
 
         if (_body)
         {
-            _pins.Update(zdo.GetVec3(HomeKey, transform.position), transform.position, "", true, 96f, MapPins.Mystery(), 0.58f);
+            _pins.Update(zdo.GetVec3(HomeKey, transform.position), transform.position, "", true, MapPins.Range, MapPins.Mystery(), MapPins.Good);
             // A client seeing him for the first time (_shown still -1) plays the entry effects
             // only if the stage began under 1.5 s ago, so a player arriving mid-visit sees him as
             // he is without a greeting or a rise. After the first show every change counts as

@@ -445,16 +445,16 @@ static class Stock
             // loop ends early when the pool runs out.
             var candidates = pool.Where(p => !taken.Contains(p.Good.Prefab) && Exists(p.Good.Prefab)).ToList();
             if (candidates.Count == 0) break;
-            Put(Weighted(rnd, candidates), 3);
+            Put(Weighted(rnd, candidates), MaxBuys);
         }
 
         var newest = current.Goods.Concat(current.Meads)
             .Where(g => !taken.Contains(g.Prefab) && Exists(g.Prefab)).ToList();
         // This may add nothing when every good and mead of the newest land is already taken.
-        if (newest.Count > 0) Put(newest[rnd.Next(newest.Count)], 3);
+        if (newest.Count > 0) Put(newest[rnd.Next(newest.Count)], MaxBuys);
 
         var rares = current.Rares.Where(g => Exists(g.Prefab)).ToList();
-        if (rares.Count > 0) Put(rares[rnd.Next(rares.Count)], 1);
+        if (rares.Count > 0) Put(rares[rnd.Next(rares.Count)], MaxRareBuys);
         return lines;
     }
 
@@ -525,7 +525,7 @@ static class Stock
             items.Add(new Trader.TradeItem
             {
                 m_prefab = drop, m_stack = stack,
-                m_price = discounted ? UnityEngine.Mathf.Max(1, UnityEngine.Mathf.RoundToInt(price * 0.7f)) : price,
+                m_price = discounted ? UnityEngine.Mathf.Max(1, UnityEngine.Mathf.RoundToInt(price * (1f - Discount))) : price,
                 m_requiredGlobalKey = "", m_name = "", m_buyKey = "", m_incrementKey = "",
                 m_buyPlayerEffects = new EffectList(),
                 m_tooltip = extra.Length > 0 ? drop.m_itemData.GetTooltip(stack) + extra : "",

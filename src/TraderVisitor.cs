@@ -114,7 +114,7 @@ namespace GoodTidings
         private Collider? _headShape;
 
         private const float GreetRange = 6f;
-        private const float ByeRange = 9f;
+        internal const float ByeRange = 9f;
 
         internal static int Count => All.Count;
         /// <summary>
@@ -143,7 +143,7 @@ namespace GoodTidings
                 var visual = transform.Find("Visual");
                 if (visual) TraderLook.Tint(visual.gameObject, TraderLook.Golden);
                 // Read from the ZDO, so every client dresses him the same way.
-                var hooded = _nview.GetZDO().GetBool("GoodTidings.Hooded", false);
+                var hooded = _nview.GetZDO().GetBool(TraderAI.HoodedKey, false);
                 _rider = TraderLook.Mount(transform, hooded, _made, transform);
                 if (_rider)
                 {
@@ -181,7 +181,7 @@ namespace GoodTidings
         {
             // Home comes from the ZDO and falls back to where he stands now.
             if (_rider && _nview.GetZDO() != null)
-                _pins.Update(_nview.GetZDO().GetVec3("GoodTidings.Home", transform.position), transform.position, Localization.instance.Localize("$goodtidings_dagny"), true, 96f, null, 0.58f);
+                _pins.Update(_nview.GetZDO().GetVec3(TraderAI.HomeKey, transform.position), transform.position, Localization.instance.Localize("$goodtidings_dagny"), true, MapPins.Range, null, MapPins.Good);
             Greeting();
             if (_shop == null || !StoreGuiShowing(_shop)) return;
             RefreshStock(false);
@@ -196,7 +196,7 @@ namespace GoodTidings
         {
             // Only the owner writes the ZDO.
             if (!_nview.IsOwner()) return;
-            _nview.GetZDO().Set("GoodTidings.TradeUntil", ZNet.instance.GetTime().Ticks + TimeSpan.FromSeconds(5).Ticks);
+            _nview.GetZDO().Set(TraderAI.TradeUntilKey, ZNet.instance.GetTime().Ticks + TimeSpan.FromSeconds(5).Ticks);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace GoodTidings
                 return true;
             }
             if (_shop == null) return false;
-            if (_nview.GetZDO()?.GetBool("GoodTidings.Leaving", false) == true)
+            if (_nview.GetZDO()?.GetBool(TraderAI.LeavingKey, false) == true)
             {
                 ((Character)user).Message(MessageHud.MessageType.Center, "$goodtidings_trader_closed");
                 return true;
@@ -280,7 +280,7 @@ namespace GoodTidings
             // Only the owner records sales, and empty names are ignored.
             if (!_nview.IsOwner() || string.IsNullOrEmpty(prefab)) return;
             var z = _nview.GetZDO();
-            z.Set("GoodTidings.Sold", Stock.AddSold(z.GetString("GoodTidings.Sold", ""), prefab));
+            z.Set(TraderAI.SoldKey, Stock.AddSold(z.GetString(TraderAI.SoldKey, ""), prefab));
         }
 
         private string _pendingSold = "";
@@ -293,7 +293,7 @@ namespace GoodTidings
         {
             var z = _nview.GetZDO();
             if (_shop == null || z == null) return;
-            var sold = z.GetString("GoodTidings.Sold", "");
+            var sold = z.GetString(TraderAI.SoldKey, "");
             if (_pendingSold.Length > 0)
             {
                 foreach (var pair in _pendingSold.Split(','))
@@ -310,10 +310,10 @@ namespace GoodTidings
             }
             // When seed, discounts and sold are all unchanged, the rebuild is skipped unless
             // forced.
-            var signature = z.GetInt("GoodTidings.Seed", 0) + "|" + z.GetString("GoodTidings.Discounts", "") + "|" + sold;
+            var signature = z.GetInt(TraderAI.SeedKey, 0) + "|" + z.GetString(TraderAI.DiscountsKey, "") + "|" + sold;
             if (!force && signature == _stockSig) return;
             _stockSig = signature;
-            _shop.m_items = Stock.Items(z.GetInt("GoodTidings.Seed", 0), z.GetString("GoodTidings.Discounts", ""), sold);
+            _shop.m_items = Stock.Items(z.GetInt(TraderAI.SeedKey, 0), z.GetString(TraderAI.DiscountsKey, ""), sold);
             // Without FillList, the items change but an open list is not redrawn.
             if (StoreGuiShowing(_shop) && FillList != null) FillList.Invoke(StoreGui.instance, null); // refresh the open store
         }
@@ -338,7 +338,7 @@ namespace GoodTidings
         private void Greeting()
         {
             Player p = Player.m_localPlayer;
-            if (p == null || _rider == null || _nview.GetZDO() == null || _nview.GetZDO().GetBool("GoodTidings.Leaving", false))
+            if (p == null || _rider == null || _nview.GetZDO() == null || _nview.GetZDO().GetBool(TraderAI.LeavingKey, false))
             {
                 if (_anim) _anim.LookTarget = null;
                 return;
@@ -425,7 +425,7 @@ namespace GoodTidings
             // The game's own distance is saved once, on the first Show, before any change.
             if (_gameDistance < 0f) _gameDistance = __instance.m_hideDistance;
             // 9m matches the goodbye range.
-            __instance.m_hideDistance = TraderVisitor.Of(trader) ? 9f : _gameDistance;
+            __instance.m_hideDistance = TraderVisitor.Of(trader) ? TraderVisitor.ByeRange : _gameDistance;
         }
     }
 }

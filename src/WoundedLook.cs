@@ -21,5 +21,5 @@ internal static class WoundedLook
     }
 
     internal static void Dress(GameObject body, float value = Brightness) =>
-        DvergerLook.Outfit(body, "DvergerSuitArbalest_Ashlands", DvergerLook.Keep.NoHead, 1f, Tint(value));
+        DvergerLook.Outfit(body, TraderLook.Ashlands, DvergerLook.Keep.NoHead, 1f, Tint(value));
 }
