@@ -220,7 +220,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
     // Words in his own little dialogue bubble above his head, with the voice under it.
     private void Say(string moment, string voice)
     {
-        if (Chat.instance && _body) Chat.instance.SetNpcText(gameObject, Vector3.up * 2.3f, WanderTime, 5f, "", Localization.instance.Localize(Lines.Pick(moment)), false);
+        if (Chat.instance && _body) Chat.instance.SetNpcText(gameObject, Vector3.up * 2.3f, 20f, 5f, "", Localization.instance.Localize(Lines.Pick(moment)), false);
         LocalFx.Spawn(voice, transform.position + Vector3.up * 1.6f, transform.rotation, transform);
     }
 
@@ -269,7 +269,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
             {
                 // Bowing fades over 2.5 s; for example, 1 s in gives 1 - 1/2.5 = 0.6 of the
                 // volume. Sinking is silenced outright below, whatever the fade.
-                var fade = stage >= Bowing ? Mathf.Max(0f, 1f - (Time.time - _shownAt) / (stage == Bowing ? 2.5f : 3.5f)) : 1f;
+                var fade = stage >= Bowing ? Mathf.Max(0f, 1f - (Time.time - _shownAt) / (stage == Bowing ? 2.5f : SinkTime)) : 1f;
                 _song.volume = stage >= Bowing ? SkaldLook.Volume * (stage == Bowing ? fade : 0f) : SkaldLook.Volume;
 
                 // A new clip after the first: he says a word between songs.
@@ -381,7 +381,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
             // Rejected: a rise or drop of more than 0.6 m from the spot, a ground normal with y
             // under 0.8 (a slope of about 37 degrees), or anything within a 0.35 m capsule from
             // 0.5 to 1.7 m up.
-            if (Mathf.Abs(at.y - spot.y) > 0.6f || below.normal.y < Blending
+            if (Mathf.Abs(at.y - spot.y) > 0.6f || below.normal.y < 0.8f
                 || Physics.CheckCapsule(at + Vector3.up * 0.5f, at + Vector3.up * 1.7f, 0.35f, _solid, QueryTriggerInteraction.Ignore))
                 continue;
             if (!Clear(transform.position, at) || !Clear(at, spot)) continue; // not through walls
@@ -437,7 +437,7 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
         var at = transform.position + step;
         // He keeps his height where no ground is found from 1.2 m above to 1.8 m below.
         if (Physics.Raycast(at + Vector3.up * 1.2f, Vector3.down, out var ground, 3f,
-                (_solid == 0 ? 0 : _solid) | LayerMask.GetMask("terrain"),
+                _solid | LayerMask.GetMask("terrain"),
                 QueryTriggerInteraction.Ignore))
             at.y = ground.point.y;
         transform.position = at;
