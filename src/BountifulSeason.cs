@@ -202,9 +202,9 @@ internal sealed class BountifulSeason : Visit
             var main = ps.main;
             main.simulationSpeed = ParticleSpeed;
             main.loop = true;
-            main.startColor = Blue(main.startColor);
+            main.startColor = WispColour(main.startColor);
             var col = ps.colorOverLifetime;
-            if (col.enabled) col.color = Blue(col.color);
+            if (col.enabled) col.color = WispColour(col.color);
         }
         foreach (var l in g.GetComponentsInChildren<Light>()) l.color = Wisp;
         // Silent
@@ -215,29 +215,29 @@ internal sealed class BountifulSeason : Visit
     }
 
     /// The effect's colours turned to the wisp's, keeping their brightness
-    private static ParticleSystem.MinMaxGradient Blue(ParticleSystem.MinMaxGradient g)
+    private static ParticleSystem.MinMaxGradient WispColour(ParticleSystem.MinMaxGradient g)
     {
         switch (g.mode)
         {
-            case ParticleSystemGradientMode.Color: return new ParticleSystem.MinMaxGradient(Blue(g.color));
-            case ParticleSystemGradientMode.TwoColors: return new ParticleSystem.MinMaxGradient(Blue(g.colorMin), Blue(g.colorMax));
-            case ParticleSystemGradientMode.Gradient: return new ParticleSystem.MinMaxGradient(Blue(g.gradient));
-            case ParticleSystemGradientMode.TwoGradients: return new ParticleSystem.MinMaxGradient(Blue(g.gradientMin), Blue(g.gradientMax));
+            case ParticleSystemGradientMode.Color: return new ParticleSystem.MinMaxGradient(WispColour(g.color));
+            case ParticleSystemGradientMode.TwoColors: return new ParticleSystem.MinMaxGradient(WispColour(g.colorMin), WispColour(g.colorMax));
+            case ParticleSystemGradientMode.Gradient: return new ParticleSystem.MinMaxGradient(WispColour(g.gradient));
+            case ParticleSystemGradientMode.TwoGradients: return new ParticleSystem.MinMaxGradient(WispColour(g.gradientMin), WispColour(g.gradientMax));
             default: return g;
         }
     }
 
-    private static Gradient Blue(Gradient g)
+    private static Gradient WispColour(Gradient g)
     {
         if (g == null) return null;
-        var keys = g.colorKeys.Select(k => new GradientColorKey(Blue(k.color), k.time)).ToArray();
+        var keys = g.colorKeys.Select(k => new GradientColorKey(WispColour(k.color), k.time)).ToArray();
         var n = new Gradient();
         // Alpha keys are kept as they are.
         n.SetKeys(keys, g.alphaKeys);
         return n;
     }
 
-    private static Color Blue(Color c)
+    private static Color WispColour(Color c)
     {
         // The brightest channel sets the level. For example, (0.2, 0.8, 0.4) gives 0.8, which
         // becomes (0.36, 0.8, 0.40), with alpha kept.

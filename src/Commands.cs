@@ -124,7 +124,7 @@ internal static class Cuts
                 for (var x = 0; x < width; x++)
                 {
                     var at = new Vector2Int(x, y);
-                    var icon = pixels[y * width + x];
+                    var pixel = pixels[y * width + x];
                     // Cut is checked before Keep, so a pixel in both is still cut.
                     if (tint.Cut.Exists(r => r.Contains(at)))
                     {
@@ -132,14 +132,14 @@ internal static class Cuts
                         continue;
                     }
                     if (tint.Keep.Exists(r => r.Contains(at))) continue;
-                    Color.RGBToHSV(icon, out _, out var sat, out var bright);
+                    Color.RGBToHSV(pixel, out _, out var sat, out var bright);
                     // Black keeps 30% of the brightness. Grey scales it by Value. Otherwise the
                     // hue is replaced and saturation is raised to at least the tint's.
                     var rgb = tint.Black.Exists(r => r.Contains(at)) ? Color.HSVToRGB(0f, 0f, bright * 0.3f)
                             : tint.Grey ? Color.HSVToRGB(0f, 0f, Mathf.Clamp01(bright * tint.Value))
                             : Color.HSVToRGB(tint.Hue, Mathf.Max(sat, tint.Saturation), Mathf.Clamp01(bright * tint.Value));
                     pixels[y * width + x] = new Color32((byte)(rgb.r * 255), (byte)(rgb.g * 255), (byte)(rgb.b * 255),
-                        icon.a);
+                        pixel.a);
                 }
         if (Grid > 0)
             for (var y = 0; y < height; y++)

@@ -328,8 +328,8 @@ internal sealed class DvergerAI : BaseAI
             }
             // True when he stands behind the door's forward side. It is passed to the door so that
             // it swings away from him.
-            bool many = Vector3.Dot(door.transform.forward, (transform.position - door.transform.position).normalized) < 0f;
-            nview.InvokeRPC("UseDoor", many);
+            bool behind = Vector3.Dot(door.transform.forward, (transform.position - door.transform.position).normalized) < 0f;
+            nview.InvokeRPC("UseDoor", behind);
             Plugin.Debug($"The wounded Dvergr opens {door.name}");
         }
     }

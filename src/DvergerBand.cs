@@ -191,10 +191,10 @@ internal static class DvergerBand
             Character c = Of(__instance);
             // Returns early for most monsters, which are not in the band.
             if (Band.Count == 0 || !Is(c, out _)) return true;
-            ZNetView zdo = c.GetComponent<ZNetView>();
+            ZNetView nview = c.GetComponent<ZNetView>();
             // Only the owner removes them. Kin with no deadline get long.MaxValue and never
             // expire.
-            if (!zdo.IsOwner() || ZNet.instance.GetTime().Ticks < zdo.GetZDO().GetLong(UntilKey, long.MaxValue)) return true;
+            if (!nview.IsOwner() || ZNet.instance.GetTime().Ticks < nview.GetZDO().GetLong(UntilKey, long.MaxValue)) return true;
             Plugin.Log.LogInfo("One of the Dvergr's kin gives up and goes");
             ZNetScene.instance.Destroy(c.gameObject);
             // The destroyed kin skips its own AI update.

@@ -81,8 +81,8 @@ internal static class DvergerPrefab
     {
         GameObject Item(string name) => scene.GetPrefab(name);
 
-        GameObject mage = scene.GetPrefab("Dverger");
-        if (mage == null)
+        GameObject source = scene.GetPrefab("Dverger");
+        if (source == null)
         {
             Plugin.Log.LogError("No Dverger prefab: the" +
                 " wounded Dvergr can't be made");
@@ -94,12 +94,12 @@ internal static class DvergerPrefab
         _holder.SetActive(false);
         Object.DontDestroyOnLoad(_holder);
 
-        GameObject holder = Object.Instantiate(mage, _holder.transform, false);
-        holder.name = Name;
+        GameObject prefab = Object.Instantiate(source, _holder.transform, false);
+        prefab.name = Name;
 
         // The public settings of the original AI are copied onto the new one before it is removed.
-        MonsterAI ai = holder.GetComponent<MonsterAI>();
-        DvergerAI dverger = holder.AddComponent<DvergerAI>();
+        MonsterAI ai = prefab.GetComponent<MonsterAI>();
+        DvergerAI dverger = prefab.AddComponent<DvergerAI>();
         // Every public instance field reachable through BaseAI is copied. This must happen before
         // the MonsterAI is destroyed below.
         foreach (FieldInfo field in typeof(BaseAI).GetFields(BindingFlags.Public | BindingFlags.Instance))
@@ -117,13 +117,13 @@ internal static class DvergerPrefab
         // No loot and no talk.
         foreach (System.Type t in new[] { typeof(CharacterDrop), typeof(NpcTalk) })
         {
-            Component c = holder.GetComponent(t);
+            Component c = prefab.GetComponent(t);
             if (c != null)
             {
                 Object.DestroyImmediate(c);
             }
         }
-        Humanoid humanoid = holder.GetComponent<Humanoid>();
+        Humanoid humanoid = prefab.GetComponent<Humanoid>();
         humanoid.m_name = "$goodtidings_dverger";
         humanoid.m_defaultItems = new GameObject[0];
         humanoid.m_randomWeapon = new GameObject[0];
@@ -133,8 +133,8 @@ internal static class DvergerPrefab
         humanoid.m_walkSpeed = 1.1f;
         humanoid.m_speed = 1.1f;
         humanoid.m_runSpeed = 1.4f;
-        holder.AddComponent<DvergerVisitor>();
+        prefab.AddComponent<DvergerVisitor>();
 
-        _prefab = holder;
+        _prefab = prefab;
     }
 }

@@ -25,12 +25,12 @@ internal sealed class DvergerVisit : Visit
         var facing = kneel - from;
         // Flattened, so it faces along the ground without tilting.
         facing.y = 0;
-        var dever = Object.Instantiate(prefab, from, facing.sqrMagnitude > 0.01f ? Quaternion.LookRotation(facing) : Quaternion.identity);
-        var zdo = dever.GetComponent<ZNetView>().GetZDO();
+        var dverger = Object.Instantiate(prefab, from, facing.sqrMagnitude > 0.01f ? Quaternion.LookRotation(facing) : Quaternion.identity);
+        var zdo = dverger.GetComponent<ZNetView>().GetZDO();
         // The leaving time is stored on the ZDO in network-time ticks.
         zdo.Set(DvergerAI.LeaveAtKey, ZNet.instance.GetTime().Ticks + System.TimeSpan.FromMinutes(Plugin.DvergerMinutes.Value).Ticks);
         zdo.Set(DvergerAI.KneelAtKey, kneel);
-        dever.GetComponent<DvergerAI>().SetHome(basePoint);
+        dverger.GetComponent<DvergerAI>().SetHome(basePoint);
         Net.MessageAll(MessageHud.MessageType.Center, "$goodtidings_dverger_arrives");
         Plugin.Log.LogInfo($"A wounded Dvergr staggers in from {from} to {kneel}, by the base at {basePoint}");
         return true;

@@ -69,11 +69,11 @@ static class Lore
     internal static Riddle Riddle(int n, System.Random rnd)
     {
         // "_a" always holds the true answer; "_b" and "_c" are the wrong ones.
-        string kp(string k) => Localization.instance.Localize("$goodtidings_lore" + n + "_" + k);
-        string real = kp("a");
+        string Localized(string k) => Localization.instance.Localize("$goodtidings_lore" + n + "_" + k);
+        string real = Localized("a");
         // Sorting on random numbers from the caller's rnd shuffles the answers, so the same seed
         // gives the same order.
-        List<string> order = new List<string> { real, kp("b"), kp("c") }.OrderBy(_ => rnd.Next()).ToList();
-        return new Riddle { Text = kp("q"), Answers = order.ToArray(), Correct = order.IndexOf(real), IsLore = true };
+        List<string> order = new List<string> { real, Localized("b"), Localized("c") }.OrderBy(_ => rnd.Next()).ToList();
+        return new Riddle { Text = Localized("q"), Answers = order.ToArray(), Correct = order.IndexOf(real), IsLore = true };
     }
 }

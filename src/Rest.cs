@@ -56,13 +56,13 @@ internal static class Rest
             place = new Place { Spot = from, Approach = from, Rotation = facing, Pose = DvergerAI.GroundPose, What = "the ground (no fire)", ByFire = false };
             return;
         }
-        Vector3 f0 = fire.transform.position;
+        Vector3 fireAt = fire.transform.position;
         if (furniture)
         {
             // Pieces around the fire, nearest first.
-            List<GameObject> around = Physics.OverlapSphere(f0, 8f, ~0, QueryTriggerInteraction.Collide)
+            List<GameObject> around = Physics.OverlapSphere(fireAt, 8f, ~0, QueryTriggerInteraction.Collide)
                 .Select(c => c.GetComponentInParent<ZNetView>()).Where(v => v != null).Distinct().Select(v => v.gameObject).ToList();
-            foreach (Bed bed in around.Select(g => g.GetComponent<Bed>()).Where(b => b != null && b.m_spawnPoint && Vector3.Distance(b.transform.position, f0) < NearFire && Free(b.m_spawnPoint.position)).OrderBy(b => Vector3.Distance(b.transform.position, f0)))
+            foreach (Bed bed in around.Select(g => g.GetComponent<Bed>()).Where(b => b != null && b.m_spawnPoint && Vector3.Distance(b.transform.position, fireAt) < NearFire && Free(b.m_spawnPoint.position)).OrderBy(b => Vector3.Distance(b.transform.position, fireAt)))
             {
                 if (Beside(bed.m_spawnPoint.position, from, agent, out Vector3 approach))
                 {
@@ -71,7 +71,7 @@ internal static class Rest
                 }
             }
             // A piece may hold several seats. Seats aboard a ship are skipped.
-            foreach (Chair seat in around.SelectMany(g => g.GetComponentsInChildren<Chair>()).Where(c => c != null && !c.m_inShip && c.m_attachPoint && Vector3.Distance(c.transform.position, f0) < NearFire && Free(c.m_attachPoint.position)).OrderBy(c => Vector3.Distance(c.transform.position, f0)))
+            foreach (Chair seat in around.SelectMany(g => g.GetComponentsInChildren<Chair>()).Where(c => c != null && !c.m_inShip && c.m_attachPoint && Vector3.Distance(c.transform.position, fireAt) < NearFire && Free(c.m_attachPoint.position)).OrderBy(c => Vector3.Distance(c.transform.position, fireAt)))
             {
                 if (Beside(seat.m_attachPoint.position, from, agent, out Vector3 approach))
                 {
@@ -82,7 +82,7 @@ internal static class Rest
             }
         }
         // On the ground, on his side of the fire.
-        Vector3 away = from - f0;
+        Vector3 away = from - fireAt;
         away.y = 0;
         // When he stands on the fire's own spot, any direction will do.
         if (away.sqrMagnitude < 0.01f)
@@ -91,14 +91,14 @@ internal static class Rest
         }
         // If none of the eight spots below is clear and reachable, this spot is kept even though
         // it is blocked.
-        Vector3 spot = Ground(f0 + away.normalized * 1.8f);
+        Vector3 spot = Ground(fireAt + away.normalized * 1.8f);
         Vector3 dir = away.normalized;
         for (int i = 0; i < 8; i++)
         {
             // The angles are tried in this order: 0, -45, +45, -90, +90, -135, +135, -180 degrees,
             // so the first spot found lies as close to his side as possible.
             Vector3 sway = Quaternion.Euler(0, (i % 2 == 0 ? 1 : -1) * ((i + 1) / 2) * 45f, 0) * away.normalized;
-            Vector3 at = Ground(f0 + sway * 1.8f);
+            Vector3 at = Ground(fireAt + sway * 1.8f);
             if (Clear(at) && PathLength(from, at, agent) >= 0)
             {
                 spot = at;

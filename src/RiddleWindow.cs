@@ -66,10 +66,10 @@ internal static class RiddleWindow
             return;
         }
         Player p = Player.m_localPlayer;
-        bool drive = Time.unscaledTime > _openedAt + 0.2f && ZInput.GetButtonDown("Use");
+        bool usePressed = Time.unscaledTime > _openedAt + 0.2f && ZInput.GetButtonDown("Use");
         // Use is ignored for 0.2 seconds after opening. Walking more than 10 units from the raven
         // also closes the window.
-        if (p == null || p.IsDead() || Menu.IsVisible() || drive || _raven == null ||
+        if (p == null || p.IsDead() || Menu.IsVisible() || usePressed || _raven == null ||
             Vector3.Distance(p.transform.position, _raven.transform.position) > 10f)
         {
             Close();

@@ -141,7 +141,7 @@ internal static class Riddles
             return null;
         }
         var pick = craftable[rnd.Next(craftable.Count)];
-        string r1 = List(pick.m_resources.Select(q => L(q.m_resItem.m_itemData.m_shared.m_name)).ToList());
+        string materials = List(pick.m_resources.Select(q => L(q.m_resItem.m_itemData.m_shared.m_name)).ToList());
         string station = pick.m_craftingStation ? L("$goodtidings_riddle_at").Replace("$1", L(pick.m_craftingStation.m_name)) : L("$goodtidings_riddle_byhand");
         string right = L(pick.m_item.m_itemData.m_shared.m_name);
         // Prefer answers made at the same kind of table, but any known answer does.
@@ -151,7 +151,7 @@ internal static class Riddles
         // Otherwise every craftable recipe is a candidate.
         var wrongs = atSame.Distinct().Count() >= 3 ? atSame : craftable.Select(r => L(r.m_item.m_itemData.m_shared.m_name)).ToList();
         return Build(
-            L("$goodtidings_riddle_craft").Replace("$1", r1).Replace("$2", station),
+            L("$goodtidings_riddle_craft").Replace("$1", materials).Replace("$2", station),
             right,
             wrongs,
             rnd);
@@ -245,7 +245,7 @@ internal static class Riddles
     private static Riddle Boss(Player p, System.Random rnd)
     {
         // The trophy must exist in this version of the game.
-        var beaten = Bosses.Where(b => ZoneSystem.instance.GetGlobalKey(b.key) && ez(b.item) != null).ToList();
+        var beaten = Bosses.Where(b => ZoneSystem.instance.GetGlobalKey(b.key) && ItemName(b.item) != null).ToList();
         // A beaten boss whose trophy prefab cannot be found is never asked about.
         if (beaten.Count == 0)
         {
@@ -254,8 +254,8 @@ internal static class Riddles
         var pick = beaten[rnd.Next(beaten.Count)];
         // Every trophy that resolves is a candidate wrong answer, whether its boss is beaten or
         // not.
-        var all = Bosses.Select(b => ez(b.item)).Where(n => n != null).Select(L);
-        return Build(L("$goodtidings_riddle_boss").Replace("$1", L(pick.boss)), L(ez(pick.item)), all, rnd);
+        var all = Bosses.Select(b => ItemName(b.item)).Where(n => n != null).Select(L);
+        return Build(L("$goodtidings_riddle_boss").Replace("$1", L(pick.boss)), L(ItemName(pick.item)), all, rnd);
     }
 
     // The localized name of a land.
@@ -288,12 +288,12 @@ internal static class Riddles
         }
         // Only the bits in Lands are counted, so flags outside that list do not stop an item from
         // qualifying.
-        var pickKv = lands.Where(kv => p.IsMaterialKnown(kv.Key) && Lands.Count(l => (kv.Value & l) != 0) == 1).ToList();
-        if (pickKv.Count == 0)
+        var oneLand = lands.Where(kv => p.IsMaterialKnown(kv.Key) && Lands.Count(l => (kv.Value & l) != 0) == 1).ToList();
+        if (oneLand.Count == 0)
         {
             return null;
         }
-        var chosen = pickKv[rnd.Next(pickKv.Count)];
+        var chosen = oneLand[rnd.Next(oneLand.Count)];
         // This is the one land counted above.
         var land = Lands.First(l => (chosen.Value & l) != 0);
         return Build(L("$goodtidings_riddle_grows").Replace("$1", L(chosen.Key)), LandName(land),
@@ -301,7 +301,7 @@ internal static class Riddles
     }
 
     // The item name token of a prefab, null if there is no such item prefab.
-    internal static string ez(string prefab)
+    internal static string ItemName(string prefab)
     {
         // Null when there is no such prefab or when it has no ItemDrop.
         return ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name;

@@ -31,21 +31,21 @@ internal static class SaddleBag
             // Every mesh filter is counted, even the skipped ones, so a part's seed depends on its
             // place in the hierarchy.
             i++;
-            bool face = mf.sharedMesh != null && mf.sharedMesh.name.StartsWith("Cube");
-            if (!face)
+            bool cube = mf.sharedMesh != null && mf.sharedMesh.name.StartsWith("Cube");
+            if (!cube)
             {
                 continue;
             }
             // Bigger bulges where the bag is big, smaller where it is small.
-            string facet = mf.gameObject.name;
+            string part = mf.gameObject.name;
             float puff, wobble;
-            if (facet == "body") {
+            if (part == "body") {
                 puff = 0.16f; wobble = 0.07f;
-            } else if (facet == "pouch") {
+            } else if (part == "pouch") {
                 puff = 0.22f; wobble = 0.08f;
-            } else if (facet.StartsWith("flap")) {
+            } else if (part.StartsWith("flap")) {
                 puff = 0.06f; wobble = 0.07f;
-            } else if (facet.StartsWith("buckle")) {
+            } else if (part.StartsWith("buckle")) {
                 puff = 0f; wobble = 0.02f;
             } else {
                 puff = 0.03f; wobble = 0.05f;
@@ -71,19 +71,19 @@ internal static class SaddleBag
         // A warp of sines on each axis at their own frequency and phase, so no two parts look
         // the same.
         System.Random rnd = new System.Random(seed);
-        float[] ph = new float[9];
-        for (int i = 0; i < ph.Length; i++)
+        float[] phases = new float[9];
+        for (int i = 0; i < phases.Length; i++)
         {
-            ph[i] = (float)rnd.NextDouble() * Mathf.PI * 2;
+            phases[i] = (float)rnd.NextDouble() * Mathf.PI * 2;
         }
         Vector3 Wobble(Vector3 id)
         {
             // Each axis mixes sines of the other two axes with weights 0.6 and 0.4, so it moves at
             // most wobble.
             return wobble * new Vector3(
-                Mathf.Sin(id.y * 5.1f + ph[0]) * 0.6f + Mathf.Sin(id.z * 7.3f + ph[1]) * 0.4f,
-                Mathf.Sin(id.z * 4.7f + ph[2]) * 0.6f + Mathf.Sin(id.x * 6.9f + ph[3]) * 0.4f,
-                Mathf.Sin(id.x * 5.3f + ph[4]) * 0.6f + Mathf.Sin(id.y * 7.7f + ph[5]) * 0.4f);
+                Mathf.Sin(id.y * 5.1f + phases[0]) * 0.6f + Mathf.Sin(id.z * 7.3f + phases[1]) * 0.4f,
+                Mathf.Sin(id.z * 4.7f + phases[2]) * 0.6f + Mathf.Sin(id.x * 6.9f + phases[3]) * 0.4f,
+                Mathf.Sin(id.x * 5.3f + phases[4]) * 0.6f + Mathf.Sin(id.y * 7.7f + phases[5]) * 0.4f);
         }
         var verts = new List<Vector3>();
         var uvs = new List<Vector2>();
@@ -110,11 +110,11 @@ internal static class SaddleBag
                     float v = iy * 2f / n - 1f;
                     Vector3 flat = 0.5f * (fn + u * tangent + v * bitangent);
                     // Zero at the rim, so neighbouring faces share it and the box stays watertight.
-                    Vector3 P = flat + fn * (0.5f * puff * (1 - u * u) * (1 - v * v));
+                    Vector3 bulged = flat + fn * (0.5f * puff * (1 - u * u) * (1 - v * v));
                     // At the centre of a face the bulge is 0.5 * puff, which is 0.08 for the body.
                     // The wobble is taken at the flat point, so edge vertices of two faces move
                     // alike.
-                    verts.Add(P + Wobble(0.5f * (fn + u * tangent + v * bitangent)));
+                    verts.Add(bulged + Wobble(0.5f * (fn + u * tangent + v * bitangent)));
                     uvs.Add(new Vector2((u + 1) * 0.5f, (v + 1) * 0.5f));
                 }
             }
