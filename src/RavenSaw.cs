@@ -50,7 +50,7 @@ namespace GoodTidings
             p.Write(lore);
             p.Write(1);
             p.Write(test);
-            ZRoutedRpc.instance?.InvokeRoutedRPC(AskRpc, new object[] { p });
+            ZRoutedRpc.instance?.InvokeRoutedRPC(AskRpc, p);
         }
 
         // Every third ask the raven also sees the boss and the markets; the rest only the nearest dungeons of the newest lands.
@@ -104,7 +104,7 @@ namespace GoodTidings
                 q.Write(place.prefab);
                 q.Write(place.at);
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, TellRpc, new object[] { q });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, TellRpc, q);
             Plugin.Log.LogInfo($"What the raven saw (right answer {raven}{(valuable ? ", the valuable one" : "")}): {places.Count} places told " +
                 $"({string.Join(", ", places.Select(p => p.prefab).Distinct())})");
         }
@@ -184,7 +184,7 @@ namespace GoodTidings
             {
                 player.Message(MessageHud.MessageType.Center,
                     Localization.instance.Localize("$goodtidings_raven_saw",
-                        new[] { string.Join(", ", named) }));
+                        string.Join(", ", named)));
             }
             else
             {
@@ -236,7 +236,7 @@ namespace GoodTidings
             }
             p.Message(MessageHud.MessageType.Center,
                 Localization.instance.Localize("$goodtidings_raven_gift",
-                    new[] { string.Join(", ", named) }));
+                    string.Join(", ", named)));
             Plugin.Log.LogInfo($"Nothing left on the map to show: Muninn gives {string.Join(", ", named)}");
         }
 

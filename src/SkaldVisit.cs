@@ -60,7 +60,7 @@ namespace GoodTidings
             // Zero means not yet built.
             if (_solid == 0)
             {
-                _solid = LayerMask.GetMask(new[] { "Default", "static_solid", "Default_small", "piece", "terrain", "vehicle" });
+                _solid = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
             }
             // Terrain is left out of the headroom test, so only pieces and objects block a spot.
             // The capsule reaches from 0.05 to 2.25 m above the ground.

@@ -142,7 +142,7 @@ namespace GoodTidings
             // Each tint is made once and shared by every lute.
             Material Tint(Color colour)
             {
-                if (Tints.TryGetValue(colour, out Material made) && (bool)made)
+                if (Tints.TryGetValue(colour, out Material made) && made)
                 {
                     return made;
                 }
@@ -188,15 +188,15 @@ namespace GoodTidings
 
         private static Material Wood()
         {
-            // The bool cast uses Unity's object check, so a destroyed material counts as missing.
-            if ((bool)_wood)
+            // The test uses Unity's object check, so a destroyed material counts as missing.
+            if (_wood)
             {
                 return _wood;
             }
             foreach (string prefab in new string[] { "Club", "ShieldWood", "Bow" })
             {
                 Renderer renderer = ObjectDB.instance?.GetItemPrefab(prefab)?.transform.Find("attach")?.GetComponentInChildren<MeshRenderer>(true);
-                if ((bool)renderer && (bool)renderer.sharedMaterial)
+                if (renderer && renderer.sharedMaterial)
                 {
                     return _wood = renderer.sharedMaterial;
                 }
@@ -361,8 +361,8 @@ namespace GoodTidings
                 // Start runs after the lute has been reparented, so its current local pose is the
                 // target and the old world pose is turned into the new parent's space to be the
                 // start.
-                glide._fromPos = (bool)parent ? parent.InverseTransformPoint(worldPos) : worldPos;
-                glide._fromRot = (bool)parent ? Quaternion.Inverse(parent.rotation) * worldRot : worldRot;
+                glide._fromPos = parent ? parent.InverseTransformPoint(worldPos) : worldPos;
+                glide._fromRot = parent ? Quaternion.Inverse(parent.rotation) * worldRot : worldRot;
                 t.localPosition = glide._fromPos;
                 t.localRotation = glide._fromRot;
             }

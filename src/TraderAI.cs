@@ -69,7 +69,7 @@ namespace GoodTidings
         // announces the departure a single time.
         if (!zdo.GetBool(LeavingKey, false))
         {
-          Vector3 away = base.transform.position - home;
+          Vector3 away = transform.position - home;
           away.y = 0f;
           // Within 1 unit of home the offset has no usable direction, so his facing is used
           // instead.
@@ -80,37 +80,37 @@ namespace GoodTidings
           m_spawnPoint = home + away.normalized * 90f;
           zdo.Set(ZDOVars.s_spawnPoint, m_spawnPoint);
           zdo.Set(LeavingKey, true);
-          Player.MessageAllInRange(base.transform.position, 60f, MessageHud.MessageType.Center, Lines.Pick("goodtidings_trader_leaving"));
+          Player.MessageAllInRange(transform.position, 60f, MessageHud.MessageType.Center, Lines.Pick("goodtidings_trader_leaving"));
         }
         // He vanishes at whichever comes first: more than 60 units from home, or 150 seconds past
         // the leave time.
-        if (Utils.DistanceXZ(base.transform.position, home) > 60f || now > leaveAt + LeaveGrace)
+        if (Utils.DistanceXZ(transform.position, home) > 60f || now > leaveAt + LeaveGrace)
         {
-          ZNetScene.instance.Destroy(base.gameObject);
+          ZNetScene.instance.Destroy(gameObject);
           return true;
         }
-        base.IdleMovement(dt);
+        IdleMovement(dt);
         return true;
       }
       if (zdo.GetLong(TradeUntilKey, 0L) > now)
       {
         // Trading: stand still and turn side-on to the customer.
-        base.StopMoving();
+        StopMoving();
         // The customer and the side-on direction are chosen once per trading spell; _trading is
         // cleared when the trade time runs out.
         if (!_trading)
         {
           _trading = true;
-          var customer = Player.GetClosestPlayer(base.transform.position, 15f);
-          _sideOn = customer ? SideOn(customer.transform.position) : (Vector3?)null;
+          var customer = Player.GetClosestPlayer(transform.position, 15f);
+          _sideOn = customer ? SideOn(customer.transform.position) : null;
         }
         if (_sideOn.HasValue)
         {
           Vector3 crossing = _sideOn.Value;
-          base.LookAt(base.transform.position + crossing * 5f);
+          LookAt(transform.position + crossing * 5f);
           // Within 8 degrees the target is dropped, so he stops turning and a moving customer does
           // not turn him again.
-          if (base.IsLookingAt(base.transform.position + crossing * 5f, 8f))
+          if (IsLookingAt(transform.position + crossing * 5f, 8f))
           {
             _sideOn = null;
           }
@@ -131,12 +131,12 @@ namespace GoodTidings
       }
       // Resting only holds him when he is within twice his wander range of his spot; farther out
       // he keeps moving.
-      if (_resting && Utils.DistanceXZ(base.transform.position, m_spawnPoint) < m_randomMoveRange * 2f)
+      if (_resting && Utils.DistanceXZ(transform.position, m_spawnPoint) < m_randomMoveRange * 2f)
       {
-        base.StopMoving();
+        StopMoving();
         return true;
       }
-      base.IdleMovement(dt);
+      IdleMovement(dt);
       return true;
     }
 
@@ -153,7 +153,7 @@ namespace GoodTidings
       // The perpendicular closer to his current facing is chosen, so the turn is the shorter one.
       Vector3 crossing = Vector3.Dot(right, transform.forward) >= Vector3.Dot(left, transform.forward) ? right : left;
       // Null when he is already within 35 degrees of side-on, so no turn is made.
-      return Vector3.Angle(transform.forward, crossing) > 35f ? crossing : (Vector3?)null;
+      return Vector3.Angle(transform.forward, crossing) > 35f ? crossing : null;
     }
 
     // Walks to a nearby dropped food item and eats it, up to MaxMeals times.
@@ -237,7 +237,7 @@ namespace GoodTidings
       {
         line += "\n" + Lines.Pick("goodtidings_atlas_full");
       }
-      Player.MessageAllInRange(base.transform.position, 30f, MessageHud.MessageType.Center, line);
+      Player.MessageAllInRange(transform.position, 30f, MessageHud.MessageType.Center, line);
     }
 
   }

@@ -79,7 +79,7 @@ namespace GoodTidings
     private static AvatarMask UpperBody()
     {
       var mask = new AvatarMask();
-      for (AvatarMaskBodyPart p = 0; (int)p < (int)AvatarMaskBodyPart.LastBodyPart; p++)
+      for (AvatarMaskBodyPart p = 0; p < AvatarMaskBodyPart.LastBodyPart; p++)
       {
         mask.SetHumanoidBodyPartActive(p, p == AvatarMaskBodyPart.Head || p == AvatarMaskBodyPart.LeftArm ||
           p == AvatarMaskBodyPart.RightArm || p == AvatarMaskBodyPart.LeftFingers || p == AvatarMaskBodyPart.RightFingers);

@@ -225,13 +225,13 @@ namespace GoodTidings
                 if (Time.time - _petted < 1f) return true;
                 _petted = Time.time;
                 m_petEffect.Create(transform.position, transform.rotation);
-                ((Character)user).Message(MessageHud.MessageType.Center, "$goodtidings_atlas_pet");
+                user.Message(MessageHud.MessageType.Center, "$goodtidings_atlas_pet");
                 return true;
             }
             if (_shop == null) return false;
             if (_nview.GetZDO()?.GetBool(TraderAI.LeavingKey, false) == true)
             {
-                ((Character)user).Message(MessageHud.MessageType.Center, "$goodtidings_trader_closed");
+                user.Message(MessageHud.MessageType.Center, "$goodtidings_trader_closed");
                 return true;
             }
             // Refreshed before showing, so the store opens on the current stock.
@@ -345,7 +345,7 @@ namespace GoodTidings
             }
             var dist = Vector3.Distance(p.transform.position, transform.position);
             // He looks at the player only within 10m.
-            if (_anim) _anim.LookTarget = dist < 10f ? (Vector3?)p.GetHeadPoint() : null;
+            if (_anim) _anim.LookTarget = dist < 10f ? p.GetHeadPoint() : null;
             // Greeting happens under 6m and goodbye beyond 9m. Between the two nothing toggles, so
             // standing near the edge does not repeat them.
             if (!_greeted && dist < GreetRange)
