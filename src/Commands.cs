@@ -25,14 +25,12 @@ internal static class Commands
             "Good Tidings: goodtidings visit [trader|bountiful|muninn|dverger|skald] | goodtidings found", args =>
         {
             Run(args.Context, args.Args);
-            return;
         }, isCheat: false);
     }
 
     internal static void Unregister()
     {
-        var commands = TerminalCommands.Invoke();
-        commands.Remove(Command);
+        TerminalCommands.Invoke().Remove(Command);
     }
 
     private static void Run(Terminal t, string[] a)

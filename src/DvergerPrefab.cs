@@ -84,8 +84,7 @@ internal static class DvergerPrefab
         GameObject source = scene.GetPrefab("Dverger");
         if (source == null)
         {
-            Plugin.Log.LogError("No Dverger prefab: the" +
-                " wounded Dvergr can't be made");
+            Plugin.Log.LogError("No Dverger prefab: the wounded Dvergr can't be made");
             return;
         }
         _holder = new GameObject("goodtidings_prefabs_dverger");

@@ -35,8 +35,7 @@ namespace GoodTidings
             }
             using Stream s = typeof(MixamoClip).Assembly.GetManifestResourceStream(resource);
             using var r = new StreamReader(s);
-            var clip = Parse(JObject.Parse(r.ReadToEnd()));
-            return Loaded[name] = clip;
+            return Loaded[name] = Parse(JObject.Parse(r.ReadToEnd()));
         }
 
         private static MixamoClip Parse(JObject root)

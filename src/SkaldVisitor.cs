@@ -319,8 +319,8 @@ internal sealed class SkaldVisitor : MonoBehaviour, Hoverable
                 // When blocked while strolling, his target becomes where he stands. The next frame
                 // then counts down the pause and picks a new stroll, instead of pushing at the
                 // wall.
-                bool arrived = Step(_target, out var blocked), gone = blocked && !returning;
-                if (gone) _target = transform.position; // blocked: he stays where he is
+                bool arrived = Step(_target, out var blocked);
+                if (blocked && !returning) _target = transform.position; // blocked: he stays where he is
                 // Back at the spot, or stuck on the way: he turns to the most open way
                 // and plays once he is facing it.
                 if (returning && (arrived || blocked))

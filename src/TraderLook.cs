@@ -31,7 +31,7 @@ namespace GoodTidings
         {
             // The cloth area is kept out of the tint. The wool area is either blacked out (hooded)
             // or cut away.
-            var cloth = new RectInt(0x6C, 0, 0x14, 0x14);
+            var cloth = new RectInt(108, 0, 20, 20);
             var wool = new RectInt(64, 96, 64, 32);
             var tint = new Cuts.Tint { Hue = 0.11f, Saturation = 0.55f, Value = 1.2f, Keep = { cloth } };
             if (hooded) tint.Black.Add(wool);

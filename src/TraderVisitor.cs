@@ -381,7 +381,8 @@ namespace GoodTidings
         }
 
         private bool _greeted;
-        private float _nextTalk; private static readonly HashSet<Character> All = new();
+        private float _nextTalk;
+        private static readonly HashSet<Character> All = new();
         private static readonly AccessTools.FieldRef<StoreGui, Trader> StoreTrader = AccessTools.FieldRefAccess<StoreGui, Trader>("m_trader");
     }
 
