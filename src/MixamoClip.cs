@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Animator = UnityEngine.Animator;
 
 namespace GoodTidings
 {
