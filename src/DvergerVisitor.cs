@@ -88,7 +88,7 @@ internal sealed class DvergerVisitor : MonoBehaviour, Interactable
         _motion.Stop();
     }
 
-    private int Stage => _nview.GetZDO()?.GetInt(DvergerAI.StageKey, DvergerAI.Arriving) ?? 0;
+    private int Stage => _nview.GetZDO()?.GetInt(DvergerAI.StageKey, DvergerAI.Arriving) ?? DvergerAI.Arriving;
 
     private void Update()
     {
